@@ -1,0 +1,494 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.IO;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Lextm.SharpSnmpLib;
+using Lextm.SharpSnmpLib.Messaging;
+using Localization;
+using DalmeBex.Service;
+using Microsoft.Extensions.Hosting;
+
+namespace DeviceSync;
+
+public partial class DeviceSyncWorker : BackgroundService
+{
+    [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(
+        nint p0, ref Guid p1,
+        ref NativeRecordLarge p2);
+
+    private bool ProbeDevice(DeviceDto n)
+    {
+        var et = new IPEndPoint(IPAddress.Parse(n.Ip), 161);
+        var eu = new OctetString(StringTable.GetText40());
+
+        // Version 0 means unknown: each version is tried with a 1-second single get and the first
+        // that answers is stored, so later probes skip discovery.
+        if (n.SnmpVersion == 0)
+        {
+            foreach (var v in SnmpVersions)
+            {
+                try
+                {
+                    var w = Messenger.Get(v, et, eu, [new Variable(new ObjectIdentifier(StringTable.GetText41()))], 1000);
+                    if (w.Count > 0) { n.SnmpVersion = v == VersionCode.V1 ? 1 : 2; break; }
+                }
+                catch { }
+            }
+
+            if (n.SnmpVersion == 0)
+            {
+                n.Status = StringTable.GetText42();
+                return false;
+            }
+        }
+
+        var ew = n.SnmpVersion == 1 ? VersionCode.V1 : VersionCode.V2;
+        var ey = false;
+
+        try
+        {
+            var fa = Messenger.Get(ew, et, eu, [
+                new Variable(new ObjectIdentifier(StringTable.GetText73())),
+                new Variable(new ObjectIdentifier(StringTable.GetText74())),
+                new Variable(new ObjectIdentifier(StringTable.GetText75()))], 1500);
+            // The total counter is accepted even when it is zero, while the black and colour
+            // counters must be positive to count as found.
+            if (fa.Count >= 1 && long.TryParse(fa[0].Data.ToString(), out var fb))
+            {
+                n.PageCountTotal = (int)fb;
+                ey = true;
+            }
+            long fc = 0, fd = 0;
+            var fe = fa.Count >= 2 && long.TryParse(fa[1].Data.ToString(), out fc) && fc > 0;
+            var ff = fa.Count >= 3 && long.TryParse(fa[2].Data.ToString(), out fd) && fd > 0;
+            if (fe) n.PageCountBw = (int)fc;
+            if (ff) n.PageCountColor = (int)fd;
+            if (!fe || !ff)
+            {
+                try
+                {
+                    var fg = Messenger.Get(ew, et, eu, [
+                        new Variable(new ObjectIdentifier(StringTable.GetText76())),
+                        new Variable(new ObjectIdentifier(StringTable.GetText77())),
+                        new Variable(new ObjectIdentifier(StringTable.GetText78())),
+                        new Variable(new ObjectIdentifier(StringTable.GetText79()))], 1500);
+                    // When the primary counters were missing or zero, each total is rebuilt from a
+                    // pair as first*2+second, e.g. 300 and 50 give 650; this fallback runs only
+                    // for the counter that failed.
+                    if (!fe && fg.Count >= 2 && long.TryParse(fg[0].Data.ToString(), out var fh) && long.TryParse(fg[1].Data.ToString(), out var fi))
+                        n.PageCountBw = (int)(fh * 2 + fi);
+                    if (!ff && fg.Count >= 4 && long.TryParse(fg[2].Data.ToString(), out var fj) && long.TryParse(fg[3].Data.ToString(), out var fk))
+                        n.PageCountColor = (int)(fj * 2 + fk);
+                }
+                catch { }
+            }
+        }
+        catch { }
+
+        // The extra total counter candidates are tried in order and the first positive value wins.
+        if (!n.PageCountTotal.HasValue)
+        {
+            foreach (var fl in new[] { StringTable.GetText80(), StringTable.GetText81() })
+            {
+                try
+                {
+                    var fm = Messenger.Get(ew, et, eu, [new Variable(new ObjectIdentifier(fl))], 1500);
+                    if (fm.Count > 0 && long.TryParse(fm[0].Data.ToString(), out var fn) && fn > 0)
+                    {
+                        n.PageCountTotal = (int)fn;
+                        ey = true;
+                        break;
+                    }
+                }
+                catch { }
+            }
+        }
+
+        // The second colour-and-black pair is consulted only when black is still missing, and the
+        // third only if the second gave no black either.
+        if (!n.PageCountBw.HasValue)
+        {
+            try
+            {
+                var fo = Messenger.Get(ew, et, eu, [
+                    new Variable(new ObjectIdentifier(StringTable.GetText82())),
+                    new Variable(new ObjectIdentifier(StringTable.GetText83()))], 1500);
+                if (fo.Count >= 1 && long.TryParse(fo[0].Data.ToString(), out var fp) && fp > 0) n.PageCountBw = (int)fp;
+                if (fo.Count >= 2 && long.TryParse(fo[1].Data.ToString(), out var fq) && fq > 0) n.PageCountColor = (int)fq;
+            }
+            catch { }
+
+            if (!n.PageCountBw.HasValue)
+            {
+                try
+                {
+                    var fr = Messenger.Get(ew, et, eu, [
+                        new Variable(new ObjectIdentifier(StringTable.GetText84())),
+                        new Variable(new ObjectIdentifier(StringTable.GetText85()))], 1500);
+                    if (fr.Count >= 1 && long.TryParse(fr[0].Data.ToString(), out var fs) && fs > 0) n.PageCountBw = (int)fs;
+                    if (fr.Count >= 2 && long.TryParse(fr[1].Data.ToString(), out var ft) && ft > 0) n.PageCountColor = (int)ft;
+                }
+                catch { }
+            }
+        }
+
+        // ey is passed before the status query, so only a device that has already answered gets
+        // the retries; a scan error is logged only in that case.
+        var er = ScanDevice(ew, et, eu, 1500, ey);
+        if (ey && er.Error != null) WriteLogLine(n.Ip + StringTable.GetText50() + er.Error);
+        if (er.Samples.Count > 0 || er.Status != null) ey = true;
+        n.TonerBlack = er.BlackPercent; n.TonerCyan = er.CyanPercent; n.TonerMagenta = er.MagentaPercent; n.TonerYellow = er.YellowPercent;
+        if (er.Status != null) n.WasteToner = er.Status;
+
+        try
+        {
+            var fx = Messenger.Get(ew, et, eu, [new Variable(new ObjectIdentifier(StringTable.GetText68()))], 1500);
+            if (fx.Count > 0 && int.TryParse(fx[0].Data.ToString(), out var fy))
+            {
+                // Status values 3 and 4 share one label; unknown values fall back to the same
+                // label as an unreachable device.
+                n.Status = fy switch { 1 => StringTable.GetText69(), 3 or 4 => StringTable.GetText70(), 5 => StringTable.GetText71(), _ => StringTable.GetText42() };
+                ey = true;
+            }
+        }
+        catch { }
+
+        // A device that answered none of the queries is marked offline and its version reset to 0
+        // so the next probe rediscovers it.
+        if (!ey)
+        {
+            n.Status = StringTable.GetText42();
+            n.SnmpVersion = 0;
+            return false;
+        }
+
+        if (n.Status == StringTable.GetText86()) n.Status = StringTable.GetText70();
+        return true;
+    }
+
+    private string GetStateFilePath() => Path.Combine(dataDirectory, StringTable.GetText87(), StringTable.GetText88());
+
+    private void SaveState(string n, string o, string p)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(dataDirectory, StringTable.GetText87()));
+            var et = new AgentResponse
+            {
+                Version = n, Result = o, Message = p,
+                At = DateTime.UtcNow.ToString(StringTable.GetText89())
+            };
+            File.WriteAllText(GetStateFilePath(), JsonSerializer.Serialize(et));
+        }
+        catch (Exception v) { WriteLogLine(StringTable.GetText90() + v.Message); }
+    }
+
+    internal AgentResponse? LoadState()
+    {
+        try
+        {
+            return File.Exists(GetStateFilePath()) ? JsonSerializer.Deserialize<AgentResponse>(File.ReadAllText(GetStateFilePath())) : null;
+        }
+        catch (Exception v) { WriteLogLine(StringTable.GetText91() + v.Message); return null; }
+    }
+
+    internal void CheckForUpdates(int? n = null)
+    {
+        var o = LoadState();
+        if (o == null || o.Result != StringTable.GetText92()) return;
+
+        var p = Path.Combine(dataDirectory, StringTable.GetText87(), StringTable.GetText93() + o.Version + StringTable.GetText8());
+        (int? q, string? s, string? r) = ((int?)null, null, null);
+        try { (q, s, r) = ParseLogFile(p); }
+        catch (Exception t) { WriteLogLine(StringTable.GetText94() + t.Message); }
+        // An exit code from the log takes precedence over the one passed in; the argument fills in
+        // only when the log gave none.
+        q ??= n;
+
+        // If the running agent is already at or above the recorded version, the update is counted
+        // as done whatever the log said.
+        if (Version.TryParse(o.Version, out var u) && Version.TryParse(AgentVersion, out var v) && v >= u)
+        {
+            SaveState(o.Version, StringTable.GetText95(), s ?? StringTable.GetText96());
+            WriteLogLine(StringTable.GetText97() + o.Version + StringTable.GetText98());
+            return;
+        }
+
+        var w = BuildStatusMessage(q, s, r);
+        SaveState(o.Version, StringTable.GetText99(), w);
+        WriteLogLine(StringTable.GetText97() + o.Version + StringTable.GetText100() + w);
+
+        // The notification is sent only when no exit code was found at all.
+        if (q == null) NotifyAsync(o.Version, p);
+    }
+
+    private static string BuildStatusMessage(int? n, string? o, string? p)
+    {
+        string q = n == null ? StringTable.GetText101() : $"{StringTable.GetText102()}{n}{DescribeInstallerError(n.Value)}";
+        if (p != null) q += StringTable.GetText103() + p;
+        if (o != null) q += StringTable.GetText31() + o + StringTable.GetText104();
+        return q;
+    }
+
+    private static string DescribeInstallerError(int n) => n switch
+    {
+        1602 => StringTable.GetText105(),
+        1603 => StringTable.GetText106(),
+        1618 => StringTable.GetText107(),
+        1638 => StringTable.GetText108(),
+        3010 => StringTable.GetText109(),
+        _ => StringTable.GetText16()
+    };
+
+    internal static (int? Version, string? Vendor, string? AgentVersion) ParseLogFile(string n)
+    {
+        if (!File.Exists(n)) return (null, null, null);
+        byte[] o;
+        // The log is opened with ReadWrite and Delete sharing so it can be read while another
+        // process still holds it open.
+        using (var p = new FileStream(n, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+        using (var q = new MemoryStream()) { p.CopyTo(q); o = q.ToArray(); }
+        // A leading FF FE byte pair marks UTF-16 little-endian text; those two bytes are skipped
+        // before decoding, and anything else is read as UTF-8.
+        var r = o.Length > 1 && o[0] == 0xFF && o[1] == 0xFE
+            ? Encoding.Unicode.GetString(o, 2, o.Length - 2)
+            : Encoding.UTF8.GetString(o);
+
+        int? s = null;
+        string? t = null, u = null;
+        foreach (var v in r.Split('\n'))
+        {
+            var w = v.TrimEnd('\r');
+            var x = Regex.Match(w, StringTable.GetText110());
+            // The last matching line wins for the code and the vendor; the agent version keeps the
+            // first match only.
+            if (x.Success) s = int.Parse(x.Groups[1].Value);
+            var y = Regex.Match(w, StringTable.GetText111());
+            if (y.Success) t = y.Groups[1].Value.Trim();
+            if (u == null)
+            {
+                var z = Regex.Match(w, StringTable.GetText112());
+                if (z.Success) u = z.Groups[1].Value;
+            }
+        }
+
+        return (s, t, u);
+    }
+
+    internal void RemoveOldVersions()
+    {
+        try
+        {
+            var q = Path.Combine(dataDirectory, StringTable.GetText87());
+            if (!Directory.Exists(q) || !Version.TryParse(AgentVersion, out var s)) return;
+
+            var t = 0;
+            long u = 0;
+            foreach (var v in Directory.GetFiles(q, StringTable.GetText113()))
+            {
+                var w = Path.GetFileNameWithoutExtension(v)[StringTable.GetText114().Length..];
+                // Packages whose version is equal to or below the running agent version are
+                // deleted; newer ones and names that do not parse are kept.
+                if (!Version.TryParse(w, out var x) || x > s) continue;
+                var y = new FileInfo(v).Length;
+                try { File.Delete(v); t++; u += y; }
+                catch (Exception z) { WriteLogLine($"{StringTable.GetText115()}{Path.GetFileName(v)}{StringTable.GetText44()}{z.Message}"); }
+            }
+
+            // The byte total is shown in whole MiB by integer division, so 1.9 MiB prints as 1.
+            if (t > 0) WriteLogLine($"{StringTable.GetText116()}{t}{StringTable.GetText117()}{u / 1048576}{StringTable.GetText118()}");
+        }
+        catch (Exception z) { WriteLogLine($"{StringTable.GetText119()}{z.Message}"); }
+    }
+
+    private static bool VerifySignature(string n)
+    {
+        var o = new Guid(StringTable.GetText120());
+        nint p = Marshal.StringToHGlobalUni(n);
+        nint q = IntPtr.Zero;
+        try
+        {
+            var r = new NativeRecordSmall
+            {
+                Size = (uint)Marshal.SizeOf<NativeRecordSmall>(),
+                Handle = p
+            };
+            q = Marshal.AllocHGlobal(Marshal.SizeOf<NativeRecordSmall>());
+            Marshal.StructureToPtr(r, q, false);
+            var s = new NativeRecordLarge
+            {
+                Size = (uint)Marshal.SizeOf<NativeRecordLarge>(),
+                Mask = 2u,
+                Capacity = 0u,
+                Length = 1u,
+                Pointer = q,
+                Stride = 16u
+            };
+            // A return of zero is the only result accepted as a valid signature; any other code or
+            // any exception gives false.
+            return WinVerifyTrust(IntPtr.Zero, ref o, ref s) == 0;
+        }
+        catch { return false; }
+        finally
+        {
+            // Both unmanaged buffers are freed in finally, so they are released on success, on a
+            // failed call and on an exception; q is checked because allocation may not have
+            // happened yet.
+            if (q != IntPtr.Zero) Marshal.FreeHGlobal(q);
+            Marshal.FreeHGlobal(p);
+        }
+    }
+
+    private static List<Variable>? WalkOid(VersionCode n, IPEndPoint o, OctetString p, string q, int r, bool s, out string? error)
+    {
+        error = null;
+        var t = new List<Variable>();
+        var u = new ObjectIdentifier(q);
+        var v = q + StringTable.GetText1();
+        var w = 1;
+        // The walk is capped at 200 rows; hitting the cap reports an error and returns null rather
+        // than a partial list.
+        while (t.Count < 200)
+        {
+            Variable x;
+            try
+            {
+                var z = new GetNextRequestMessage(Messenger.NextRequestId, n, p, [new Variable(u)]);
+                // Each timeout retry multiplies the base timeout by the attempt number, so with
+                // 1500 ms the waits are 1500, 3000, then 4500; w resets to 1 after every good row.
+                var aa = z.GetResponse(r * w, o).Pdu();
+                var ab = aa.ErrorStatus.ToInt32();
+                // Error status 2 or an empty variable list is treated as the end of the subtree
+                // and returns what was gathered so far, not an error.
+                if (ab == 2 || aa.Variables.Count == 0) return t;
+                if (ab != 0)
+                {
+                    error = $"{q}{StringTable.GetText121()}{ab}";
+                    return null;
+                }
+                x = aa.Variables[0];
+            }
+            catch (Lextm.SharpSnmpLib.Messaging.TimeoutException)
+            {
+                // Retries on timeout happen only when s is true, and at most three attempts are
+                // made in total.
+                if (s && w < 3) { w++; continue; }
+                error = $"{q}{StringTable.GetText122()}{w}{StringTable.GetText123()}{t.Count}{StringTable.GetText124()}";
+                return null;
+            }
+            catch (Exception ae)
+            {
+                error = $"{q}{StringTable.GetText44()}{ae.GetType().Name}{StringTable.GetText10()}{ae.Message}";
+                return null;
+            }
+
+            var y = x.Id.ToString().TrimStart('.');
+            // The prefix check uses the root plus a separator, so a sibling such as 1.2.30 is not
+            // taken as a child of 1.2.3.
+            if (!y.StartsWith(v, StringComparison.Ordinal)) return t;
+            if ((x.Data.ToString() ?? StringTable.GetText16()) == StringTable.GetText125()) return t;
+            // GETNEXT must return an id strictly after the one requested; an equal or earlier id
+            // would loop forever, so the walk stops with an error instead.
+            if (x.Id.CompareTo(u) <= 0)
+            {
+                error = q + StringTable.GetText126();
+                return null;
+            }
+            t.Add(x);
+            u = x.Id;
+            w = 1;
+        }
+
+        error = q + StringTable.GetText127();
+        return null;
+    }
+
+    private static void CollectCounters(VersionCode n, IPEndPoint o, OctetString p, int q, bool r, List<CounterSet> s, out string? error)
+    {
+        var t = new SnmpQueryState
+        {
+            snmpVersion = n,
+            endpoint = o,
+            community = p,
+            timeout = q,
+            useBulk = r,
+            intResults1 = new Dictionary<int, int>(),
+            intResults2 = new Dictionary<int, int>(),
+            intResults3 = new Dictionary<int, int>(),
+            intResults4 = new Dictionary<int, int>(),
+            stringResults = new Dictionary<int, string>(),
+            errorMessage = null
+        };
+        t.WalkSnmpTable(StringTable.GetText128(), true, t.ParseIntValue1);
+        t.WalkSnmpTable(StringTable.GetText129(), true, t.ParseIntValue2);
+        t.WalkSnmpTable(StringTable.GetText130(), true, t.ParseIntValue3);
+        t.WalkSnmpTable(StringTable.GetText131(), false, t.ParseIntValue4);
+        t.WalkSnmpTable(StringTable.GetText132(), false, t.ParseStringValue);
+        error = t.errorMessage;
+        // Any failed walk discards the whole set, so partial tables are never added.
+        if (t.errorMessage != null) return;
+
+        // Rows are keyed by the second walked column; a row missing from another column gets -1
+        // for numbers or the default label.
+        foreach (var v in t.intResults2)
+        {
+            s.Add(new CounterSet
+            {
+                Index = v.Key,
+                RawValue = v.Value,
+                Total = t.intResults3.TryGetValue(v.Key, out var w) ? w : -1,
+                Delta = t.intResults1.TryGetValue(v.Key, out var x) ? x : -1,
+                Rank = t.intResults4.TryGetValue(v.Key, out var y) ? y : -1,
+                Label = t.stringResults.TryGetValue(v.Key, out var z) ? z : StringTable.GetText16()
+            });
+        }
+    }
+
+    private static int GetLastIndex(ObjectIdentifier n)
+    {
+        var o = n.ToString();
+        var p = o.LastIndexOf('.');
+        // Returns -1 when the id has no dot or its last part is not an int.
+        if (p < 0 || !int.TryParse(o[(p + 1)..], out var q)) return -1;
+        return q;
+    }
+
+    private static string ClassifyDeviceModel(string n)
+    {
+        // Returns null for empty input or no match despite the non-nullable return type, so
+        // callers must check for null.
+        if (string.IsNullOrEmpty(n)) return null!;
+        if (n.Contains(StringTable.GetText133()) || n.Contains(StringTable.GetText134())) return StringTable.GetText133();
+        if (n.Contains(StringTable.GetText135())) return StringTable.GetText135();
+        if (n.Contains(StringTable.GetText136())) return StringTable.GetText136();
+        if (n.Contains(StringTable.GetText137()) || n.Contains(StringTable.GetText138())) return StringTable.GetText137();
+        return null!;
+    }
+
+    private static string ClassifyDeviceFamily(string n)
+    {
+        if (string.IsNullOrEmpty(n)) return null!;
+        var o = ClassifyDeviceModel(n);
+        // A direct model match wins before the other rules are tried.
+        if (o != null) return o;
+        if (n.Contains(StringTable.GetText139())) return StringTable.GetText133();
+        var p = Regex.Match(n, StringTable.GetText140());
+        if (p.Success)
+        {
+            var r = p.Groups[1].Value;
+            string? q;
+            if (r == StringTable.GetText141()) q = StringTable.GetText135();
+            else if (r == StringTable.GetText142()) q = StringTable.GetText136();
+            else if (r == StringTable.GetText143()) q = StringTable.GetText137();
+            else if (r == StringTable.GetText144()) q = StringTable.GetText133();
+            else q = null;
+            return q!;
+        }
+        return null!;
+    }
+}
