@@ -16,11 +16,6 @@ namespace DeviceSync;
 
 public partial class DeviceSyncWorker : BackgroundService
 {
-    [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", CharSet = CharSet.Unicode)]
-    private static extern int WinVerifyTrust(
-        nint p0, ref Guid p1,
-        ref NativeRecordLarge p2);
-
     private bool ProbeDevice(DeviceDto n)
     {
         var et = new IPEndPoint(IPAddress.Parse(n.Ip), 161);

@@ -135,7 +135,7 @@ namespace DeviceSync
                 RecordEventOnce(StringTable.GetText249());
                 context.oidQueriesByKey = LoadOidCache();
                 if (context.oidQueriesByKey != null)
-                    WriteLogLine(StringTable.GetText250() + File.GetLastWriteTime(OidCachePath()).ToString(StringTable.GetText251()) + StringTable.GetText31() + context.oidQueriesByKey.Count + StringTable.GetText252());
+                    WriteLogLine(StringTable.GetText250() + File.GetLastWriteTime(OidCachePath).ToString(StringTable.GetText251()) + StringTable.GetText31() + context.oidQueriesByKey.Count + StringTable.GetText252());
                 else
                     WriteLogLine(StringTable.GetText253());
                 // Devices the cached query list does not cover are logged by key; they are still

@@ -45,9 +45,6 @@ public partial class DeviceSyncWorker : BackgroundService
     internal static TimeSpan PollTimeout = TimeSpan.FromSeconds(30);
     internal const int PollTimeoutSeconds = 30;
 
-    [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", CharSet = CharSet.Unicode)]
-    private static extern int WinVerifyTrust(nint windowHandle, ref Guid actionId, ref NativeRecordLarge trustData);
-
     /// <summary>
     /// Set once for the whole process, before any SNMP octet string is decoded.
     /// </summary>
@@ -372,7 +369,7 @@ public partial class DeviceSyncWorker : BackgroundService
             {
                 responded = true;
                 if (variables != null)
-                    AccumulateOidValue(item, variables, ref bag);
+                    AccumulateOidValue(item, variables, bag.Headers);
             }
         }
 
@@ -393,7 +390,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 if (timedOut)
                     failed.Add(item.FieldName ?? item.Oid);
                 else if (variables != null)
-                    AccumulateOidValue(item, variables, ref bag);
+                    AccumulateOidValue(item, variables, bag.Headers);
             }
             WriteLogLine(device.Ip + StringTable.GetText44() + timedOutItems.Count + StringTable.GetText45()
                 + (timedOutItems.Count - failed.Count) + StringTable.GetText46()

@@ -312,8 +312,8 @@ namespace DeviceSync
             string? fileContent = null;
             try
             {
-                if (File.Exists(StatePath()))
-                    fileContent = File.ReadAllText(StatePath()).Trim();
+                if (File.Exists(StatePath))
+                    fileContent = File.ReadAllText(StatePath).Trim();
             }
             catch (Exception ex)
             {
@@ -364,7 +364,7 @@ namespace DeviceSync
                 // so the report is retried next time.
                 if (fileContent != null)
                 {
-                    try { File.Delete(StatePath()); }
+                    try { File.Delete(StatePath); }
                     catch (Exception ex) { WriteLogLine(Localization.StringTable.GetText392() + ex.Message); }
                 }
                 WriteLogLine(Localization.StringTable.GetText393() + configName + Localization.StringTable.GetText311());
@@ -399,6 +399,40 @@ namespace DeviceSync
                 if (logFailures)
                     WriteLogLine(Localization.StringTable.GetText397() + ex.Message);
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Posts the payload to the sync path, as TrySyncAsync does. On success it returns the
+        /// answer's "operations" object and "histories" array (null where the answer has none).
+        /// </summary>
+        private async Task<(bool ok, System.Text.Json.JsonElement? operations, System.Text.Json.JsonElement? histories)> PostSyncAsync(string serverUrl, string? apiKey, SyncPayload payload)
+        {
+            try
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, serverUrl.TrimEnd('/') + Localization.StringTable.GetText395());
+                request.Headers.Add(Localization.StringTable.GetText290(), UnprotectSecret(apiKey));
+                request.Content = JsonContent.Create(payload);
+                var response = await SharedHttpClient!.SendAsync(request);
+                if (!response.IsSuccessStatusCode)
+                {
+                    WriteLogLine(Localization.StringTable.GetText396() + response.StatusCode);
+                    return (false, null, null);
+                }
+                var text = await response.Content.ReadAsStringAsync();
+                var root = string.IsNullOrWhiteSpace(text) ? default : System.Text.Json.JsonDocument.Parse(text).RootElement;
+                System.Text.Json.JsonElement? operations = null, histories = null;
+                if (root.ValueKind == System.Text.Json.JsonValueKind.Object)
+                {
+                    if (root.TryGetProperty(Localization.StringTable.GetText398(), out var ops) && ops.ValueKind == System.Text.Json.JsonValueKind.Object) operations = ops;
+                    if (root.TryGetProperty(Localization.StringTable.GetText399(), out var hist) && hist.ValueKind == System.Text.Json.JsonValueKind.Array) histories = hist;
+                }
+                return (true, operations, histories);
+            }
+            catch (Exception ex)
+            {
+                WriteLogLine(Localization.StringTable.GetText397() + ex.Message);
+                return (false, null, null);
             }
         }
     }

@@ -91,7 +91,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 if (payload != null)
                 {
                     bool forceFull = forceFlag;
-                    bool success = await TrySyncAsync(serverUrl, token, payload, forceFull);
+                    bool success = await TrySyncAsync(token, serverUrl, payload, forceFull);
                     if (success)
                     {
                         System.IO.File.Delete(currentFile);
