@@ -1,5 +1,8 @@
+using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
+using DalmeBex.Service;
 using Lextm.SharpSnmpLib;
 using Localization;
 using Xunit;
@@ -8,10 +11,14 @@ namespace DeviceSync.Tests;
 
 /// <summary>
 /// The rules the sync jobs rest on that a job run does not reach: log tail limits, installer log
-/// parsing, the lenient decoder and the OID value accumulation.
+/// parsing, the lenient decoder, the OID value accumulation, and for the server's operations the
+/// managed flag rules, the private ranges a rescan accepts and the installer result text.
 /// </summary>
 public sealed class RuleTests
 {
+	private static object? Call(string name, params object[] args) =>
+		typeof(DeviceSyncWorker).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+
 	private static string LogName(DateTime day) => StringTable.GetText6() + day.ToString(StringTable.GetText7()) + StringTable.GetText8();
 
 	[Fact]
@@ -78,5 +85,42 @@ public sealed class RuleTests
 		Add("serial", " ");
 
 		Assert.Equal(new Dictionary<string, string> { ["pages.0"] = "15", ["model"] = "B" }, values);
+	}
+
+	[Fact]
+	public void ManagedFlagSkipsNonBooleanFlagsNonObjectsAndDevicesWithPendingChange()
+	{
+		var pending = new DeviceDto { Ip = "10.0.0.1", Serial = "P", ManagedChangedAt = "2024-05-01T10:00:00Z" };
+		var plain = new DeviceDto { Ip = "10.0.0.2", Serial = "Q" };
+		var config = new ServiceConfig { Devices = { pending, plain } };
+		var operations = JsonDocument.Parse("""
+			{"managedDevices": [1, {"serial": "Q", "managed": "true"}, {"ip": "10.0.0.2", "managed": 1},
+			                    {"serial": "P", "managed": true}, {"ip": "10.0.0.1", "managed": true}]}
+			""").RootElement;
+		typeof(DeviceSyncWorker).GetMethod("ApplyDeviceStatuses", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(new DeviceSyncWorker(Microsoft.Extensions.Logging.Abstractions.NullLogger<DeviceSyncWorker>.Instance), new object[] { config, operations });
+		Assert.False(pending.Managed);
+		Assert.False(plain.Managed);
+	}
+
+	[Fact]
+	public void IsPrivateAddressAcceptsOnlyThePrivateSharedAndLinkLocalIpv4Ranges()
+	{
+		var inside = new[] { "10.0.0.0", "10.255.255.255", "172.16.0.1", "172.31.255.255", "192.168.1.1", "100.64.0.1", "100.127.255.255", "169.254.1.1" };
+		var outside = new[] { "9.255.255.255", "11.0.0.1", "172.15.255.255", "172.32.0.1", "192.167.1.1", "100.63.255.255", "100.128.0.1", "169.253.1.1", "8.8.8.8", "127.0.0.1", "fd00::1" };
+		Assert.All(inside, a => Assert.True((bool)Call("IsPrivateAddress", IPAddress.Parse(a))!, a));
+		Assert.All(outside, a => Assert.False((bool)Call("IsPrivateAddress", IPAddress.Parse(a))!, a));
+	}
+
+	[Fact]
+	public void StatusMessageNamesExitCodeAndKnownInstallerErrors()
+	{
+		Assert.Equal(StringTable.GetText101(), Call("BuildStatusMessage", null!, null!, null!));
+		Assert.Equal(StringTable.GetText101() + StringTable.GetText103() + "2.0.0" + StringTable.GetText31() + "Installation failed." + StringTable.GetText104(),
+			Call("BuildStatusMessage", null!, "Installation failed.", "2.0.0"));
+		Assert.Equal(StringTable.GetText102() + "3010" + StringTable.GetText109(), Call("BuildStatusMessage", 3010, null!, null!));
+		Assert.Equal(StringTable.GetText102() + "1", Call("BuildStatusMessage", 1, null!, null!));
+		Assert.Equal(new[] { StringTable.GetText105(), StringTable.GetText106(), StringTable.GetText107(), StringTable.GetText108(), StringTable.GetText109() },
+			new[] { 1602, 1603, 1618, 1638, 3010 }.Select(c => (string)Call("DescribeInstallerError", c)!));
 	}
 }

@@ -14,14 +14,15 @@ public sealed class StandInCollection : ICollectionFixture<StandIns>
 }
 
 /// <summary>
-/// Starts the server stand-in and two printers through their start scripts, registers an API key
+/// Starts the server stand-in, two printers and one in a network namespace (for range rescans, which
+/// take private addresses only) through their start scripts, registers an API key
 /// with the server, and stops them by pid. Also holds the helpers that run the worker as the host
 /// does against a clean data folder.
 /// </summary>
 public sealed class StandIns : IDisposable
 {
 	public const string ServerUrl = "https://api.devicesync.example";
-	public const string Printer = "127.0.0.12", ListedPrinter = "127.0.0.13", Silent = "127.0.0.14";
+	public const string Printer = "127.0.0.12", ListedPrinter = "127.0.0.13", Silent = "127.0.0.14", NetnsPrinter = "10.199.0.2";
 	public static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), StringTable.GetText2());
 	public readonly string StateDir = Directory.CreateTempSubdirectory("sync-server").FullName;
 	public readonly string ApiKey;
@@ -33,6 +34,7 @@ public sealed class StandIns : IDisposable
 	{
 		printers.Add(Run("stubs/printer/start", Printer));
 		printers.Add(Run("stubs/printer/start", ListedPrinter));
+		Run("stubs/printer/start", "--netns dstests " + NetnsPrinter);
 		server = Run("stubs/server/start", StateDir);
 		SetServerState("invites.json", "{\"TEST-0005\": \"Tests\"}");
 		using var http = new HttpClient();
@@ -43,6 +45,7 @@ public sealed class StandIns : IDisposable
 	public void Dispose()
 	{
 		Run("stubs/server/stop", server.ToString());
+		Run("stubs/printer/stop", NetnsPrinter);
 		foreach (int pid in printers)
 			try { using var p = Process.GetProcessById(pid); p.Kill(); p.WaitForExit(); } catch (ArgumentException) { }
 	}
@@ -68,7 +71,7 @@ public sealed class StandIns : IDisposable
 	{
 		foreach (var entry in Directory.CreateDirectory(DataDir).EnumerateFileSystemInfos())
 			if (entry is DirectoryInfo dir) dir.Delete(true); else entry.Delete();
-		foreach (var name in new[] { "oids.json", "histories.json", "operations.json" })
+		foreach (var name in new[] { "oids.json", "histories.json", "operations.json", "update.msi" })
 			File.Delete(Path.Combine(StateDir, name));
 	}
 
@@ -114,6 +117,14 @@ public sealed class StandIns : IDisposable
 		for (int i = 0; i < 240 && !until(); i++)
 			await Task.Delay(250);
 		await worker.StopAsync(CancellationToken.None);
+	}
+
+	/// <summary>Runs the worker through its first pass (poll, sync and what the answer asks); returns the log.</summary>
+	public static async Task<string> RunPass()
+	{
+		int before = Log().Split(StringTable.GetText276()).Length;
+		await RunWorker(() => Log().Split(StringTable.GetText276()).Length > before);
+		return Log();
 	}
 
 	/// <summary>Runs the worker until the given number of uploads reached the server; returns their bodies.</summary>
