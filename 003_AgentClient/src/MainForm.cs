@@ -444,9 +444,9 @@ namespace Agent.Client
                 // later saves use what the dialog stored.
                 _config = SettingsStore.LoadAppConfig();
                 RefreshDeviceList();
-                // When A returns true, a full poll and sync runs right away, and its status text
-                // replaces the one set below.
-                if (dlg.A())
+                // After a fresh registration a full poll and sync runs right away, and its status
+                // text replaces the one set below.
+                if (dlg.RegistrationCompleted)
                 {
                     _statusLabel.Text = StringTable.GetString474();
                     await ScanAllAsync();
@@ -461,9 +461,9 @@ namespace Agent.Client
         {
             using var dlg = new DiscoveryForm2();
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            // When A returns true, the settings dialog opens instead of reloading here.
-            // BtnSettings_Click then reloads the config itself.
-            if (dlg.A())
+            // When the user chose to set up by hand, the settings dialog opens instead of
+            // reloading here. BtnSettings_Click then reloads the config itself.
+            if (dlg.SetupSkipped)
             {
                 BtnSettings_Click(this, EventArgs.Empty);
                 return;

@@ -21,7 +21,7 @@ namespace Agent.Client
         static DevicePoller()
         {
             VersionOrder = [VersionCode.V2, VersionCode.V1];
-            OctetString.DefaultEncoding = FallbackUtf8Encoding.Instance;
+            OctetString.DefaultEncoding = DeviceSync.LenientUtf8Encoding.Instance;
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace DalmeBex.Agent
                     using var setup = new DiscoveryForm2();
                     if (setup.ShowDialog() != DialogResult.OK)
                         return;
-                    Application.Run(new MainForm(setup.GetSelectedFleet()));
+                    Application.Run(new MainForm(setup.SetupSkipped));
                     return;
                 }
 
@@ -62,6 +62,91 @@ namespace DalmeBex.Agent
                 MessageBox.Show(StringTable.GetString10() + ex.Message + StringTable.GetString11() + logPath, StringTable.GetString12(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             catch { }
+        }
+    }
+
+    namespace Models
+    {
+        using System.Collections.Generic;
+        using System.Security.Cryptography;
+        using System.Text;
+        using System.Text.Json;
+        using System.Text.Json.Serialization;
+
+        /// <summary>
+        /// A printer as stored in config.json. Fields the service writes that the client does not
+        /// use stay in Extra, so a save keeps them.
+        /// </summary>
+        public class Device
+        {
+            [JsonPropertyName("ip")] public string IpAddress { get; set; } = "";
+            [JsonPropertyName("hostname")] public string? Hostname { get; set; }
+            [JsonPropertyName("model")] public string? Model { get; set; }
+            [JsonPropertyName("serial")] public string? SerialNumber { get; set; }
+            [JsonPropertyName("location")] public string? Location { get; set; }
+            [JsonPropertyName("status")] public string? Status { get; set; }
+            [JsonPropertyName("snmpVersion")] public int SnmpVersion { get; set; }
+            [JsonPropertyName("managed")] public bool Managed { get; set; }
+            [JsonPropertyName("managedChangedAt")] public string? ManagedChangedAt { get; set; }
+            [JsonPropertyName("pageCountTotal")] public int? PageCountTotal { get; set; }
+            [JsonPropertyName("pageCountBW")] public int? PageCountBW { get; set; }
+            [JsonPropertyName("pageCountColor")] public int? PageCountColor { get; set; }
+            [JsonPropertyName("tonerBlack")] public int? TonerBlack { get; set; }
+            [JsonPropertyName("tonerCyan")] public int? TonerCyan { get; set; }
+            [JsonPropertyName("tonerMagenta")] public int? TonerMagenta { get; set; }
+            [JsonPropertyName("tonerYellow")] public int? TonerYellow { get; set; }
+            [JsonPropertyName("wasteToner")] public string? WasteToner { get; set; }
+            [JsonPropertyName("lastPolled")] public DateTime? LastPolled { get; set; }
+            [JsonExtensionData] public Dictionary<string, JsonElement>? Extra { get; set; }
+
+            /// <summary>
+            /// A choice made by the user: the stamp tells the service to report it, and keeps the
+            /// server's flags from overwriting it until then.
+            /// </summary>
+            public void SetManagedByUser(bool managed)
+            {
+                Managed = managed;
+                ManagedChangedAt = DateTime.UtcNow.ToString("o");
+            }
+        }
+
+        /// <summary>
+        /// config.json, shared with the sync service, which keeps its own fields in Extra.
+        /// </summary>
+        public class AppConfig
+        {
+            [JsonPropertyName("serverUrl")] public string ServerUrl { get; set; } = App.Strings.StringTable.GetString435();
+            [JsonPropertyName("apiKey")] public string ApiKey { get; set; } = "";
+            [JsonPropertyName("customerName")] public string CustomerName { get; set; } = "";
+            [JsonPropertyName("proxyServer")] public string? ProxyServer { get; set; }
+            [JsonPropertyName("proxyUser")] public string? ProxyUser { get; set; }
+            [JsonPropertyName("proxyPass")] public string? ProxyPass { get; set; }
+            [JsonPropertyName("snmpCommunity")] public string SnmpCommunity { get; set; } = "public";
+            [JsonPropertyName("pollingIntervalMinutes")] public int PollingIntervalMinutes { get; set; } = 60;
+            [JsonPropertyName("discoveryRanges")] public List<string> DiscoveryRanges { get; set; } = new();
+            [JsonPropertyName("devices")] public List<Device> Devices { get; set; } = new();
+            [JsonExtensionData] public Dictionary<string, JsonElement>? Extra { get; set; }
+        }
+
+        /// <summary>
+        /// client.json: the local login. Until Settings sets a password, it is admin/admin.
+        /// </summary>
+        public class ClientSettings
+        {
+            [JsonPropertyName("clientUser")] public string ClientUser { get; set; } = "admin";
+            [JsonPropertyName("clientPassHash")] public string ClientPassHash { get; set; } = HashPassword("admin");
+
+            public static string HashPassword(string password)
+            {
+                using var sha = SHA256.Create();
+                var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? ""));
+                var sb = new StringBuilder(hash.Length * 2);
+                foreach (var b in hash) sb.Append(b.ToString("x2"));
+                return sb.ToString();
+            }
+
+            public bool VerifyPassword(string password) =>
+                string.Equals(HashPassword(password), ClientPassHash, StringComparison.OrdinalIgnoreCase);
         }
     }
 }
