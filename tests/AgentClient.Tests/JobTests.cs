@@ -80,11 +80,8 @@ public class JobTests
             var w = await Ui.Open<DiscoveryForm2>();
             Ui.Get<RadioButton>(w, "rbSkip").Checked = true;
             Ui.Click(w, "Next_Click");
-            var settings = await Ui.Open<SetupForm>();
+            Assert.True((await Ui.Open<SetupForm>()).Modal);
             Assert.NotNull(Application.OpenForms.OfType<MainForm>().FirstOrDefault());
-            settings.Close();
-            await Ui.Until(() => !settings.Visible);
-            Application.OpenForms.OfType<MainForm>().First().Close();
         }, Ui.Main);
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
@@ -70,44 +71,111 @@ public sealed class StandIns : IDisposable
         Directory.CreateDirectory(DataDir);
         if (configJson != null) File.WriteAllText(Path.Combine(DataDir, "config.json"), configJson);
     }
+
+    private bool _netPrinter;
+
+    /// <summary>
+    /// Starts, once, a printer on 10.199.0.2 in network namespace "agenttests", for the scans that
+    /// take private ranges only (a leftover of an earlier run is stopped first).
+    /// </summary>
+    public void NetPrinter()
+    {
+        if (_netPrinter) return;
+        Process.Start(Path.Combine(Root, "stubs/printer/stop"), "10.199.0.2")!.WaitForExit();
+        _pids.Add(Start("stubs/printer/start", "--netns agenttests 10.199.0.2"));
+        _netPrinter = true;
+    }
 }
 
 [CollectionDefinition("stand-ins")]
 public class StandInsCollection : ICollectionFixture<StandIns> { }
 
-/// <summary>Runs forms on a UI thread of their own and reaches their private members.</summary>
+/// <summary>Runs forms on the UI thread and reaches their private members.</summary>
 public static class Ui
 {
+    // One UI thread for all runs, as in the program: Mono's WindowsFormsSynchronizationContext
+    // posts every await's continuation to a control made on the first thread that used it. Mono's
+    // message loops restore, on return, the context found at their start: it is set first, so
+    // awaits after a closed dialog still come back to this thread.
+    private static readonly BlockingCollection<Action> Work = new();
+    private static readonly Thread UiThread = Start();
+    private static ManualResetEventSlim? _last;
+
+    private static Thread Start()
+    {
+        var thread = new Thread(() =>
+        {
+            foreach (var run in Work.GetConsumingEnumerable())
+            {
+                if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                run();
+            }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
     /// <summary>
-    /// On a new STA thread with a message loop: starts the driver, then runs the program part (a
-    /// modal dialog or Main itself); the driver's awaits continue inside that loop.
+    /// On the UI thread: starts the driver, runs the program part (a modal dialog or Main itself),
+    /// then pumps messages until the driver ends; the driver's awaits continue inside the loops.
+    /// When the driver ends, the forms still open are closed newest first, and a message box left
+    /// open fails the run.
     /// </summary>
     public static void Run(Func<Task> driver, Action? program = null)
     {
+        // A run that timed out holds the thread: later runs fail at once instead of queueing.
+        if (_last != null) Assert.True(_last.Wait(TimeSpan.FromSeconds(5)), "the UI thread is still held by a run that timed out");
         Exception? error = null;
-        var thread = new Thread(() =>
+        var finished = _last = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             var done = false;
-            var context = new ApplicationContext();
             async void Drive()
             {
                 try { await driver(); }
-                catch (Exception ex) { error = ex; foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); }
-                finally { done = true; if (program == null) context.ExitThread(); }
+                catch (Exception ex) { error = ex; }
+                try
+                {
+                    foreach (var f in Application.OpenForms.Cast<Form>().Reverse().OrderByDescending(f => f.Modal).ToList())
+                    {
+                        if (f.GetType().Name == "MessageBoxForm")
+                            error ??= new Exception("message box left open: " + Dump());
+                        await Close(f);
+                    }
+                }
+                catch (Exception ex) { error ??= ex; }
+                done = true;
             }
-            // The driver starts from a timer tick, inside the message loop that the program part runs.
+            // The driver starts from a timer tick, inside the message loop the program part runs.
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (s, e) => { timer.Stop(); Drive(); };
+            timer.Tick += (s, e) => { timer.Stop(); timer.Dispose(); Drive(); };
             timer.Start();
-            if (program != null) program();
-            else Application.Run(context);
+            try { program?.Invoke(); }
+            catch (Exception ex) { error ??= ex; }
+            // The loop needs no quit message, which a dialog whose loop has not yet returned takes.
             while (!done) { Application.DoEvents(); Thread.Sleep(10); }
+            finished.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "UI run timed out");
+        Assert.True(finished.Wait(TimeSpan.FromSeconds(90)), "UI run timed out; open: " + Dump() + "; driver: " + error);
         if (error != null) throw new Exception("driver failed", error);
     }
+
+    /// <summary>
+    /// Closes a form and waits until its modal loop, if any, has returned. Under Mono, Visible is
+    /// false at once, but the loop returns only on a later message; a window closed under a
+    /// dialog whose loop still runs loses its quit message to that loop and its Run never ends.
+    /// </summary>
+    public static Task Close(Form f)
+    {
+        f.Close();
+        return Until(() => !f.Modal, 5000);
+    }
+
+    /// <summary>The open forms, with a message box's text.</summary>
+    public static string Dump() => string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " " + f.Text +
+        string.Concat(f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(x => x.Name == "msgbox_text").Select(x => ": " + x.GetValue(f)))));
 
     public static async Task<T> WaitFor<T>(Func<T?> probe, int timeoutMs = 30000) where T : class
     {
