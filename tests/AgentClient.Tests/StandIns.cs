@@ -46,6 +46,8 @@ public sealed class StandIns : IDisposable
 
     public void Dispose()
     {
+        // The stop script also removes the namespace, whose host side DeviceSync.Tests reuses.
+        if (_netPrinter) Process.Start(Path.Combine(Root, "stubs/printer/stop"), "10.199.0.2")!.WaitForExit();
         foreach (var pid in _pids)
         {
             try { using var p = Process.GetProcessById(pid); p.Kill(); p.WaitForExit(5000); } catch (ArgumentException) { }
@@ -82,7 +84,8 @@ public sealed class StandIns : IDisposable
     {
         if (_netPrinter) return;
         Process.Start(Path.Combine(Root, "stubs/printer/stop"), "10.199.0.2")!.WaitForExit();
-        _pids.Add(Start("stubs/printer/start", "--netns agenttests 10.199.0.2"));
+        Process.Start("ip", "netns delete agenttests")!.WaitForExit(); // a namespace whose state is lost
+        Start("stubs/printer/start", "--netns agenttests 10.199.0.2");
         _netPrinter = true;
     }
 }
