@@ -253,7 +253,7 @@ public class ActionTests
             Ui.Get<TextBox>(login, "userTextBox").Text = "admin";
             Ui.Get<TextBox>(login, "passwordTextBox").Text = "s3cret";
             Ui.Click(login, "OnOkClick");
-            (await Ui.Open<MainForm>()).Close();
+            await Ui.CloseMain();
         }, Ui.Main);
     }
 

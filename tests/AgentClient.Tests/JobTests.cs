@@ -58,9 +58,8 @@ public class JobTests
             await Ui.Until(() => Ui.Get<Panel>(w, "donePanel").Visible, 60000);
             done = Ui.Get<Label>(w, "lblResult").Text;
             Ui.Click(w, "Next_Click");
-            var main = await Ui.Open<MainForm>();
-            Assert.Single(Ui.Get<ListView>(main, "_deviceList").Items);
-            main.Close();
+            Assert.Single(Ui.Get<ListView>(await Ui.Open<MainForm>(), "_deviceList").Items);
+            await Ui.CloseMain();
         }, Ui.Main);
 
         Assert.Contains("Test Tenant", done);
@@ -100,7 +99,7 @@ public class JobTests
             Assert.Null(Application.OpenForms.OfType<MainForm>().FirstOrDefault());
             Ui.Get<TextBox>(login, "passwordTextBox").Text = "admin";
             Ui.Click(login, "OnOkClick");
-            (await Ui.Open<MainForm>()).Close();
+            await Ui.CloseMain();
         }, Ui.Main);
     }
 

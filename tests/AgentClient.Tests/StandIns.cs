@@ -197,6 +197,18 @@ public static class Ui
 
     public static Task<T> Open<T>() where T : Form => WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault());
 
+    /// <summary>
+    /// Closes the main window that Main opens, once its message loop runs: a close that comes while
+    /// Mono still shows the window is lost, and Application.Run never returns.
+    /// </summary>
+    public static async Task CloseMain()
+    {
+        var main = await Open<Agent.Client.MainForm>();
+        await Until(() => main.Visible);
+        await Task.Delay(500);
+        main.Close();
+    }
+
     public static T Get<T>(object target, string field) =>
         (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
