@@ -42,11 +42,14 @@ public sealed class SyncJobTests
 		Assert.Equal(4000, (int?)probed["pageCountColor"]);
 		Assert.Equal(new int?[] { 75, 60, 45, 30 }, new[] { "tonerBlack", "tonerCyan", "tonerMagenta", "tonerYellow" }.Select(k => (int?)probed[k]));
 		Assert.Equal(StringTable.GetText153(), (string?)probed["wasteToner"]);
+		Assert.Equal(StringTable.GetText70(), (string?)probed["status"]);
 		var listed = Find(sync["devices"], ListedPrinter);
 		Assert.Null(listed["pageCountTotal"]);
 		Assert.Equal("15000", (string?)listed["rawOidValues"]!["pageCountTotal"]);
 		Assert.Equal("15000", (string?)listed["rawOidValues"]!["pages.0"]);
 		Assert.Equal("75", (string?)listed["rawOidValues"]!["tonerBlack"]);
+		Assert.Equal(StringTable.GetText70(), (string?)listed["rawOidValues"]!["deviceStatus"]);
+		Assert.Equal(StringTable.GetText70(), (string?)listed["status"]);
 		var silent = Find(sync["devices"], Silent);
 		Assert.Equal(StringTable.GetText42(), (string?)silent["status"]);
 		Assert.Null(silent["pageCountTotal"]);

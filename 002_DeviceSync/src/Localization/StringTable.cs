@@ -71,7 +71,7 @@ namespace Localization
 		internal static string GetText65() => ".total";
 		internal static string GetText66() => ".delta";
 		internal static string GetText67() => ".rank";
-		internal static string GetText68() => "1.3.6.1.2.1.25.3.2.1.5.1";
+		internal static string GetText68() => "1.3.6.1.2.1.25.3.5.1.1.1";
 		internal static string GetText69() => "Unknown";
 		internal static string GetText70() => "Online";
 		internal static string GetText71() => "Low Toner";
