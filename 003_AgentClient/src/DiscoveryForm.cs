@@ -49,7 +49,7 @@ namespace Agent.Client
             _txtStart = new TextBox { Location = new Point(75, 13), Width = 140, Text = start };
             var lblEnd = new Label { Text = StringTable.GetString320(), Location = new Point(230, 16), AutoSize = true };
             _txtEnd = new TextBox { Location = new Point(285, 13), Width = 140, Text = end };
-            _btnScan = new Button { Text = StringTable.GetString380(), Location = new Point(440, 11), Width = 100, Height = 27 };
+            _btnScan = new Button { Text = StringTable.GetString419(), Location = new Point(440, 11), Width = 100, Height = 27 };
             _btnScan.Click += BtnScan_Click;
             _btnStop = new Button { Text = StringTable.GetString322(), Location = new Point(548, 11), Width = 70, Height = 27, Enabled = false };
             _btnStop.Click += (s, e) => _scanCts?.Cancel();
@@ -108,6 +108,7 @@ namespace Agent.Client
                 var found = await DevicePoller.ScanRangeAsync(_txtStart.Text.Trim(), _txtEnd.Text.Trim(), progress, _scanCts.Token);
                 foreach (var device in found)
                 {
+                    device.Managed = true; // as in the wizard: manage discovered devices
                     var item = new ListViewItem(device.IpAddress) { Checked = true, Tag = device };
                     item.SubItems.Add(device.Model ?? StringTable.GetString146());
                     item.SubItems.Add(device.SerialNumber ?? StringTable.GetString399());

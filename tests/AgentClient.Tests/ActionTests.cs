@@ -100,9 +100,10 @@ public class ActionTests
             Assert.True(lv.Items[0].Checked);
             Ui.Get<Button>(dlg, "_btnOk").PerformClick();
             await Ui.Until(() => List(main).Items.Count == 2);
+            Assert.True(List(main).Items.Cast<ListViewItem>().Single(i => i.SubItems[1].Text == "10.199.0.2").Checked);
             main.Close();
         });
-        Assert.Contains("\"ip\": \"10.199.0.2\"", ConfigText);
+        Assert.Matches("\"ip\": \"10.199.0.2\",[^}]*\"managed\": true", ConfigText);
     }
 
     [Fact]

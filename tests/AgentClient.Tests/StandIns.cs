@@ -7,7 +7,7 @@ using Xunit;
 namespace AgentClient.Tests;
 
 /// <summary>
-/// Starts the server stand-in and one printer (127.0.0.2) through their start scripts, and stops
+/// Starts the server stand-in and one printer (127.0.0.12) through their start scripts, and stops
 /// them by pid. The API keys it lays in the server's state: Key (tenant "Test Tenant"), DisabledKey.
 /// </summary>
 public sealed class StandIns : IDisposable

@@ -272,7 +272,7 @@ namespace App.Strings
         internal static string GetString382() => "Upload details";
         internal static string GetString383() => "Settings";
         internal static string GetString384() => "Network discovery";
-        internal static string GetString385() => "About";
+        internal static string GetString385() => "Info";
         internal static string GetString386() => "Status";
         internal static string GetString387() => "Total";
         internal static string GetString388() => "B/W";
