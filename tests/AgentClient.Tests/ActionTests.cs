@@ -13,7 +13,6 @@ public class ActionTests
     private readonly StandIns _s;
     public ActionTests(StandIns s) => _s = s;
 
-    private static string ConfigText => File.ReadAllText(Path.Combine(StandIns.DataDir, "config.json"));
     private static string Managed(string ip, bool managed = true) => $"{{\"ip\":\"{ip}\",\"managed\":{(managed ? "true" : "false")}}}";
     private static string Config(string? key, params string[] devices) =>
         $"{{\"apiKey\":{(key == null ? "null" : $"\"{key}\"")},\"devices\":[{string.Join(",", devices)}]}}";
@@ -71,7 +70,7 @@ public class ActionTests
             Assert.Equal("Room 7", List(main).Items[0].SubItems[4].Text);
             main.Close();
         });
-        Assert.Contains("\"location\": \"Room 7\"", ConfigText);
+        Assert.Contains("\"location\": \"Room 7\"", StandIns.ConfigText);
     }
 
     [Fact]
@@ -103,7 +102,7 @@ public class ActionTests
             Assert.True(List(main).Items.Cast<ListViewItem>().Single(i => i.SubItems[1].Text == "10.199.0.2").Checked);
             main.Close();
         });
-        Assert.Matches("\"ip\": \"10.199.0.2\",[^}]*\"managed\": true", ConfigText);
+        Assert.Matches("\"ip\": \"10.199.0.2\",[^}]*\"managed\": true", StandIns.ConfigText);
     }
 
     [Fact]
@@ -128,7 +127,7 @@ public class ActionTests
             main.Close();
         });
         Assert.Equal(oids + 1, _s.Requests("/api/agent/oids").Count);
-        Assert.Contains("\"pageCountTotal\": 15000", ConfigText);
+        Assert.Contains("\"pageCountTotal\": 15000", StandIns.ConfigText);
     }
 
     [Fact]
@@ -161,7 +160,7 @@ public class ActionTests
         Assert.Contains("\"diagnoseResult\":{\"deviceIp\":\"" + StandIns.Printer + "\"", posted[2]);
         Assert.Contains("\"event\":\"diagnostics\"", _s.Requests("/api/agent/event").Skip(events).Single());
         Assert.Contains(StandIns.Key, _s.Requests("/api/agent/catalog").Last());
-        var config = ConfigText;
+        var config = StandIns.ConfigText;
         Assert.Matches("\"ip\": \"127.0.0.13\",[^}]*\"managed\": true", config);
         Assert.Matches("\"ip\": \"10.199.0.2\",[^}]*\"managed\": false", config);
     }
@@ -208,8 +207,8 @@ public class ActionTests
             Ui.Get<TextBox>(dlg, "txtPass").Text = "CUST-1";
             Ui.Click(dlg, "OnRegisterClick");
             await Ui.Until(() => Status(main).StartsWith(StringTable.GetString492()), 60000);
-            Assert.Contains("\"apiKey\": \"DPAPI:", ConfigText);
-            Assert.Contains("\"customerName\": \"Acme\"", ConfigText);
+            Assert.Contains("\"apiKey\": \"DPAPI:", StandIns.ConfigText);
+            Assert.Contains("\"customerName\": \"Acme\"", StandIns.ConfigText);
 
             Press(main, "BtnSettings_Click");
             dlg = await Ui.Open<SetupForm>();
@@ -226,7 +225,7 @@ public class ActionTests
             Ui.Get<TextBox>(dlg, "txtDiscovery").Text = "10.199.0.1-10.199.0.9";
             Ui.Click(dlg, "OnSaveClick");
             await Ui.Until(() => Status(main) == StringTable.GetString475());
-            Assert.Contains("10.199.0.1-10.199.0.9", ConfigText);
+            Assert.Contains("10.199.0.1-10.199.0.9", StandIns.ConfigText);
 
             // Export to a file, change a range in it and import it back.
             var file = Path.Combine(_s.State, "export.json");
@@ -244,8 +243,8 @@ public class ActionTests
             await Ui.Until(() => !dlg.Modal);
             main.Close();
         });
-        Assert.Contains("\"proxyServer\": \"proxy.local:3128\"", ConfigText);
-        Assert.Contains("10.199.0.1-10.199.0.7", ConfigText);
+        Assert.Contains("\"proxyServer\": \"proxy.local:3128\"", StandIns.ConfigText);
+        Assert.Contains("10.199.0.1-10.199.0.7", StandIns.ConfigText);
         Assert.Contains("\"key\":\"ak_", _s.Requests("/api/agent/sync").Skip(syncs).Single());
         // The next start's login takes the new password.
         Ui.Run(async () =>
@@ -279,7 +278,7 @@ public class ActionTests
             await Ui.Until(() => dlg.RegistrationCompleted);
             dlg.Close();
         });
-        Assert.Contains("\"apiKey\": \"DPAPI:", ConfigText);
+        Assert.Contains("\"apiKey\": \"DPAPI:", StandIns.ConfigText);
     }
 
     [Fact]

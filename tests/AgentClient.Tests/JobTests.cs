@@ -13,8 +13,6 @@ public class JobTests
     private readonly StandIns _s;
     public JobTests(StandIns s) => _s = s;
 
-    private static string ConfigText => File.ReadAllText(Path.Combine(StandIns.DataDir, "config.json"));
-
     [Fact]
     public void FirstRun_WizardChecksKeyScansSavesSyncsAndOpensMainWindow()
     {
@@ -64,7 +62,7 @@ public class JobTests
 
         Assert.Contains("Test Tenant", done);
         Assert.Contains(StringTable.GetString509(), done);
-        var config = ConfigText;
+        var config = StandIns.ConfigText;
         Assert.Contains("\"apiKey\": \"DPAPI:", config);
         Assert.Contains("\"location\": \"Hall 3\"", config);
         Assert.Contains("\"pageCountTotal\":15000", _s.Requests("/api/agent/sync").Last());
@@ -126,7 +124,7 @@ public class JobTests
             await Task.Yield();
             main.Close();
         });
-        var config = ConfigText;
+        var config = StandIns.ConfigText;
         Assert.Contains("\"managed\": false", config.Substring(0, config.IndexOf("127.0.0.3")));
         Assert.Matches("\"managedChangedAt\": \"\\d{4}-", config);
         Assert.Contains("\"serverKnown\": true", config);

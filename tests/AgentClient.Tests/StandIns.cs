@@ -16,6 +16,7 @@ public sealed class StandIns : IDisposable
     public const string DisabledKey = "ak_ffffffffffffffffffffffffffffffff";
     public const string Printer = "127.0.0.12";
     public static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DeviceSync");
+    public static string ConfigText => File.ReadAllText(Path.Combine(DataDir, "config.json"));
     public readonly string Root, State;
     private readonly List<int> _pids = new();
 
