@@ -30,7 +30,10 @@ public sealed class SyncJobTests
 			            {"oid": "1.3.6.1.2.1.43.10.2.1.4.1.2", "field": "pages.0"},
 			            {"oid": "1.3.6.1.2.1.43.10.2.1.4.1.3", "field": "pages.0"}]}
 			""");
-		s.WriteConfig(ServerUrl, s.ApiKey, Device(Printer), Device(ListedPrinter, "Listed"), Device(Silent));
+		// The probed printer carries its last reading, which must not stop the fallback counters.
+		var probedDevice = Device(Printer);
+		probedDevice["pageCountTotal"] = 1;
+		s.WriteConfig(ServerUrl, s.ApiKey, probedDevice, Device(ListedPrinter, "Listed"), Device(Silent));
 
 		var sync = (await s.RunUntilSyncs()).Single();
 
@@ -110,9 +113,13 @@ public sealed class SyncJobTests
 		await RunWorker(() => Log().Split(noConfig).Length > 2);
 		s.WriteConfig("http://api.devicesync.example", s.ApiKey, Device(Printer));
 		await RunWorker(() => Log().Contains(StringTable.GetText241()));
+		// A malformed config fails the first poll; the failure is logged and the service goes on.
+		File.WriteAllText(ConfigPath, "{\"serverUrl\": ");
+		await RunPass();
 
 		Assert.Equal(3, Log().Split(noConfig).Length);
 		Assert.Contains(StringTable.GetText241() + "http://api.devicesync.example", Log());
+		Assert.Contains(StringTable.GetText283(), Log());
 		Assert.Equal(before, s.Requests("/api/agent/oids").Count + s.Requests("/api/agent/sync").Count);
 	}
 

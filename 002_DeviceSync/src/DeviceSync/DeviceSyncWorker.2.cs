@@ -44,6 +44,10 @@ public partial class DeviceSyncWorker : BackgroundService
 
         var ew = n.SnmpVersion == 1 ? VersionCode.V1 : VersionCode.V2;
         var ey = false;
+        // The counters are read afresh on each probe, so a value kept from the last one does not
+        // skip a fallback below; a device that answers nothing gets its last values back.
+        var lastCounts = (n.PageCountTotal, n.PageCountBw, n.PageCountColor);
+        n.PageCountTotal = n.PageCountBw = n.PageCountColor = null;
 
         try
         {
@@ -159,6 +163,7 @@ public partial class DeviceSyncWorker : BackgroundService
         {
             n.Status = StringTable.GetText42();
             n.SnmpVersion = 0;
+            (n.PageCountTotal, n.PageCountBw, n.PageCountColor) = lastCounts;
             return false;
         }
 

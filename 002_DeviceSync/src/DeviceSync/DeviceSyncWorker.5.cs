@@ -29,9 +29,15 @@ namespace DeviceSync
             CheckForUpdates(null);
             RemoveOldVersions();
             WriteLogLine(StringTable.GetText275());
-            // The first poll runs outside the try block, so an exception here ends ExecuteAsync
-            // without the retry handling used inside the loop.
-            await RunPollLoopAsync(stoppingToken);
+            // A failure of the first poll is logged as in the loop below, and the next poll runs at
+            // the scheduled time.
+            try { await RunPollLoopAsync(stoppingToken); }
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+            {
+                WriteLogLine(StringTable.GetText283() + ex.Message);
+                RecordEventOnce(StringTable.GetText284() + ex.Message);
+                logger.LogError(ex, StringTable.GetText285());
+            }
             // The first scheduled run is the top of the next hour. For example, a start at 10:17
             // waits 43 minutes for 11:00.
             DateTime now = DateTime.Now;

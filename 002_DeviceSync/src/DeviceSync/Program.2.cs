@@ -282,9 +282,9 @@ namespace DeviceSync
                     if (!serial.HasValue) continue;
 
                     var counter = BuildStatusMessage(serial, counterRaw, statusRaw);
-                    // Overwrites the pending state with the built message under the same marker.
-                    // The next check would then fail the Result comparison, so only one result is
-                    // written.
+                    // Overwrites the waiting state with the built message under the same marker,
+                    // as CheckForUpdates writes it when the log already holds an exit code. The
+                    // return ends the wait, so only one result is written.
                     SaveState(deviceAddress, Localization.StringTable.GetText99(), counter);
                     WriteLogLine(Localization.StringTable.GetText97() + deviceAddress + Localization.StringTable.GetText371() + counter);
                     return;
