@@ -289,7 +289,8 @@ namespace Agent.Client
 			btnBack.Visible = n > 0 && n < 3;
 			btnExit.Visible = n < 3;
 			btnNext.Text = n == 3 ? StringTable.GetString340() : n == 2 ? StringTable.GetString431() : StringTable.GetString407();
-			btnNext.Enabled = true;
+			// On the scan step Next stays disabled while a scan still runs, as BtnScan_Click set it.
+			btnNext.Enabled = n != 2 || _scanCts == null;
 		}
 
 		private void Back_Click(object? sender, EventArgs e) => ShowStep(current - 1);

@@ -26,8 +26,8 @@ public static class DriverCatalog
         try
         {
             var json = File.ReadAllText(CatalogPath);
-            _cache = JsonSerializer.Deserialize<List<CatalogEntry>>(json) ?? LoadFallback();
-            return _cache;
+            _cache = JsonSerializer.Deserialize<List<CatalogEntry>>(json);
+            return _cache ?? LoadFallback();
         }
         catch
         {

@@ -213,7 +213,9 @@ namespace Agent.Client
                         ? System.Drawing.Color.Red
                         : device.Status == StringTable.GetString178()
                             ? System.Drawing.Color.Orange
-                            : System.Drawing.SystemColors.WindowText
+                            : device.Status == StringTable.GetString175()
+                                ? System.Drawing.Color.DodgerBlue
+                                : System.Drawing.SystemColors.WindowText
                     : System.Drawing.Color.Gray;
                 // Every checkbox click is saved at once, so the choice survives a restart even if
                 // no sync follows.
@@ -261,7 +263,8 @@ namespace Agent.Client
                 }
                 SettingsStore.SaveAppConfig(_config);
                 RefreshDeviceList();
-                _statusLabel.Text = $"{dlg.SelectedDevices().Count}{StringTable.GetString404()}";
+                // Counts only the devices that went into the list, not the skipped duplicates.
+                _statusLabel.Text = $"{dlg.SelectedDevices().Count(_config.Devices.Contains)}{StringTable.GetString404()}";
             }
         }
 

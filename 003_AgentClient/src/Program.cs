@@ -369,16 +369,15 @@ namespace Agent.Client
             state.completed = 0;
             state.gate = new SemaphoreSlim(50);
             List<Task> tasks = [];
-            // If endInt is uint.MaxValue, currentInt++ wraps to 0 and the loop condition stays
-            // true.
-            for (uint currentInt = startInt; currentInt <= endInt; currentInt++)
+            // A long counter, so an end address of 255.255.255.255 does not wrap it to 0.
+            for (long currentInt = startInt; currentInt <= endInt; currentInt++)
             {
                 ScanHostContext host = new ScanHostContext();
                 host.state = state;
                 // A cancellation stops new probes from starting. Probes that are already running
                 // are not awaited, because the exception leaves the method before Task.WhenAll.
                 cancellation.ThrowIfCancellationRequested();
-                byte[] ipBytes = [.. BitConverter.GetBytes(currentInt).Reverse()];
+                byte[] ipBytes = [.. BitConverter.GetBytes((uint)currentInt).Reverse()];
                 host.address = new IPAddress(ipBytes).ToString();
                 // The gate is waited on before each task starts and is released in PollHostAsync's
                 // finally block, which keeps at most 50 probes in flight.
@@ -425,7 +424,7 @@ namespace Agent.Client
                         if (location == "noSuchObject" || location == "noSuchInstance" || string.IsNullOrWhiteSpace(location))
                             location = null;
                         string model = null;
-                        string[] modelOids = new[] { "1.3.6.1.2.1.25.3.2.1.3", "1.3.6.1.4.1.367.3.2.1.1.1.11" };
+                        string[] modelOids = new[] { "1.3.6.1.2.1.25.3.2.1.3.1", "1.3.6.1.4.1.367.3.2.1.1.1.11" };
                         foreach (string modelOid in modelOids)
                         {
                             try
@@ -623,6 +622,10 @@ namespace Agent.Client
                     return device;
                 }
             }
+            // The counts are read afresh on each poll, so values kept from the last one do not
+            // skip the derived counts below; a device that answers nothing gets them back.
+            var lastCounts = (device.PageCountTotal, device.PageCountBW, device.PageCountColor);
+            device.PageCountTotal = device.PageCountBW = device.PageCountColor = null;
             // A known version is used on its own, and only an unknown stored value tries both.
             VersionCode[] versions = device.SnmpVersion switch
             {
@@ -945,9 +948,9 @@ namespace Agent.Client
                             {
                                 1 => StringTable.GetString175(),
                                 2 => "Error",
-                                3 => "Online",
+                                3 => "Low Toner",
                                 4 => "Online",
-                                5 => "Low Toner",
+                                5 => "Offline",
                                 _ => "Offline",
                             };
                             found = true;
@@ -976,6 +979,7 @@ namespace Agent.Client
             if (!found)
             {
                 device.Status = "Offline";
+                (device.PageCountTotal, device.PageCountBW, device.PageCountColor) = lastCounts;
             }
             device.LastPolled = DateTime.UtcNow;
             return device;
@@ -1104,13 +1108,14 @@ namespace Agent.Client
                     }, 1500);
                     if (statusVars.Count > 0 && int.TryParse(statusVars[0].Data.ToString(), out int statusCode))
                     {
-                        // Unlike PollDevice, code 2 is shown here as Offline.
+                        // The same hrDeviceStatus codes as in PollDevice; 2 (running) is Online.
                         values["deviceStatus"] = statusCode switch
                         {
                             1 => StringTable.GetString175(),
-                            3 => "Online",
+                            2 => "Online",
+                            3 => "Low Toner",
                             4 => "Online",
-                            5 => "Low Toner",
+                            5 => "Offline",
                             _ => "Offline",
                         };
                     }

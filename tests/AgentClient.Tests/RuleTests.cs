@@ -24,7 +24,11 @@ public class RuleTests
         await Assert.ThrowsAsync<ArgumentException>(() => DevicePoller.ScanRangeAsync(StandIns.Printer, "127.0.0.13"));
         await Assert.ThrowsAsync<ArgumentException>(() => DevicePoller.ScanRangeAsync("printer", "10.1.1.9"));
 
-        var polled = DevicePoller.PollDevice(new Device { IpAddress = StandIns.Printer, Model = d.Model });
+        // With no counter rows in the catalog the counts come from the standard OIDs; the last
+        // reading the device carries must not keep the total from being read again.
+        _s.WriteState("catalog.json", "[{\"oid\":\"1.1\",\"field\":\"f\",\"manufacturer\":\"generic\"}]");
+        Assert.True(await DriverCatalog.RefreshCatalogAsync(Url, StandIns.Key));
+        var polled = DevicePoller.PollDevice(new Device { IpAddress = StandIns.Printer, Model = d.Model, PageCountTotal = 1 });
         Assert.Equal((15000, 75, 60, 45, 30, "OK", "Online"),
             (polled.PageCountTotal, polled.TonerBlack, polled.TonerCyan, polled.TonerMagenta, polled.TonerYellow, polled.WasteToner, polled.Status));
         var silent = DevicePoller.PollDevice(new Device { IpAddress = "127.0.0.14" });
@@ -33,7 +37,7 @@ public class RuleTests
         var mapping = new DevicePoller.OidMapping { Label = "total" };
         mapping.SetOid("1.3.6.1.2.1.43.10.2.1.4.1.1");
         var values = DevicePoller.PollOids(new Device { IpAddress = StandIns.Printer }, new List<DevicePoller.OidMapping> { mapping });
-        Assert.Equal(("15000", "75"), (values["total"], values["tonerLevelBlack"]));
+        Assert.Equal(("15000", "75", "Online"), (values["total"], values["tonerLevelBlack"], values["deviceStatus"]));
     }
 
     [Fact]
