@@ -35,9 +35,9 @@ namespace ServiceWatchdog
 				{
 					logger.LogError(ex, StringTable.GetLoopErrorMessage());
 				}
-				// Cancellation makes this delay throw outside the try, which ends the loop during
-				// shutdown.
-				await Task.Delay(TimeSpan.FromSeconds(30.0), stoppingToken);
+				// Cancellation ends this delay without an exception, so the loop ends during shutdown
+				// and the stop message is logged.
+				await Task.Delay(TimeSpan.FromSeconds(30.0), stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 			}
 			logger.LogInformation(StringTable.GetStoppedMessage());
 		}
@@ -71,9 +71,10 @@ namespace ServiceWatchdog
 
 		private void CheckMemoryUsage()
 		{
+			Process[] processesByName = [];
 			try
 			{
-				Process[] processesByName = Process.GetProcessesByName(StringTable.GetProcessName());
+				processesByName = Process.GetProcessesByName(StringTable.GetProcessName());
 				foreach (Process process in processesByName)
 				{
 					// Integer division by 1048576 gives whole megabytes, so 600,000,000 bytes is
@@ -95,14 +96,18 @@ namespace ServiceWatchdog
 							TimeSpan.FromSeconds(30.0));
 						logger.LogInformation(StringTable.GetServiceRestartedMessage());
 					}
-					// Processes handled before an exception are disposed, but the rest of the
-					// array is not.
 					process.Dispose();
 				}
 			}
 			catch (Exception ex2)
 			{
 				logger.LogWarning(StringTable.GetMemoryCheckFailedMessage(), ex2.Message);
+			}
+			finally
+			{
+				// Every process of the array, also those an exception skipped; a second Dispose does nothing.
+				foreach (Process process in processesByName)
+					process.Dispose();
 			}
 		}
 	}
