@@ -58,7 +58,7 @@ namespace ServiceWatchdog
 						// A timeout here throws System.ServiceProcess.TimeoutException, which the
 						// catch below does not take, so the loop handler logs it.
 						serviceController.WaitForStatus(ServiceControllerStatus.Running,
-							TimeSpan.FromSeconds(30.0));
+							TimeSpan.FromSeconds(TimeoutSeconds));
 						logger.LogInformation(StringTable.GetServiceStartedMessage(), StringTable.GetServiceName());
 					}
 				}
@@ -79,29 +79,29 @@ namespace ServiceWatchdog
 				{
 					// Integer division by 1048576 gives whole megabytes, so 600,000,000 bytes is
 					// logged as 572.
-					long num = process.WorkingSet64 / 1048576;
-					// 536870912 is 512 × 1048576, the same 512 MB limit that is logged.
-					if (process.WorkingSet64 > 536870912L)
+					long megabytes = process.WorkingSet64 / 1048576;
+					// MemoryLimitBytes is 512 × 1048576, the same 512 MB limit that is logged.
+					if (process.WorkingSet64 > MemoryLimitBytes)
 					{
 						logger.LogWarning(StringTable.GetHighMemoryMessage(),
-							num, 512L);
+							megabytes, 512L);
 						using ServiceController serviceController = new ServiceController(StringTable.GetServiceName());
 						// Stop must finish before Start, because Start throws on a service that is
 						// not stopped.
 						serviceController.Stop();
 						serviceController.WaitForStatus(ServiceControllerStatus.Stopped,
-							TimeSpan.FromSeconds(30.0));
+							TimeSpan.FromSeconds(TimeoutSeconds));
 						serviceController.Start();
 						serviceController.WaitForStatus(ServiceControllerStatus.Running,
-							TimeSpan.FromSeconds(30.0));
+							TimeSpan.FromSeconds(TimeoutSeconds));
 						logger.LogInformation(StringTable.GetServiceRestartedMessage());
 					}
 					process.Dispose();
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				logger.LogWarning(StringTable.GetMemoryCheckFailedMessage(), ex2.Message);
+				logger.LogWarning(StringTable.GetMemoryCheckFailedMessage(), ex.Message);
 			}
 			finally
 			{
