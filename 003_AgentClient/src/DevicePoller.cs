@@ -187,9 +187,8 @@ namespace Agent.Client
             request.Endpoint = endpoint;
             request.Community = community;
             request.TimeoutMs = timeoutMs;
-            // The retry flag travels in AllowNonPrivate and is passed on as the retry argument of
-            // every column walk.
-            request.AllowNonPrivate = retry;
+            // The retry flag is passed on as the retry argument of every column walk.
+            request.Retry = retry;
             request.Result = new PollResult();
             try
             {
@@ -200,7 +199,7 @@ namespace Agent.Client
                 List<Variable> descriptions = WalkForRequest(StringTable.GetString132(), ref request);
                 if (levels == null || maxima == null || descriptions == null)
                     return request.Result;
-                Dictionary<int, string> colorants = GetColorantNames(request.Version, request.Endpoint, request.Community, request.TimeoutMs, request.AllowNonPrivate);
+                Dictionary<int, string> colorants = GetColorantNames(request.Version, request.Endpoint, request.Community, request.TimeoutMs, request.Retry);
                 Dictionary<int, long> maxByIndex = [];
                 foreach (Variable maxRow in maxima)
                 {
@@ -1495,7 +1494,7 @@ namespace Agent.Client
             }
 
             string error;
-            List<Variable> list = WalkColumn(request.Version, request.Endpoint, request.Community, rootOid, request.TimeoutMs, request.AllowNonPrivate, out error);
+            List<Variable> list = WalkColumn(request.Version, request.Endpoint, request.Community, rootOid, request.TimeoutMs, request.Retry, out error);
             if (list == null)
             {
                 request.Result.Error = error;
@@ -1648,7 +1647,7 @@ namespace Agent.Client
             public IPEndPoint Endpoint;
             public OctetString Community;
             public int TimeoutMs;
-            public bool AllowNonPrivate;
+            public bool Retry;
         }
     }
 }
