@@ -1621,9 +1621,9 @@ namespace Agent.Client
 
             public const string SysLocation = "1.3.6.1.2.1.1.6.0";
 
-            public const string HrDeviceStatus = "1.3.6.1.2.1.25.3.2.1.3";
+            public const string HrDeviceDescr = "1.3.6.1.2.1.25.3.2.1.3";
 
-            public const string InputStatus = "1.3.6.1.2.1.43.5.1.1.17.1";
+            public const string SerialNumber = "1.3.6.1.2.1.43.5.1.1.17.1";
 
             public const string PageCounter = "1.3.6.1.2.1.43.10.2.1.4.1.1";
 
@@ -1633,9 +1633,9 @@ namespace Agent.Client
 
             public const string SupplyDescription = "1.3.6.1.2.1.43.11.1.1.6";
 
-            public const string SupplyIndex = "1.3.6.1.2.1.43.11.1.1.3";
+            public const string SupplyColorantIndex = "1.3.6.1.2.1.43.11.1.1.3";
 
-            public const string ConsoleText = "1.3.6.1.2.1.43.12.1.1.4";
+            public const string ColorantName = "1.3.6.1.2.1.43.12.1.1.4";
 
             public const string PrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
         }
