@@ -34,8 +34,8 @@ namespace DalmeBex.Agent
                     return;
                 }
 
-                using var selectionGate = new LoginForm();
-                if (selectionGate.ShowDialog() != DialogResult.OK)
+                using var login = new LoginForm();
+                if (login.ShowDialog() != DialogResult.OK)
                     return;
                 Application.Run(new MainForm());
             }
