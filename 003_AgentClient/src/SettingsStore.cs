@@ -45,12 +45,12 @@ public static class SettingsStore
         {
             // Unwraps to plain text first so a key stored with zero or several layers is rewrapped
             // to exactly one layer; a key that already has one layer is left alone.
-            var encrypted = UnprotectSecret(config.ApiKey, out int detectedLevels);
-            if (!string.IsNullOrEmpty(encrypted) && detectedLevels != 1)
+            var plainKey = UnprotectSecret(config.ApiKey, out int detectedLevels);
+            if (!string.IsNullOrEmpty(plainKey) && detectedLevels != 1)
             {
                 // If protection throws, the key is stored as the unwrapped plain text.
-                try { config.ApiKey = Encrypt(encrypted); }
-                catch { config.ApiKey = encrypted; }
+                try { config.ApiKey = Encrypt(plainKey); }
+                catch { config.ApiKey = plainKey; }
             }
         }
         // The password is wrapped only when it lacks the prefix, so a value with a failed or
