@@ -1139,8 +1139,7 @@ namespace Agent.Client
 
         public static Dictionary<string, object> CollectDevice(Device device)
         {
-            List<Dictionary<string, object>> list;
-            return CollectDeviceWithWalkStatus(device, out list);
+            return CollectDeviceWithWalkStatus(device, out _);
         }
 
         /// <summary>
@@ -1190,7 +1189,6 @@ namespace Agent.Client
             // skip them.
             roots.RemoveAll(vendorPrefixes.Contains);
             roots.InsertRange(0, vendorPrefixes);
-            var walkStatus2 = walkStatus;
             var ws = new Dictionary<string, object>
             {
                 ["oid"] = "walk:start",
@@ -1198,7 +1196,7 @@ namespace Agent.Client
             };
             ws["error"] = $"v{(version == VersionCode.V1 ? 1 : 2)}; sysObjectID={detectedSysObjectId ?? "none"}";
             ws["ms"] = (long)(DateTime.UtcNow - start).TotalMilliseconds;
-            walkStatus2.Add(ws);
+            walkStatus.Add(ws);
             foreach (string root in roots)
             {
                 long elapsedMs = (long)(DateTime.UtcNow - start).TotalMilliseconds;

@@ -21,8 +21,7 @@ public static class SettingsStore
         if (!File.Exists(ConfigPath))
             return new AppConfig();
         var json = File.ReadAllText(ConfigPath);
-        var cfg = JsonSerializer.Deserialize<AppConfig>(json, JsonOpts) ?? new AppConfig();
-        return cfg;
+        return JsonSerializer.Deserialize<AppConfig>(json, JsonOpts) ?? new AppConfig();
     }
 
     public static void SaveAppConfig(AppConfig config)
