@@ -77,14 +77,12 @@ public static class DriverCatalog
         // pair.
         var altVendor = vendorLower == StringTable.GetString20() ? StringTable.GetString21() : vendorLower == StringTable.GetString21() ? StringTable.GetString20() : null;
 
-        var matched = catalog
+        return catalog
             .Where(e => e.Field == field && (e.Manufacturer == StringTable.GetString19() || e.Manufacturer == vendorLower || (altVendor != null && e.Manufacturer == altVendor)))
             .Where(e => string.IsNullOrEmpty(e.Model) || e.Model == StringTable.GetString19() || e.Model == resolvedModel || resolvedModel == null)
             .OrderBy(e => e.Model == resolvedModel ? 0 : (e.Model == StringTable.GetString19() || string.IsNullOrEmpty(e.Model)) && e.Manufacturer == vendorLower ? 1 : 2)
             .ThenBy(e => e.Priority ?? 10)
             .ToList();
-
-        return matched;
     }
 
     /// <summary>
