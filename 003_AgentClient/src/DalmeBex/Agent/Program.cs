@@ -115,7 +115,7 @@ namespace DalmeBex.Agent
         /// </summary>
         public class AppConfig
         {
-            [JsonPropertyName("serverUrl")] public string ServerUrl { get; set; } = App.Strings.StringTable.GetString435();
+            [JsonPropertyName("serverUrl")] public string ServerUrl { get; set; } = StringTable.GetString435();
             [JsonPropertyName("apiKey")] public string ApiKey { get; set; } = "";
             [JsonPropertyName("customerName")] public string CustomerName { get; set; } = "";
             [JsonPropertyName("proxyServer")] public string? ProxyServer { get; set; }
