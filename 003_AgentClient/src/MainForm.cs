@@ -462,7 +462,7 @@ namespace Agent.Client
         /// <summary>Open the network discovery dialog.</summary>
         private void BtnDiscovery_Click(object? sender, EventArgs e)
         {
-            using var dlg = new DiscoveryForm2();
+            using var dlg = new SetupWizardForm();
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             // When the user chose to set up by hand, the settings dialog opens instead of
             // reloading here. BtnSettings_Click then reloads the config itself.

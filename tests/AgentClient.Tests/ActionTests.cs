@@ -288,7 +288,7 @@ public class ActionTests
         {
             var main = await ShowMain(Config(StandIns.Key));
             Press(main, "BtnDiscovery_Click");
-            var w = await Ui.Open<DiscoveryForm2>();
+            var w = await Ui.Open<SetupWizardForm>();
             Ui.Get<RadioButton>(w, "rbSkip").Checked = true;
             Ui.Click(w, "Next_Click");
             var settings = await Ui.Open<SetupForm>();

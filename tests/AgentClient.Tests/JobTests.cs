@@ -21,7 +21,7 @@ public class JobTests
         string? done = null;
         Ui.Run(async () =>
         {
-            var w = await Ui.Open<DiscoveryForm2>();
+            var w = await Ui.Open<SetupWizardForm>();
             Ui.Click(w, "Next_Click");
             var txtKey = Ui.Get<TextBox>(w, "txtKey");
             var status = Ui.Get<Label>(w, "lblKeyStatus");
@@ -74,7 +74,7 @@ public class JobTests
         StandIns.ResetData();
         Ui.Run(async () =>
         {
-            var w = await Ui.Open<DiscoveryForm2>();
+            var w = await Ui.Open<SetupWizardForm>();
             Ui.Get<RadioButton>(w, "rbSkip").Checked = true;
             Ui.Click(w, "Next_Click");
             Assert.True((await Ui.Open<SetupForm>()).Modal);

@@ -27,7 +27,7 @@ namespace DalmeBex.Agent
                 // exits without opening the main window.
                 if (string.IsNullOrWhiteSpace(SettingsStore.LoadAppConfig().ApiKey))
                 {
-                    using var setup = new DiscoveryForm2();
+                    using var setup = new SetupWizardForm();
                     if (setup.ShowDialog() != DialogResult.OK)
                         return;
                     Application.Run(new MainForm(setup.SetupSkipped));

@@ -15,7 +15,7 @@ namespace Agent.Client
 	/// <summary>
 	/// Guided setup wizard for first run.
 	/// </summary>
-	public class DiscoveryForm2 : DpiAwareForm
+	public class SetupWizardForm : DpiAwareForm
 	{
 		static readonly Regex KeyRegex = new Regex(StringTable.GetString432(), RegexOptions.IgnoreCase);
 		static readonly Regex ProbeKeyRegex = new Regex(StringTable.GetString433(), RegexOptions.IgnoreCase);
@@ -50,7 +50,7 @@ namespace Agent.Client
 		DoubleClickListView lv;
 		Label lblResult;
 
-		public DiscoveryForm2()
+		public SetupWizardForm()
 		{
 			_cfg = SettingsStore.LoadAppConfig();
 			BuildUI();
@@ -60,7 +60,7 @@ namespace Agent.Client
 		private void BuildUI()
 		{
 			Text = StringTable.GetString406();
-			try { using var stream = typeof(DiscoveryForm2).Assembly.GetManifestResourceStream(StringTable.GetString336()); if(stream!=null) Icon = new Icon(stream); } catch { }
+			try { using var stream = typeof(SetupWizardForm).Assembly.GetManifestResourceStream(StringTable.GetString336()); if(stream!=null) Icon = new Icon(stream); } catch { }
 			Size = new Size(840, 660);
 			StartPosition = FormStartPosition.CenterScreen;
 			FormBorderStyle = FormBorderStyle.Sizable;
