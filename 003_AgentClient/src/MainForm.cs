@@ -391,7 +391,7 @@ namespace Agent.Client
                 await DriverCatalog.RefreshCatalogAsync(StringTable.GetString435(), hashKey);
                 await ApplyScanResultAsync(result);
                 var (_, reply) = await api.PostEventAsync(StringTable.GetString479(),
-                    Diagnostics2.CollectDiagnostics(null), Diagnostics2.ReadRecentLog(null, 400, 200000));
+                    ServiceDiagnostics.CollectDiagnostics(null), ServiceDiagnostics.ReadRecentLog(null, 400, 200000));
                 // The default suffix is replaced by the server's reply to the diagnostics event.
                 suffix = StringTable.GetString480() + reply;
             }

@@ -4,7 +4,7 @@ using App.Strings;
 
 namespace Agent.Client;
 
-public static class Diagnostics2
+public static class ServiceDiagnostics
 {
     public static string GetLogDirectory()
     {
