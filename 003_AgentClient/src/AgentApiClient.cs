@@ -318,16 +318,16 @@ public class AgentApiClient : IDisposable
         public string GetMessage() => _message;
         public void SetMessage(string value) => _message = value;
 
-        public bool GetConfigApplied() => _configApplied;
-        public void SetConfigApplied(bool value) => _configApplied = value;
+        public bool GetDiscoveryEnabled() => _discoveryEnabled;
+        public void SetDiscoveryEnabled(bool value) => _discoveryEnabled = value;
 
         private bool _success;
         private string _message = StringTable.GetString14();
-        public string? ConfigToken { get => _configToken; set => _configToken = value; }
-        private bool _configApplied;
-        private string? _configToken;
-        public string? ConfigVersion { get => _configVersion; set => _configVersion = value; }
-        private string? _configVersion;
+        public string? ScanRanges { get => _scanRanges; set => _scanRanges = value; }
+        private bool _discoveryEnabled;
+        private string? _scanRanges;
+        public string? DiagnoseIp { get => _diagnoseIp; set => _diagnoseIp = value; }
+        private string? _diagnoseIp;
         public List<ManagedDeviceEntry> GetManagedDevices() => _managedDevices;
         public void SetManagedDevices(List<ManagedDeviceEntry> value) => _managedDevices = value;
         private List<ManagedDeviceEntry> _managedDevices = new();
@@ -499,19 +499,19 @@ public class AgentApiClient : IDisposable
                 }
             }
 
-            if (result.TryGetProperty(StringTable.GetString280(), out var opEl))
+            if (result.TryGetProperty(StringTable.GetString280(), out var operations))
             {
                 // GetBoolean throws if this field is present but is not true or false.
-                if (opEl.TryGetProperty(StringTable.GetString281(), out var en))
-                    ret.SetConfigApplied(en.GetBoolean());
-                if (opEl.TryGetProperty(StringTable.GetString282(), out var ls))
-                    ret.ConfigToken = ls.GetString();
-                if (opEl.TryGetProperty(StringTable.GetString283(), out var nx))
-                    ret.ConfigVersion = nx.GetString();
+                if (operations.TryGetProperty(StringTable.GetString281(), out var discoveryEnabled))
+                    ret.SetDiscoveryEnabled(discoveryEnabled.GetBoolean());
+                if (operations.TryGetProperty(StringTable.GetString282(), out var scanRanges))
+                    ret.ScanRanges = scanRanges.GetString();
+                if (operations.TryGetProperty(StringTable.GetString283(), out var diagnoseIp))
+                    ret.DiagnoseIp = diagnoseIp.GetString();
 
-                if (opEl.TryGetProperty(StringTable.GetString284(), out var newDevs) && newDevs.ValueKind == JsonValueKind.Array)
+                if (operations.TryGetProperty(StringTable.GetString284(), out var managedDevices) && managedDevices.ValueKind == JsonValueKind.Array)
                 {
-                    foreach (var d in newDevs.EnumerateArray())
+                    foreach (var d in managedDevices.EnumerateArray())
                     {
                         var entry = new ManagedDeviceEntry();
                         // Each entry must carry an IP and a boolean managed flag; the serial

@@ -542,12 +542,12 @@ namespace Agent.Client
                 }
             }
 
-            if (result.GetConfigApplied() && !string.IsNullOrEmpty(result.ConfigToken))
+            if (result.GetDiscoveryEnabled() && !string.IsNullOrEmpty(result.ScanRanges))
             {
                 _statusLabel.Text = StringTable.GetString486();
-                // ConfigToken is read as a comma-separated list of "start-end" ranges. For
+                // ScanRanges is read as a comma-separated list of "start-end" ranges. For
                 // example, "a-b, c" yields only "a-b", because entries without a dash are dropped.
-                var ranges = result.ConfigToken.Split(',')
+                var ranges = result.ScanRanges.Split(',')
                     .Select(r => r.Trim())
                     .Where(r => r.Contains('-'))
                     .ToList();
@@ -588,11 +588,11 @@ namespace Agent.Client
                 }
             }
 
-            if (!string.IsNullOrEmpty(result.ConfigVersion))
+            if (!string.IsNullOrEmpty(result.DiagnoseIp))
             {
-                // ConfigVersion is compared against IP addresses. A device's details are collected
+                // DiagnoseIp is compared against IP addresses. A device's details are collected
                 // only when that value equals the IP of a known device.
-                var device = _config.Devices.FirstOrDefault(d => d.IpAddress == result.ConfigVersion);
+                var device = _config.Devices.FirstOrDefault(d => d.IpAddress == result.DiagnoseIp);
                 if (device != null)
                 {
                     _statusLabel.Text = $"{StringTable.GetString489()}{device.IpAddress}{StringTable.GetString459()}";

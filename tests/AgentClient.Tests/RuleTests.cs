@@ -64,7 +64,7 @@ public class RuleTests
         var result = await api.SyncDevicesAsync(devices, null, null, null, null, devices);
         Assert.True(result.GetSuccess());
         Assert.Equal("2" + StringTable.GetString278(), result.GetMessage());
-        Assert.Equal((true, "10.199.0.1-10.199.0.9", "127.0.0.12"), (result.GetConfigApplied(), result.ConfigToken, result.ConfigVersion));
+        Assert.Equal((true, "10.199.0.1-10.199.0.9", "127.0.0.12"), (result.GetDiscoveryEnabled(), result.ScanRanges, result.DiagnoseIp));
         Assert.False(Assert.Single(result.GetManagedDevices()).GetManaged());
         Assert.Null(devices[0].ManagedChangedAt);
         Assert.Contains("\"managedChanges\":[{\"ip\":\"127.0.0.12\",\"serial\":\"S1\",\"managed\":true", _s.Requests("/api/agent/sync").Last());
