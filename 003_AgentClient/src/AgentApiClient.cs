@@ -84,7 +84,7 @@ public class AgentApiClient : IDisposable
     }
 
     public static async Task<(bool, string, string)> RegisterAgentAsync(
-        string serverUrl, string code, string label, string? proxyServer = null, string? proxyUser = null, string? proxyPass = null)
+        string serverUrl, string code, string customerName, string? proxyServer = null, string? proxyUser = null, string? proxyPass = null)
     {
         try
         {
@@ -93,13 +93,13 @@ public class AgentApiClient : IDisposable
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
 
             // This is the same path as invite redemption. The server tells the two apart by the
-            // code field, and the label is sent alongside it.
+            // code field, and the customer name is sent alongside it.
             var resp = await http.PostAsJsonAsync(
                 serverUrl.TrimEnd('/') + StringTable.GetString240(),
                 new Dictionary<string, object?>
                 {
                     [StringTable.GetString249()] = code,
-                    [StringTable.GetString243()] = label
+                    [StringTable.GetString243()] = customerName
                 });
 
             if (resp.IsSuccessStatusCode)
@@ -144,20 +144,20 @@ public class AgentApiClient : IDisposable
             // Send key via header (not URL) so it’s not visible in server logs or browser history
             http.DefaultRequestHeaders.Add(StringTable.GetString13(), SettingsStore.UnprotectSecret(apiKey));
 
-            var resp2 = await http.GetAsync(serverUrl.TrimEnd('/') + StringTable.GetString288());
+            var resp = await http.GetAsync(serverUrl.TrimEnd('/') + StringTable.GetString288());
             // Uses the same success and status mapping as TestConnectionAsync. Unauthorized and
             // Forbidden get their own messages, and any other status is appended to a generic one.
-            if (resp2.IsSuccessStatusCode)
+            if (resp.IsSuccessStatusCode)
             {
-                var json = await resp2.Content.ReadFromJsonAsync<JsonElement>();
-                var email2 = json.GetProperty(StringTable.GetString243()).GetString() ?? StringTable.GetString14();
-                return (true, email2, StringTable.GetString289() + email2);
+                var json = await resp.Content.ReadFromJsonAsync<JsonElement>();
+                var tenant = json.GetProperty(StringTable.GetString243()).GetString() ?? StringTable.GetString14();
+                return (true, tenant, StringTable.GetString289() + tenant);
             }
-            return resp2.StatusCode switch
+            return resp.StatusCode switch
             {
                 System.Net.HttpStatusCode.Unauthorized => (false, StringTable.GetString14(), StringTable.GetString290()),
                 System.Net.HttpStatusCode.Forbidden    => (false, StringTable.GetString14(), StringTable.GetString291()),
-                _ => (false, StringTable.GetString14(), StringTable.GetString292() + resp2.StatusCode)
+                _ => (false, StringTable.GetString14(), StringTable.GetString292() + resp.StatusCode)
             };
         }
         catch (HttpRequestException ex)
@@ -233,7 +233,7 @@ public class AgentApiClient : IDisposable
     /// is unconditional. Callers must treat null as "no data" and an empty map as "server knew
     /// none".
     /// </summary>
-    public async Task<Dictionary<string, List<DevicePoller.OidMapping>>?> FetchDeviceStatesAsync(List<Device> devices)
+    public async Task<Dictionary<string, List<DevicePoller.OidMapping>>?> FetchOidMappingsAsync(List<Device> devices)
     {
         try
         {
@@ -570,7 +570,7 @@ public class AgentApiClient : IDisposable
     }
 
     public async Task<(bool, string)> PostEventAsync(
-        string eventName, Dictionary<string, object?> info, string agentId)
+        string eventName, Dictionary<string, object?> status, string log)
     {
         try
         {
@@ -580,8 +580,8 @@ public class AgentApiClient : IDisposable
                 [StringTable.GetString251()] = AppConstants.AgentVersion,
                 [StringTable.GetString252()] = StringTable.GetString253(),
                 [StringTable.GetString254()] = eventName,
-                [StringTable.GetString255()] = info,
-                [StringTable.GetString256()] = agentId
+                [StringTable.GetString255()] = status,
+                [StringTable.GetString256()] = log
             };
 
             var resp = await _http.PostAsJsonAsync($"{_serverUrl}{StringTable.GetString257()}", body);

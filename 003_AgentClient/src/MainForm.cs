@@ -311,7 +311,7 @@ namespace Agent.Client
                 {
                     var hashKey = SettingsStore.UnprotectSecret(_config.ApiKey);
                     using var api = new AgentApiClient(StringTable.GetString435(), hashKey, _config.ProxyServer, _config.ProxyUser, _config.ProxyPass);
-                    lookups = await api.FetchDeviceStatesAsync(devices);
+                    lookups = await api.FetchOidMappingsAsync(devices);
                 }
                 catch { }
             }

@@ -532,7 +532,7 @@ namespace Agent.Client
 					// A failure to fetch per-model counter mappings is swallowed, so every device
 					// then falls back to a full PollDevice.
 					Dictionary<string, List<DevicePoller.OidMapping>> deviceCounters = null;
-					try { deviceCounters = await c.FetchDeviceStatesAsync(selectedDevices); }
+					try { deviceCounters = await c.FetchOidMappingsAsync(selectedDevices); }
 					catch { }
 
 					// Polling runs off the UI thread with at most 10 devices at once. Only

@@ -58,7 +58,7 @@ public class RuleTests
             "\"managedDevices\":[{\"ip\":\"127.0.0.12\",\"serial\":\"S1\",\"managed\":false}]}");
         using var api = new AgentApiClient(Url, StandIns.Key);
         var devices = new List<Device> { new() { IpAddress = "127.0.0.12", Model = "M1", SerialNumber = "S1" }, new() { IpAddress = "127.0.0.15" } };
-        var states = await api.FetchDeviceStatesAsync(devices);
+        var states = await api.FetchOidMappingsAsync(devices);
         Assert.Equal("1.3.6.1.2.1.1.1.0", Assert.Single(states!["M1"]).GetOid());
         devices[0].SetManagedByUser(true);
         var result = await api.SyncDevicesAsync(devices, null, null, null, null, devices);
