@@ -27,7 +27,7 @@ namespace Agent.Client
         private bool _suppressItemCheck;
 
         // ip → values polled from the OIDs the server supplied for the device's model
-        private Dictionary<string, Dictionary<string, string>> _subMetricsCache = new();
+        private Dictionary<string, Dictionary<string, string>> _rawOidValues = new();
 
         public MainForm() : this(false) { }
 
@@ -203,7 +203,7 @@ namespace Agent.Client
             if (e.Item?.Tag is Device device)
             {
                 // Goes through SetManagedByUser rather than the plain Managed setter.
-                // ApplyScanResultAsync only overwrites Managed while ManagedChangedAt is empty, so
+                // ApplySyncResultAsync only overwrites Managed while ManagedChangedAt is empty, so
                 // this path is how a user choice is kept apart from server updates.
                 device.SetManagedByUser(e.Item.Checked);
                 // Unmanaged rows turn gray before status is looked at. This recolours only the
@@ -288,7 +288,7 @@ namespace Agent.Client
             // The count is taken before polling so the message matches the list that was actually
             // polled.
             var count = managed.Count;
-            await LoadDeviceDetailsAsync(managed);
+            await PollDevicesAsync(managed);
             // Polling updates Device objects in place, so the config is saved before the list is
             // rebuilt from it.
             SettingsStore.SaveAppConfig(_config);
@@ -298,7 +298,7 @@ namespace Agent.Client
         }
 
         /// <summary>Poll the given devices in parallel, using server-supplied OIDs where available.</summary>
-        private async Task LoadDeviceDetailsAsync(List<Device> devices)
+        private async Task PollDevicesAsync(List<Device> devices)
         {
             var total = devices.Count;
             _statusLabel.Text = StringTable.GetString482();
@@ -309,8 +309,8 @@ namespace Agent.Client
             {
                 try
                 {
-                    var hashKey = SettingsStore.UnprotectSecret(_config.ApiKey);
-                    using var api = new AgentApiClient(StringTable.GetString435(), hashKey, _config.ProxyServer, _config.ProxyUser, _config.ProxyPass);
+                    var apiKey = SettingsStore.UnprotectSecret(_config.ApiKey);
+                    using var api = new AgentApiClient(StringTable.GetString435(), apiKey, _config.ProxyServer, _config.ProxyUser, _config.ProxyPass);
                     lookups = await api.FetchOidMappingsAsync(devices);
                 }
                 catch { }
@@ -319,7 +319,7 @@ namespace Agent.Client
             _statusLabel.Text = $"{StringTable.GetString483()}{total}{StringTable.GetString484()}";
             // Emptied before every poll so entries for devices that are no longer polled are not
             // sent with the next sync.
-            _subMetricsCache.Clear();
+            _rawOidValues.Clear();
             int done = 0;
             // Task.Run keeps the blocking Parallel.ForEach off the UI thread. At most 10 devices
             // are polled at once, and the Device objects are updated from worker threads.
@@ -335,9 +335,9 @@ namespace Agent.Client
                     var values = DevicePoller.PollOids(device, oids);
                     // Several workers write to the same Dictionary at once, and Dictionary is not
                     // thread-safe, so writes are serialized here.
-                    lock (_subMetricsCache)
+                    lock (_rawOidValues)
                     {
-                        _subMetricsCache[device.IpAddress] = values;
+                        _rawOidValues[device.IpAddress] = values;
                     }
                 }
                 else
@@ -374,12 +374,12 @@ namespace Agent.Client
             SetButtonsEnabled(false);
             _statusLabel.Text = StringTable.GetString478();
 
-            var hashKey = SettingsStore.UnprotectSecret(_config.ApiKey);
-            using var api = new AgentApiClient(_config.ServerUrl, hashKey, _config.ProxyServer, _config.ProxyUser, _config.ProxyPass);
+            var apiKey = SettingsStore.UnprotectSecret(_config.ApiKey);
+            using var api = new AgentApiClient(_config.ServerUrl, apiKey, _config.ProxyServer, _config.ProxyUser, _config.ProxyPass);
 
             // Sends the managed devices along with the full device list, the discovery ranges and
             // the OID values cached by the last poll.
-            var result = await api.SyncDevicesAsync(managed, _config.DiscoveryRanges, null, null, _subMetricsCache, _config.Devices);
+            var result = await api.SyncDevicesAsync(managed, _config.DiscoveryRanges, null, null, _rawOidValues, _config.Devices);
             var suffix = StringTable.GetString14();
 
             if (result.GetSuccess())
@@ -388,8 +388,8 @@ namespace Agent.Client
                 // catalog refresh, the server instructions, and finally the diagnostics event.
                 SettingsStore.SaveAppConfig(_config);
                 RefreshDeviceList();
-                await DriverCatalog.RefreshCatalogAsync(StringTable.GetString435(), hashKey);
-                await ApplyScanResultAsync(result);
+                await DriverCatalog.RefreshCatalogAsync(StringTable.GetString435(), apiKey);
+                await ApplySyncResultAsync(result);
                 var (_, reply) = await api.PostEventAsync(StringTable.GetString479(),
                     ServiceDiagnostics.CollectDiagnostics(null), ServiceDiagnostics.ReadRecentLog(null, 400, 200000));
                 // The default suffix is replaced by the server's reply to the diagnostics event.
@@ -489,17 +489,17 @@ namespace Agent.Client
             }
             SetButtonsEnabled(false);
             var count = managed.Count;
-            await LoadDeviceDetailsAsync(managed);
+            await PollDevicesAsync(managed);
             SettingsStore.SaveAppConfig(_config);
             RefreshDeviceList();
             _statusLabel.Text = StringTable.GetString478();
 
-            var hashKey = SettingsStore.UnprotectSecret(_config.ApiKey);
-            using var api = new AgentApiClient(StringTable.GetString435(), hashKey, _config.ProxyServer, _config.ProxyUser, _config.ProxyPass);
-            var result = await api.SyncDevicesAsync(managed, _config.DiscoveryRanges, null, null, _subMetricsCache, _config.Devices);
+            var apiKey = SettingsStore.UnprotectSecret(_config.ApiKey);
+            using var api = new AgentApiClient(StringTable.GetString435(), apiKey, _config.ProxyServer, _config.ProxyUser, _config.ProxyPass);
+            var result = await api.SyncDevicesAsync(managed, _config.DiscoveryRanges, null, null, _rawOidValues, _config.Devices);
             // The driver catalog is refreshed only after a successful sync.
             if (result.GetSuccess())
-                await DriverCatalog.RefreshCatalogAsync(StringTable.GetString435(), hashKey);
+                await DriverCatalog.RefreshCatalogAsync(StringTable.GetString435(), apiKey);
 
             SetButtonsEnabled(true);
             _statusLabel.Text = result.GetSuccess()
@@ -508,7 +508,7 @@ namespace Agent.Client
         }
 
         /// <summary>Apply managed flags, range scans and detail requests returned by the server.</summary>
-        private async Task ApplyScanResultAsync(AgentApiClient.SyncResult result)
+        private async Task ApplySyncResultAsync(AgentApiClient.SyncResult result)
         {
             if (result.GetManagedDevices().Count > 0)
             {
