@@ -17,14 +17,14 @@ namespace Agent.Client
 	/// </summary>
 	public class SetupWizardForm : DpiAwareForm
 	{
-		static readonly Regex KeyRegex = new Regex(StringTable.GetString432(), RegexOptions.IgnoreCase);
-		static readonly Regex ProbeKeyRegex = new Regex(StringTable.GetString433(), RegexOptions.IgnoreCase);
+		static readonly Regex ApiKeyRegex = new Regex(StringTable.GetString432(), RegexOptions.IgnoreCase);
+		static readonly Regex InviteCodeRegex = new Regex(StringTable.GetString433(), RegexOptions.IgnoreCase);
 
 		public bool SetupSkipped { get; private set; }
 		public bool SetupCompleted { get; private set; }
 
 		// --- state ---
-		private bool _probeOk = false;
+		private bool _keyAccepted = false;
 		private string _apiKey = StringTable.GetString14();
 		private string _customerName = StringTable.GetString14();
 		private AppConfig _cfg;
@@ -43,7 +43,7 @@ namespace Agent.Client
 		Label keyLabel; TextBox txtKey;
 		Button btnValidateKey; Label lblKeyStatus;
 		TextBox txtProxy, txtUser, txtPass;
-		TextBox txtNet, txtSnmp;
+		TextBox txtStart, txtEnd;
 		Button btnScan, btnStop;
 		ProgressBar prog;
 		Label lblScanStatus;
@@ -131,7 +131,7 @@ namespace Agent.Client
 		{
 			welcomePanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
 
-			var lblQ = new Label
+			var lblQuestion = new Label
 			{
 				Text = StringTable.GetString409(),Font = CreateScaledFont(StringTable.GetString373(), 11, FontStyle.Regular),Location = new Point(10, 20),AutoSize = true,
 			};
@@ -140,7 +140,7 @@ namespace Agent.Client
 				Text = StringTable.GetString410(), Font = CreateScaledFont(StringTable.GetString373(), 10, FontStyle.Bold),
 				Location = new Point(20, 70), AutoSize = true, Checked = true
 			};
-			var lbl1 = new Label
+			var lblManageHint = new Label
 			{
 				Text = StringTable.GetString411(),
 				ForeColor = Color.DimGray, Location = new Point(40, 96), AutoSize = true
@@ -151,13 +151,13 @@ namespace Agent.Client
 				Text = StringTable.GetString412(), Font = CreateScaledFont(StringTable.GetString373(), 10, FontStyle.Bold),
 				Location = new Point(20, 185), AutoSize = true
 			};
-			var lbl2 = new Label
+			var lblSkipHint = new Label
 			{
 				Text = StringTable.GetString413(),
 				ForeColor = Color.DimGray, Location = new Point(40, 211), AutoSize = true
 			};
 
-			welcomePanel.Controls.AddRange(new Control[] { lblQ, rbManage, lbl1, rbSkip, lbl2});
+			welcomePanel.Controls.AddRange(new Control[] { lblQuestion, rbManage, lblManageHint, rbSkip, lblSkipHint});
 		}
 
 		// ---- Step 2: API key ----
@@ -190,8 +190,8 @@ namespace Agent.Client
 		private void BuildScanPanel()
 		{
 			scanPanel = new Panel { Dock = DockStyle.Fill, Visible = false };
-			string defaultRange = StringTable.GetString316();
-			string defaultSnmp = StringTable.GetString317();
+			string defaultStart = StringTable.GetString316();
+			string defaultEnd = StringTable.GetString317();
 			try
 			{
 				// The default ranges come from the first IPv4 address of this host, keeping its
@@ -199,31 +199,30 @@ namespace Agent.Client
 				var localIp = Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
 				if (localIp != null) {
 					var parts = localIp.ToString().Split('.');
-					defaultRange = $"{parts[0]}{StringTable.GetString107()}{parts[1]}{StringTable.GetString107()}{parts[2]}{StringTable.GetString318()}";
-					defaultSnmp = $"{parts[0]}{StringTable.GetString107()}{parts[1]}{StringTable.GetString107()}{parts[2]}{StringTable.GetString269()}";
+					defaultStart = $"{parts[0]}{StringTable.GetString107()}{parts[1]}{StringTable.GetString107()}{parts[2]}{StringTable.GetString318()}";
+					defaultEnd = $"{parts[0]}{StringTable.GetString107()}{parts[1]}{StringTable.GetString107()}{parts[2]}{StringTable.GetString269()}";
 				}
 			} catch { }
 			var topRow = new Panel { Dock = DockStyle.Top, Height = 44 };
-			var lblNet = new Label { Text = StringTable.GetString319(), Location = new Point(10, 16), AutoSize = true };
-			txtNet = new TextBox { Location = new Point(75, 13), Width = 140, Text=defaultRange };
-			var lblSnmp = new Label { Text =StringTable.GetString320(), Location = new Point(230, 16), AutoSize = true };
-			txtSnmp = new TextBox { Location = new Point(285, 13), Width = 140, Text =defaultSnmp };
+			var lblStart = new Label { Text = StringTable.GetString319(), Location = new Point(10, 16), AutoSize = true };
+			txtStart = new TextBox { Location = new Point(75, 13), Width = 140, Text=defaultStart };
+			var lblEnd = new Label { Text =StringTable.GetString320(), Location = new Point(230, 16), AutoSize = true };
+			txtEnd = new TextBox { Location = new Point(285, 13), Width = 140, Text =defaultEnd };
 
 			btnScan = new Button { Text = StringTable.GetString419(), Location = new Point(440, 11), Width = 120, Height = 27 };
 			btnScan.Click += BtnScan_Click;
 			btnStop = new Button { Text =StringTable.GetString322(), Location = new Point(568, 11), Width = 70, Height = 27, Enabled = false };
 			btnStop.Click += (s, e) => _scanCts?.Cancel();
 
-			topRow.Controls.AddRange(new Control[] { lblNet, txtNet, lblSnmp, txtSnmp, btnScan, btnStop });
+			topRow.Controls.AddRange(new Control[] { lblStart, txtStart, lblEnd, txtEnd, btnScan, btnStop });
 
-			// This local panel shadows the prog field, so the field is reached through this.prog.
-			var prog = new Panel { Dock = DockStyle.Top, Height = 50, Padding = new Padding(12, 2, 12, 0) };
+			var progRow = new Panel { Dock = DockStyle.Top, Height = 50, Padding = new Padding(12, 2, 12, 0) };
 			lblScanStatus = new Label { Dock = DockStyle.Top, Height = 22, Text =StringTable.GetString420() };
-			this.prog = new ProgressBar { Dock = DockStyle.Top, Height = 18 };
+			prog = new ProgressBar { Dock = DockStyle.Top, Height = 18 };
 			// Docked Top controls stack in reverse order of adding, so the label added first ends
 			// up below the progress bar.
-			prog.Controls.Add(lblScanStatus);
-			prog.Controls.Add(this.prog);
+			progRow.Controls.Add(lblScanStatus);
+			progRow.Controls.Add(prog);
 
 			var lblHint = new Label
 			{
@@ -247,7 +246,7 @@ namespace Agent.Client
 			// list fills the rest.
 			scanPanel.Controls.Add(lv);
 			scanPanel.Controls.Add(lblHint);
-			scanPanel.Controls.Add(prog);
+			scanPanel.Controls.Add(progRow);
 			scanPanel.Controls.Add(topRow);
 		}
 
@@ -266,31 +265,31 @@ namespace Agent.Client
 
 		// ---- Navigation ----
 
-		private void ShowStep(int n)
+		private void ShowStep(int step)
 		{
 			// There is no upper bound check; titles only has entries for steps 0 to 3.
-			if (n < 0) return;  // can't go below 0
-			current = n;
-			welcomePanel.Visible = n == 0;
-			keyPanel.Visible = n == 1;
-			scanPanel.Visible = n == 2;
-			donePanel.Visible = n == 3;
+			if (step < 0) return;  // can't go below 0
+			current = step;
+			welcomePanel.Visible = step == 0;
+			keyPanel.Visible = step == 1;
+			scanPanel.Visible = step == 2;
+			donePanel.Visible = step == 3;
 
 			var titles = new Tuple<string, string>[]
 			{
 				new(StringTable.GetString423(), StringTable.GetString424()), new(StringTable.GetString425(), StringTable.GetString426()),
 				new(StringTable.GetString427(), StringTable.GetString428()), new(StringTable.GetString429(), StringTable.GetString430())
 			};
-			stepTitle.Text = titles[n].Item1;
-			stepSubtitle.Text = titles[n].Item2;
+			stepTitle.Text = titles[step].Item1;
+			stepSubtitle.Text = titles[step].Item2;
 
 			// On the done step only Next, now labelled finish, remains, so the user cannot go back
 			// past a completed sync.
-			btnBack.Visible = n > 0 && n < 3;
-			btnExit.Visible = n < 3;
-			btnNext.Text = n == 3 ? StringTable.GetString340() : n == 2 ? StringTable.GetString431() : StringTable.GetString407();
+			btnBack.Visible = step > 0 && step < 3;
+			btnExit.Visible = step < 3;
+			btnNext.Text = step == 3 ? StringTable.GetString340() : step == 2 ? StringTable.GetString431() : StringTable.GetString407();
 			// On the scan step Next stays disabled while a scan still runs, as BtnScan_Click set it.
-			btnNext.Enabled = n != 2 || _scanCts == null;
+			btnNext.Enabled = step != 2 || _scanCts == null;
 		}
 
 		private void Back_Click(object? sender, EventArgs e) => ShowStep(current - 1);
@@ -309,7 +308,7 @@ namespace Agent.Client
 				if (current == 1)
 				{
 					// Step 2 cannot be reached until a key has been validated in this session.
-					if (!_probeOk)
+					if (!_keyAccepted)
 					{
 						MessageBox.Show(StringTable.GetString499(), StringTable.GetString500(), MessageBoxButtons.OK, MessageBoxIcon.Information);
 						return;
@@ -327,9 +326,9 @@ namespace Agent.Client
 			catch (Exception ex)
 			{
 				MessageBox.Show(StringTable.GetString246() + ex.Message, StringTable.GetString501(), MessageBoxButtons.OK, MessageBoxIcon.Error);
-				// SetBusy(true) re-enables the footer buttons that ApplyDiscoveredAsync disabled
-				// before it failed. Without it the user could not go back, retry or exit.
-				SetBusy(true);
+				// SetButtonsEnabled(true) re-enables the footer buttons that ApplyDiscoveredAsync
+				// disabled before it failed. Without it the user could not go back, retry or exit.
+				SetButtonsEnabled(true);
 			}
 		}
 
@@ -348,43 +347,43 @@ namespace Agent.Client
 			}
 			btnValidateKey.Enabled = false;
 			lblKeyStatus.ForeColor = Color.DimGray;
-			lblKeyStatus.Text = ProbeKeyRegex.IsMatch(key) ? StringTable.GetString495() : StringTable.GetString494();
+			lblKeyStatus.Text = InviteCodeRegex.IsMatch(key) ? StringTable.GetString495() : StringTable.GetString494();
 
-			(bool ok, string apiKey, string customer, string message) p;
-			if (KeyRegex.IsMatch(key))
+			(bool ok, string apiKey, string customer, string message) result;
+			if (ApiKeyRegex.IsMatch(key))
 			{
-				// Keys matching KeyRegex go only to the hosted auth endpoint.
-				p = await TryHostedAuthAsync(key);
+				// Keys matching ApiKeyRegex go only to the hosted auth endpoint.
+				result = await TryHostedAuthAsync(key);
 			}
-			else if (ProbeKeyRegex.IsMatch(key))
+			else if (InviteCodeRegex.IsMatch(key))
 			{
-				// Keys matching ProbeKeyRegex are tried as an invite first and fall back to hosted
+				// Keys matching InviteCodeRegex are tried as an invite first and fall back to hosted
 				// auth. If both fail, the invite attempt's message is the one shown.
-				p = await TryValidateEnterpriseKeyAsync(key);
-				if (!p.ok)
+				result = await TryRedeemInviteAsync(key);
+				if (!result.ok)
 				{
 					// fallback to hosted
-					var p2 = await TryHostedAuthAsync(key);
-					if (p2.ok) p = p2;
+					var fallback = await TryHostedAuthAsync(key);
+					if (fallback.ok) result = fallback;
 				}
 			}
 			else
 			{
 				// Keys matching neither pattern try hosted auth first, then invite redemption. A
 				// replacement failure message is shown when both fail.
-				p = await TryHostedAuthAsync(key);
-				if (!p.ok)
+				result = await TryHostedAuthAsync(key);
+				if (!result.ok)
 				{
-					var p2 = await TryValidateEnterpriseKeyAsync(key);
-					p = p2.ok ? p2 : (false, StringTable.GetString14(), StringTable.GetString14(), StringTable.GetString496());
+					var fallback = await TryRedeemInviteAsync(key);
+					result = fallback.ok ? fallback : (false, StringTable.GetString14(), StringTable.GetString14(), StringTable.GetString496());
 				}
 			}
 
 			btnValidateKey.Enabled = true;
 			// Only a successful probe stores the key and customer. A later failed attempt clears
-			// _probeOk but leaves the previous _apiKey in place.
-			if (p.ok) { _probeOk = true; _apiKey = p.apiKey; _customerName = p.customer; lblKeyStatus.ForeColor = Color.SeaGreen; lblKeyStatus.Text = StringTable.GetString497() + p.message; }
-			else { _probeOk = false; lblKeyStatus.ForeColor = Color.Firebrick; lblKeyStatus.Text = StringTable.GetString498() + p.message; }
+			// _keyAccepted but leaves the previous _apiKey in place.
+			if (result.ok) { _keyAccepted = true; _apiKey = result.apiKey; _customerName = result.customer; lblKeyStatus.ForeColor = Color.SeaGreen; lblKeyStatus.Text = StringTable.GetString497() + result.message; }
+			else { _keyAccepted = false; lblKeyStatus.ForeColor = Color.Firebrick; lblKeyStatus.Text = StringTable.GetString498() + result.message; }
 		}
 
 		private async Task<(bool ok, string apiKey, string customer, string message)> TryHostedAuthAsync(string key)
@@ -393,7 +392,7 @@ namespace Agent.Client
 			return (ok, ok ? key : StringTable.GetString14(), customer, message);
 		}
 
-		private async Task<(bool ok, string apiKey, string customer, string message)> TryValidateEnterpriseKeyAsync(string key)
+		private async Task<(bool ok, string apiKey, string customer, string message)> TryRedeemInviteAsync(string key)
 		{
 			var (ok, apiKey, message) = await AgentApiClient.RedeemInviteAsync(_cfg.ServerUrl, key, txtProxy.Text.Trim(), txtUser.Text.Trim(), txtPass.Text);
 			if (!ok) return (false, StringTable.GetString14(), StringTable.GetString14(), message);
@@ -405,8 +404,8 @@ namespace Agent.Client
 			{
 				// The result of this call is ignored apart from the name, so a failed connect
 				// leaves customerName as whatever ConnectAsync returns.
-				var (_, cn, _) = await AgentApiClient.ConnectAsync(_cfg.ServerUrl, apiKey, txtProxy.Text.Trim(), txtUser.Text.Trim(), txtPass.Text);
-				customerName = cn;
+				var (_, tenant, _) = await AgentApiClient.ConnectAsync(_cfg.ServerUrl, apiKey, txtProxy.Text.Trim(), txtUser.Text.Trim(), txtPass.Text);
+				customerName = tenant;
 			}
 			return (true, apiKey, customerName, StringTable.GetString517() + customerName + StringTable.GetString518());
 		}
@@ -439,7 +438,7 @@ namespace Agent.Client
 			try
 			{
 				var found = await DevicePoller.ScanRangeAsync(
-					txtNet.Text.Trim(), txtSnmp.Text.Trim(), progress, _scanCts.Token, true);
+					txtStart.Text.Trim(), txtEnd.Text.Trim(), progress, _scanCts.Token, true);
 
 				// Every found device starts out managed and checked. The checkboxes are read back
 				// into Managed only when Next is pressed.
@@ -497,7 +496,7 @@ namespace Agent.Client
 			foreach (ListViewItem item in lv.Items)
 				if (item.Tag is Device d) d.SetManagedByUser(item.Checked);
 
-			SetBusy(false);
+			SetButtonsEnabled(false);
 			lblScanStatus.Text = StringTable.GetString505();
 
 			_cfg.ApiKey = _apiKey;
@@ -506,7 +505,7 @@ namespace Agent.Client
 			_cfg.ProxyUser = txtUser.Text.Trim();
 			// An empty password box keeps the stored proxy password instead of clearing it.
 			if (!string.IsNullOrEmpty(txtPass.Text)) _cfg.ProxyPass = txtPass.Text;
-			_cfg.DiscoveryRanges = new List<string> { txtNet.Text.Trim() + StringTable.GetString399() + txtSnmp.Text.Trim() };
+			_cfg.DiscoveryRanges = new List<string> { txtStart.Text.Trim() + StringTable.GetString399() + txtEnd.Text.Trim() };
 			// The devices are copied into a new list, so later changes to _discovered do not alter
 			// the saved list.
 			_cfg.Devices = new(_discovered);
@@ -527,12 +526,12 @@ namespace Agent.Client
 			{
 				lblScanStatus.Text = $"{StringTable.GetString506()}{selectedDevices.Count}{StringTable.GetString507()}";
 
-				using (var c = new AgentApiClient(_cfg.ServerUrl, apiKey, _cfg.ProxyServer, _cfg.ProxyUser, _cfg.ProxyPass))
+				using (var api = new AgentApiClient(_cfg.ServerUrl, apiKey, _cfg.ProxyServer, _cfg.ProxyUser, _cfg.ProxyPass))
 				{
 					// A failure to fetch per-model counter mappings is swallowed, so every device
 					// then falls back to a full PollDevice.
-					Dictionary<string, List<DevicePoller.OidMapping>> deviceCounters = null;
-					try { deviceCounters = await c.FetchOidMappingsAsync(selectedDevices); }
+					Dictionary<string, List<DevicePoller.OidMapping>> oidMappings = null;
+					try { oidMappings = await api.FetchOidMappingsAsync(selectedDevices); }
 					catch { }
 
 					// Polling runs off the UI thread with at most 10 devices at once. Only
@@ -544,7 +543,7 @@ namespace Agent.Client
 						// so the key must be built the same way the mapping request is.
 						string key = device.Model ?? device.IpAddress;
 						List<DevicePoller.OidMapping> mappings = null;
-						deviceCounters?.TryGetValue(key, out mappings);
+						oidMappings?.TryGetValue(key, out mappings);
 						if (mappings != null && mappings.Count > 0)
 						{
 							var values = DevicePoller.PollOids(device, mappings);
@@ -562,7 +561,7 @@ namespace Agent.Client
 					lblScanStatus.Text = StringTable.GetString478();
 					// The skipped list is sent as null rather than empty when every device is
 					// managed.
-					var result = await c.SyncDevicesAsync(selectedDevices, _cfg.DiscoveryRanges, skippedDevices.Count > 0 ? skippedDevices : null, null, _oidResults, _cfg.Devices);
+					var result = await api.SyncDevicesAsync(selectedDevices, _cfg.DiscoveryRanges, skippedDevices.Count > 0 ? skippedDevices : null, null, _oidResults, _cfg.Devices);
 					syncStatus = result.GetSuccess() ? StringTable.GetString509() + result.GetMessage() : StringTable.GetString508() + result.GetMessage();
 				}
 				// Saved a second time, unprotected, only when the sync call returned without
@@ -575,14 +574,14 @@ namespace Agent.Client
 				+ (skippedDevices.Count > 0 ? $"{StringTable.GetString225()}{skippedDevices.Count}{StringTable.GetString515()}" : StringTable.GetString14())
 				+ StringTable.GetString9() + syncStatus + StringTable.GetString516();
 
-			SetBusy(true);
+			SetButtonsEnabled(true);
 			ShowStep(3);
 		}
 
 		/// <summary>
-		/// The parameter means enabled, so SetBusy(false) disables the footer buttons.
+		/// Enables or disables the footer buttons.
 		/// </summary>
-		private void SetBusy(bool enabled)
+		private void SetButtonsEnabled(bool enabled)
 		{
 			btnNext.Enabled = enabled;
 			btnBack.Enabled = enabled;

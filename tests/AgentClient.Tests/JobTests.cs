@@ -41,8 +41,8 @@ public class JobTests
             Assert.Contains("Test Tenant", status.Text);
             Ui.Click(w, "Next_Click");
             // The scan lists the printer, checked; a double-click edits its location.
-            Ui.Get<TextBox>(w, "txtNet").Text = StandIns.Printer;
-            Ui.Get<TextBox>(w, "txtSnmp").Text = "127.0.0.13";
+            Ui.Get<TextBox>(w, "txtStart").Text = StandIns.Printer;
+            Ui.Get<TextBox>(w, "txtEnd").Text = "127.0.0.13";
             Ui.Click(w, "BtnScan_Click");
             var lv = Ui.Get<ListView>(w, "lv");
             await Ui.Until(() => lv.Items.Count == 1 && Ui.Get<Button>(w, "btnScan").Enabled);
