@@ -33,7 +33,7 @@ namespace Agent.Client
         /// means the invite-code path (plain-text box). It starts true because the first radio
         /// button starts checked.
         /// </summary>
-        private bool _isRegistering = true;
+        private bool _useCustomerCode = true;
 
         public bool RegistrationCompleted { get; private set; }
 
@@ -87,22 +87,22 @@ namespace Agent.Client
                 };
                 pnlScroll.Controls.Add(lblCustomer);
 
-                RadioButton rbOld = new RadioButton
+                RadioButton rbCustomerCode = new RadioButton
                 {
                     Text = StringTable.GetString438(),
                     Location = new Point(labelX + fieldX, y),
                     AutoSize = true,
                     Checked = true
                 };
-                pnlScroll.Controls.Add(rbOld);
+                pnlScroll.Controls.Add(rbCustomerCode);
 
-                RadioButton rbNew = new RadioButton
+                RadioButton rbInviteCode = new RadioButton
                 {
                     Text = StringTable.GetString439(),
                     Location = new Point(labelX + fieldX + 170, y),
                     AutoSize = true
                 };
-                pnlScroll.Controls.Add(rbNew);
+                pnlScroll.Controls.Add(rbInviteCode);
                 y += 28;
 
                 this.AddLabel(StringTable.GetString376(), labelX, y);
@@ -119,15 +119,15 @@ namespace Agent.Client
 
                 // Switching options fires CheckedChanged on both radio buttons. Both handlers set
                 // the same state, so the order they run in does not matter.
-                rbOld.CheckedChanged += (s, e) => {
-                    _isRegistering = rbOld.Checked;
-                    txtPass.Visible = rbOld.Checked;
-                    txtPassPlain.Visible = !rbOld.Checked;
+                rbCustomerCode.CheckedChanged += (s, e) => {
+                    _useCustomerCode = rbCustomerCode.Checked;
+                    txtPass.Visible = rbCustomerCode.Checked;
+                    txtPassPlain.Visible = !rbCustomerCode.Checked;
                 };
-                rbNew.CheckedChanged += (s, e) => {
-                    _isRegistering = !rbNew.Checked;
-                    txtPass.Visible = !rbNew.Checked;
-                    txtPassPlain.Visible = rbNew.Checked;
+                rbInviteCode.CheckedChanged += (s, e) => {
+                    _useCustomerCode = !rbInviteCode.Checked;
+                    txtPass.Visible = !rbInviteCode.Checked;
+                    txtPassPlain.Visible = rbInviteCode.Checked;
                 };
             }
             else
@@ -414,14 +414,14 @@ namespace Agent.Client
             // The customer box exists on both layouts, but the null checks make this read safe
             // either way.
             string customer = txtCustomerName?.Text?.Trim() ?? StringTable.GetString14();
-            if (_isRegistering && string.IsNullOrWhiteSpace(customer))
+            if (_useCustomerCode && string.IsNullOrWhiteSpace(customer))
             {
                 lblRegStatus.Text = StringTable.GetString538();
                 lblRegStatus.ForeColor = Color.Red;
                 return;
             }
 
-            if (_isRegistering)
+            if (_useCustomerCode)
             {
                 // On the customer-code path the masked password box must be filled. On the invite
                 // path the plain box must be filled instead.
@@ -450,7 +450,7 @@ namespace Agent.Client
 
             // The invite or customer code and the proxy fields are trimmed, but the proxy password
             // is sent exactly as typed.
-            var (success, apiKey, resultName) = _isRegistering
+            var (success, apiKey, message) = _useCustomerCode
                 ? await AgentApiClient.RegisterAgentAsync(StringTable.GetString435(), txtPass.Text.Trim(), customer, txtProxyServer.Text.Trim(), txtProxyUser.Text.Trim(), txtProxyPass.Text)
                 : await AgentApiClient.RedeemInviteAsync(StringTable.GetString435(), txtPassPlain.Text.Trim(), txtProxyServer.Text.Trim(), txtProxyUser.Text.Trim(), txtProxyPass.Text);
 
@@ -458,10 +458,10 @@ namespace Agent.Client
             {
                 txtApiKey.Text = apiKey;
                 _config.ApiKey = apiKey;
-                // When the server's name contains the StringTable.GetString542() separator, only
+                // When the server's message contains the StringTable.GetString542() separator, only
                 // the second segment is kept. For "A<sep>B<sep>C" that is "B". Otherwise the name
                 // typed in the form is used.
-                _config.CustomerName = resultName.Contains(StringTable.GetString542()) ? resultName.Split(StringTable.GetString542())[1] : txtCustomerName.Text.Trim();
+                _config.CustomerName = message.Contains(StringTable.GetString542()) ? message.Split(StringTable.GetString542())[1] : txtCustomerName.Text.Trim();
                 if (txtCustomerName != null && !string.IsNullOrWhiteSpace(_config.CustomerName))
                 {
                     txtCustomerName.Text = _config.CustomerName;
@@ -495,7 +495,7 @@ namespace Agent.Client
             {
                 // On failure the third tuple value carries the message to show, not a customer
                 // name.
-                lblRegStatus.Text = resultName;
+                lblRegStatus.Text = message;
                 lblRegStatus.ForeColor = Color.Red;
                 btnRegister.Enabled = true;
             }
