@@ -25,7 +25,7 @@ namespace Agent.Client
             };
             var lblVersion = new Label { Text = StringTable.GetString547() + AppConstants.AgentVersion, Location = new Point(15, 55), AutoSize = true };
             var lblInfo = new Label { Text = StringTable.GetString549(), Location = new Point(15, 80), Size = new Size(390, 36) };
-            var lblData = new Label { Text = StringTable.GetString548() + ServiceDiagnostics.GetLogDirectory(), Location = new Point(15, 120), AutoSize = true };
+            var lblData = new Label { Text = StringTable.GetString548() + ServiceDiagnostics.GetDataDirectory(), Location = new Point(15, 120), AutoSize = true };
             var btnOk = MainForm.CreateButton(StringTable.GetString545(), (s, e) => Close());
             btnOk.Location = new Point(315, 148);
             btnOk.DialogResult = DialogResult.OK;

@@ -6,7 +6,7 @@ namespace Agent.Client;
 
 public static class ServiceDiagnostics
 {
-    public static string GetLogDirectory()
+    public static string GetDataDirectory()
     {
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), StringTable.GetString0());
     }
@@ -17,7 +17,7 @@ public static class ServiceDiagnostics
     /// </summary>
     public static string ReadRecentLog(string? logDir = null, int linesCount = 400, int maxChars = 200000)
     {
-        logDir ??= Path.Combine(GetLogDirectory(), StringTable.GetString16());
+        logDir ??= Path.Combine(GetDataDirectory(), StringTable.GetString16());
         var allLines = new List<string>();
 
         DateTime[] logDates = { DateTime.Now.AddDays(-1), DateTime.Now };
@@ -57,7 +57,7 @@ public static class ServiceDiagnostics
     /// </summary>
     public static Dictionary<string, object> CollectDiagnostics(string? configDir = null)
     {
-        configDir ??= GetLogDirectory();
+        configDir ??= GetDataDirectory();
         var status = new Dictionary<string, object>();
 
         try
@@ -72,8 +72,8 @@ public static class ServiceDiagnostics
 
         try
         {
-            var logDir = Path.Combine(configDir, StringTable.GetString99());
-            status[StringTable.GetString100()] = Directory.Exists(logDir) ? Directory.GetFiles(logDir, StringTable.GetString101()).Length : 0;
+            var queueDir = Path.Combine(configDir, StringTable.GetString99());
+            status[StringTable.GetString100()] = Directory.Exists(queueDir) ? Directory.GetFiles(queueDir, StringTable.GetString101()).Length : 0;
         }
         catch (Exception ex)
         {
