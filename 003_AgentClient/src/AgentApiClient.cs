@@ -479,23 +479,23 @@ public class AgentApiClient : IDisposable
 
                     // Fields with a wrong JSON type are ignored, but a number that does not fit an
                     // Int32 makes GetInt32 throw.
-                    if (hist.TryGetProperty(StringTable.GetString55(), out var pt) && pt.ValueKind == JsonValueKind.Number)
-                        device.PageCountTotal = pt.GetInt32();
+                    if (hist.TryGetProperty(StringTable.GetString55(), out var total) && total.ValueKind == JsonValueKind.Number)
+                        device.PageCountTotal = total.GetInt32();
                     if (hist.TryGetProperty(StringTable.GetString60(), out var bw) && bw.ValueKind == JsonValueKind.Number)
                         device.PageCountBW = bw.GetInt32();
-                    if (hist.TryGetProperty(StringTable.GetString63(), out var col) && col.ValueKind == JsonValueKind.Number)
-                        device.PageCountColor = col.GetInt32();
-                    if (hist.TryGetProperty(StringTable.GetString181(), out var tk) && tk.ValueKind == JsonValueKind.Number)
-                        device.TonerBlack = tk.GetInt32();
-                    if (hist.TryGetProperty(StringTable.GetString182(), out var tc) && tc.ValueKind == JsonValueKind.Number)
-                        device.TonerCyan = tc.GetInt32();
-                    if (hist.TryGetProperty(StringTable.GetString183(), out var tm) && tm.ValueKind == JsonValueKind.Number)
-                        device.TonerMagenta = tm.GetInt32();
-                    if (hist.TryGetProperty(StringTable.GetString184(), out var ty) && ty.ValueKind == JsonValueKind.Number)
-                        device.TonerYellow = ty.GetInt32();
+                    if (hist.TryGetProperty(StringTable.GetString63(), out var color) && color.ValueKind == JsonValueKind.Number)
+                        device.PageCountColor = color.GetInt32();
+                    if (hist.TryGetProperty(StringTable.GetString181(), out var black) && black.ValueKind == JsonValueKind.Number)
+                        device.TonerBlack = black.GetInt32();
+                    if (hist.TryGetProperty(StringTable.GetString182(), out var cyan) && cyan.ValueKind == JsonValueKind.Number)
+                        device.TonerCyan = cyan.GetInt32();
+                    if (hist.TryGetProperty(StringTable.GetString183(), out var magenta) && magenta.ValueKind == JsonValueKind.Number)
+                        device.TonerMagenta = magenta.GetInt32();
+                    if (hist.TryGetProperty(StringTable.GetString184(), out var yellow) && yellow.ValueKind == JsonValueKind.Number)
+                        device.TonerYellow = yellow.GetInt32();
                     // Waste toner is accepted only as a string, unlike the numeric counters.
-                    if (hist.TryGetProperty(StringTable.GetString185(), out var wt) && wt.ValueKind == JsonValueKind.String)
-                        device.WasteToner = wt.GetString();
+                    if (hist.TryGetProperty(StringTable.GetString185(), out var waste) && waste.ValueKind == JsonValueKind.String)
+                        device.WasteToner = waste.GetString();
                 }
             }
 
