@@ -205,8 +205,8 @@ namespace Agent.Client
             pnlScroll.Controls.Add(lblRegStatus);
             y += 50;
 
-            Label lblSec1 = new Label { Text = StringTable.GetString14(), BorderStyle = BorderStyle.Fixed3D, Location = new Point(labelX, y), Size = new Size(470, 2) };
-            pnlScroll.Controls.Add(lblSec1);
+            Label lblPasswordSeparator = new Label { Text = StringTable.GetString14(), BorderStyle = BorderStyle.Fixed3D, Location = new Point(labelX, y), Size = new Size(470, 2) };
+            pnlScroll.Controls.Add(lblPasswordSeparator);
             y += 10;
 
             this.AddLabel(StringTable.GetString448(), labelX, y);
@@ -234,9 +234,9 @@ namespace Agent.Client
 
                 // Load, change and save, so other client settings survive and only the hash is
                 // replaced.
-                var ps = SettingsStore.LoadClientSettings();
-                ps.ClientPassHash = ClientSettings.HashPassword(txtNewPass.Text);
-                SettingsStore.SaveClientSettings(ps);
+                var clientSettings = SettingsStore.LoadClientSettings();
+                clientSettings.ClientPassHash = ClientSettings.HashPassword(txtNewPass.Text);
+                SettingsStore.SaveClientSettings(clientSettings);
                 
                 // The typed password is cleared once its hash is stored.
                 txtNewPass.Text = StringTable.GetString14();
@@ -246,8 +246,8 @@ namespace Agent.Client
             pnlScroll.Controls.Add(btnSetPass);
             y += 40;
 
-            Label lblSec2 = new Label { Text = StringTable.GetString14(), BorderStyle = BorderStyle.Fixed3D, Location = new Point(15, y), Size = new Size(470, 2) };
-            pnlScroll.Controls.Add(lblSec2);
+            Label lblBackupSeparator = new Label { Text = StringTable.GetString14(), BorderStyle = BorderStyle.Fixed3D, Location = new Point(15, y), Size = new Size(470, 2) };
+            pnlScroll.Controls.Add(lblBackupSeparator);
             y += 10;
 
             this.AddLabel(StringTable.GetString450(), labelX, y);
