@@ -246,7 +246,7 @@ namespace Agent.Client
             pnlScroll.Controls.Add(btnSetPass);
             y += 40;
 
-            Label lblBackupSeparator = new Label { Text = StringTable.GetString14(), BorderStyle = BorderStyle.Fixed3D, Location = new Point(15, y), Size = new Size(470, 2) };
+            Label lblBackupSeparator = new Label { Text = StringTable.GetString14(), BorderStyle = BorderStyle.Fixed3D, Location = new Point(labelX, y), Size = new Size(470, 2) };
             pnlScroll.Controls.Add(lblBackupSeparator);
             y += 10;
 
