@@ -7,7 +7,7 @@ using DalmeBex.Agent.Models;
 namespace Agent.Client
 {
     /// <summary>
-    /// Окно входа: пользователь вводит логин и пароль.
+    /// Login window: the user enters a user name and password.
     /// </summary>
     public class LoginForm : DpiAwareForm
     {

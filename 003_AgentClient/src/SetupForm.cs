@@ -13,13 +13,13 @@ namespace Agent.Client
     {
         private readonly AppConfig _config;
         
-        // Controli prvog koraka (registracija)
+        // Controls of the first step (registration)
         private TextBox txtApiKey;
         private TextBox txtCustomerName;
         private TextBox txtPass;
         private TextBox txtPassPlain;
         
-        // Kontrole određenih postavki (koriste se i u registraciji i u poslijeregistraciji)
+        // Controls of particular settings (used both in registration and after it)
         private TextBox txtProxyServer;
         private TextBox txtProxyUser;
         private TextBox txtProxyPass;
