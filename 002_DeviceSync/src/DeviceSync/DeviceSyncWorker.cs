@@ -318,7 +318,7 @@ public partial class DeviceSyncWorker : BackgroundService
 
     private Dictionary<string, string> QueryDeviceOids(DeviceDto device, List<OidQueryItem> items)
     {
-        var bag = new HeaderBag { Headers = new Dictionary<string, string>() };
+        var polled = new PolledValues { Values = new Dictionary<string, string>() };
         var endpoint = new IPEndPoint(IPAddress.Parse(device.Ip), 161);
         var community = new OctetString(StringTable.GetText40());
 
@@ -341,12 +341,12 @@ public partial class DeviceSyncWorker : BackgroundService
                 }
                 catch { }
             }
-            // When no version answered the probe, the device is marked and an empty header set is
+            // When no version answered the probe, the device is marked and an empty value set is
             // returned without querying any item.
             if (device.SnmpVersion == 0)
             {
                 device.Status = StringTable.GetText42();
-                return bag.Headers;
+                return polled.Values;
             }
         }
 
@@ -369,7 +369,7 @@ public partial class DeviceSyncWorker : BackgroundService
             {
                 responded = true;
                 if (variables != null)
-                    AccumulateOidValue(item, variables, bag.Headers);
+                    AccumulateOidValue(item, variables, polled.Values);
             }
         }
 
@@ -390,7 +390,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 if (timedOut)
                     failed.Add(item.FieldName ?? item.Oid);
                 else if (variables != null)
-                    AccumulateOidValue(item, variables, bag.Headers);
+                    AccumulateOidValue(item, variables, polled.Values);
             }
             WriteLogLine(device.Ip + StringTable.GetText44() + timedOutItems.Count + StringTable.GetText45()
                 + (timedOutItems.Count - failed.Count) + StringTable.GetText46()
@@ -404,7 +404,7 @@ public partial class DeviceSyncWorker : BackgroundService
         {
             if (report.Error != null)
             {
-                bag.Headers[StringTable.GetText49()] = report.Error;
+                polled.Values[StringTable.GetText49()] = report.Error;
                 WriteLogLine(device.Ip + StringTable.GetText50() + report.Error);
             }
             if (report.WalkError != null)
@@ -414,26 +414,26 @@ public partial class DeviceSyncWorker : BackgroundService
         }
 
         if (report.BlackPercent.HasValue)
-            bag.Headers[StringTable.GetText53()] = report.BlackPercent.Value.ToString();
+            polled.Values[StringTable.GetText53()] = report.BlackPercent.Value.ToString();
         if (report.CyanPercent.HasValue)
-            bag.Headers[StringTable.GetText54()] = report.CyanPercent.Value.ToString();
+            polled.Values[StringTable.GetText54()] = report.CyanPercent.Value.ToString();
         if (report.MagentaPercent.HasValue)
-            bag.Headers[StringTable.GetText55()] = report.MagentaPercent.Value.ToString();
+            polled.Values[StringTable.GetText55()] = report.MagentaPercent.Value.ToString();
         if (report.YellowPercent.HasValue)
-            bag.Headers[StringTable.GetText56()] = report.YellowPercent.Value.ToString();
+            polled.Values[StringTable.GetText56()] = report.YellowPercent.Value.ToString();
         if (report.Status != null)
-            bag.Headers[StringTable.GetText57()] = report.Status;
+            polled.Values[StringTable.GetText57()] = report.Status;
 
         foreach (var sample in report.Samples)
         {
             var prefix = StringTable.GetText58() + sample.OidIndex;
-            bag.Headers[prefix + StringTable.GetText59()] = sample.Value.ToString();
-            bag.Headers[prefix + StringTable.GetText60()] = sample.Capacity.ToString();
+            polled.Values[prefix + StringTable.GetText59()] = sample.Value.ToString();
+            polled.Values[prefix + StringTable.GetText60()] = sample.Capacity.ToString();
             // Descriptions are cut to 48 characters and counter labels to 64 characters.
             if (!string.IsNullOrEmpty(sample.Description))
-                bag.Headers[prefix + StringTable.GetText61()] = sample.Description.Length > 48 ? sample.Description.Substring(0, 48) : sample.Description;
+                polled.Values[prefix + StringTable.GetText61()] = sample.Description.Length > 48 ? sample.Description.Substring(0, 48) : sample.Description;
             if (!string.IsNullOrEmpty(sample.Category))
-                bag.Headers[prefix + StringTable.GetText62()] = sample.Category;
+                polled.Values[prefix + StringTable.GetText62()] = sample.Category;
         }
 
         // The primary sample is written after the sample loop, so its value, capacity and
@@ -442,21 +442,21 @@ public partial class DeviceSyncWorker : BackgroundService
         {
             var primary = report.Primary;
             var prefix = StringTable.GetText58() + primary.OidIndex;
-            bag.Headers[prefix + StringTable.GetText59()] = primary.Value.ToString();
-            bag.Headers[prefix + StringTable.GetText60()] = primary.Capacity.ToString();
+            polled.Values[prefix + StringTable.GetText59()] = primary.Value.ToString();
+            polled.Values[prefix + StringTable.GetText60()] = primary.Capacity.ToString();
             if (!string.IsNullOrEmpty(primary.Description))
-                bag.Headers[prefix + StringTable.GetText61()] = primary.Description.Length > 48 ? primary.Description.Substring(0, 48) : primary.Description;
+                polled.Values[prefix + StringTable.GetText61()] = primary.Description.Length > 48 ? primary.Description.Substring(0, 48) : primary.Description;
         }
 
         foreach (var counter in report.CounterRows)
         {
             var prefix = StringTable.GetText63() + counter.Index;
-            bag.Headers[prefix + StringTable.GetText64()] = counter.RawValue.ToString();
-            bag.Headers[prefix + StringTable.GetText65()] = counter.Total.ToString();
-            bag.Headers[prefix + StringTable.GetText66()] = counter.Delta.ToString();
-            bag.Headers[prefix + StringTable.GetText67()] = counter.Rank.ToString();
+            polled.Values[prefix + StringTable.GetText64()] = counter.RawValue.ToString();
+            polled.Values[prefix + StringTable.GetText65()] = counter.Total.ToString();
+            polled.Values[prefix + StringTable.GetText66()] = counter.Delta.ToString();
+            polled.Values[prefix + StringTable.GetText67()] = counter.Rank.ToString();
             if (!string.IsNullOrEmpty(counter.Label))
-                bag.Headers[prefix + StringTable.GetText61()] = counter.Label.Length > 64 ? counter.Label.Substring(0, 64) : counter.Label;
+                polled.Values[prefix + StringTable.GetText61()] = counter.Label.Length > 64 ? counter.Label.Substring(0, 64) : counter.Label;
         }
 
         try
@@ -465,7 +465,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 new List<Variable> { new Variable(new ObjectIdentifier(StringTable.GetText68())) }, 1500);
             if (statusVars.Count > 0 && int.TryParse(statusVars[0].Data.ToString(), out var statusCode))
             {
-                bag.Headers[StringTable.GetText72()] = statusCode switch
+                polled.Values[StringTable.GetText72()] = statusCode switch
                 {
                     1 => StringTable.GetText69(),
                     3 or 4 => StringTable.GetText70(),
@@ -476,19 +476,19 @@ public partial class DeviceSyncWorker : BackgroundService
         }
         catch { }
 
-        // An empty header set means nothing was read; the stored version is reset to 0 so the next
+        // An empty value set means nothing was read; the stored version is reset to 0 so the next
         // poll probes again.
-        if (bag.Headers.Count > 0)
+        if (polled.Values.Count > 0)
         {
             // Status defaults to the GetText70 value when no status code was read but other
-            // headers were.
-            device.Status = bag.Headers.GetValueOrDefault(StringTable.GetText72(), StringTable.GetText70()) ?? StringTable.GetText70();
+            // values were.
+            device.Status = polled.Values.GetValueOrDefault(StringTable.GetText72(), StringTable.GetText70()) ?? StringTable.GetText70();
         }
         else
         {
             device.Status = StringTable.GetText42();
             device.SnmpVersion = 0;
         }
-        return bag.Headers;
+        return polled.Values;
     }
 }

@@ -3,7 +3,7 @@ namespace DeviceSync;
 /// <summary>
 /// The values read from one device in QueryDeviceOids, keyed by field name.
 /// </summary>
-internal sealed class HeaderBag
+internal sealed class PolledValues
 {
-    public Dictionary<string, string> Headers = new();
+    public Dictionary<string, string> Values = new();
 }
