@@ -416,35 +416,35 @@ public partial class DeviceSyncWorker : BackgroundService
             endpoint = o,
             community = p,
             timeout = q,
-            useBulk = r,
-            intResults1 = new Dictionary<int, int>(),
-            intResults2 = new Dictionary<int, int>(),
-            intResults3 = new Dictionary<int, int>(),
-            intResults4 = new Dictionary<int, int>(),
-            stringResults = new Dictionary<int, string>(),
+            retryOnTimeout = r,
+            deltas = new Dictionary<int, int>(),
+            rawValues = new Dictionary<int, int>(),
+            totals = new Dictionary<int, int>(),
+            ranks = new Dictionary<int, int>(),
+            labels = new Dictionary<int, string>(),
             errorMessage = null
         };
-        t.WalkSnmpTable(StringTable.GetText128(), true, t.ParseIntValue1);
-        t.WalkSnmpTable(StringTable.GetText129(), true, t.ParseIntValue2);
-        t.WalkSnmpTable(StringTable.GetText130(), true, t.ParseIntValue3);
-        t.WalkSnmpTable(StringTable.GetText131(), false, t.ParseIntValue4);
-        t.WalkSnmpTable(StringTable.GetText132(), false, t.ParseStringValue);
+        t.WalkSnmpTable(StringTable.GetText128(), true, t.ParseDelta);
+        t.WalkSnmpTable(StringTable.GetText129(), true, t.ParseRawValue);
+        t.WalkSnmpTable(StringTable.GetText130(), true, t.ParseTotal);
+        t.WalkSnmpTable(StringTable.GetText131(), false, t.ParseRank);
+        t.WalkSnmpTable(StringTable.GetText132(), false, t.ParseLabel);
         error = t.errorMessage;
         // Any failed walk discards the whole set, so partial tables are never added.
         if (t.errorMessage != null) return;
 
         // Rows are keyed by the second walked column; a row missing from another column gets -1
         // for numbers or the default label.
-        foreach (var v in t.intResults2)
+        foreach (var v in t.rawValues)
         {
             s.Add(new CounterSet
             {
                 Index = v.Key,
                 RawValue = v.Value,
-                Total = t.intResults3.TryGetValue(v.Key, out var w) ? w : -1,
-                Delta = t.intResults1.TryGetValue(v.Key, out var x) ? x : -1,
-                Rank = t.intResults4.TryGetValue(v.Key, out var y) ? y : -1,
-                Label = t.stringResults.TryGetValue(v.Key, out var z) ? z : StringTable.GetText16()
+                Total = t.totals.TryGetValue(v.Key, out var w) ? w : -1,
+                Delta = t.deltas.TryGetValue(v.Key, out var x) ? x : -1,
+                Rank = t.ranks.TryGetValue(v.Key, out var y) ? y : -1,
+                Label = t.labels.TryGetValue(v.Key, out var z) ? z : StringTable.GetText16()
             });
         }
     }

@@ -291,12 +291,12 @@ namespace DeviceSync
             public IPEndPoint endpoint;
             public OctetString community;
             public int timeout;
-            public bool useBulk;
-            public Dictionary<int, int> intResults1;
-            public Dictionary<int, int> intResults2;
-            public Dictionary<int, int> intResults3;
-            public Dictionary<int, int> intResults4;
-            public Dictionary<int, string> stringResults;
+            public bool retryOnTimeout;
+            public Dictionary<int, int> deltas;
+            public Dictionary<int, int> rawValues;
+            public Dictionary<int, int> totals;
+            public Dictionary<int, int> ranks;
+            public Dictionary<int, string> labels;
 
             internal void WalkSnmpTable(string oidSuffix, bool required, Action<int, Variable> handler)
             {
@@ -307,7 +307,7 @@ namespace DeviceSync
 
                 // Each walk appends oidSuffix to a shared base OID. A failed required walk sets
                 // errorMessage, which turns every later call on this state into a no-op.
-                List<Variable> variables = DeviceSyncWorker.WalkOid(snmpVersion, endpoint, community, StringTable.GetText238() + oidSuffix, timeout, useBulk, out string error);
+                List<Variable> variables = DeviceSyncWorker.WalkOid(snmpVersion, endpoint, community, StringTable.GetText238() + oidSuffix, timeout, retryOnTimeout, out string error);
                 if (variables == null)
                 {
                     // When an optional table cannot be walked, it is skipped without recording an
@@ -327,45 +327,45 @@ namespace DeviceSync
                 }
             }
 
-            internal void ParseIntValue1(int index, Variable variable)
+            internal void ParseDelta(int index, Variable variable)
             {
                 // Values that do not parse as an int are dropped. A repeated index overwrites the
                 // earlier value.
                 if (int.TryParse(variable.Data.ToString(), out int value))
                 {
-                    intResults1[index] = value;
+                    deltas[index] = value;
                 }
             }
 
-            internal void ParseIntValue2(int index, Variable variable)
+            internal void ParseRawValue(int index, Variable variable)
             {
                 if (int.TryParse(variable.Data.ToString(), out int value))
                 {
-                    intResults2[index] = value;
+                    rawValues[index] = value;
                 }
             }
 
-            internal void ParseIntValue3(int index, Variable variable)
+            internal void ParseTotal(int index, Variable variable)
             {
                 if (int.TryParse(variable.Data.ToString(), out int value))
                 {
-                    intResults3[index] = value;
+                    totals[index] = value;
                 }
             }
 
-            internal void ParseIntValue4(int index, Variable variable)
+            internal void ParseRank(int index, Variable variable)
             {
                 if (int.TryParse(variable.Data.ToString(), out int value))
                 {
-                    intResults4[index] = value;
+                    ranks[index] = value;
                 }
             }
 
-            internal void ParseStringValue(int index, Variable variable)
+            internal void ParseLabel(int index, Variable variable)
             {
                 // A null rendering is replaced by the table fallback before trimming, so Trim is
                 // never called on null.
-                stringResults[index] = (variable.Data.ToString() ?? StringTable.GetText16()).Trim();
+                labels[index] = (variable.Data.ToString() ?? StringTable.GetText16()).Trim();
             }
         }
     }
