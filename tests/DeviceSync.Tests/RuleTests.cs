@@ -97,7 +97,7 @@ public sealed class RuleTests
 			{"managedDevices": [1, {"serial": "Q", "managed": "true"}, {"ip": "10.0.0.2", "managed": 1},
 			                    {"serial": "P", "managed": true}, {"ip": "10.0.0.1", "managed": true}]}
 			""").RootElement;
-		typeof(DeviceSyncWorker).GetMethod("ApplyDeviceStatuses", BindingFlags.NonPublic | BindingFlags.Instance)!
+		typeof(DeviceSyncWorker).GetMethod("ApplyManagedFlags", BindingFlags.NonPublic | BindingFlags.Instance)!
 			.Invoke(new DeviceSyncWorker(Microsoft.Extensions.Logging.Abstractions.NullLogger<DeviceSyncWorker>.Instance), new object[] { config, operations });
 		Assert.False(pending.Managed);
 		Assert.False(plain.Managed);

@@ -40,13 +40,13 @@ namespace DeviceSync
 
             public static readonly DeviceFilters Instance = new DeviceFilters();
 
-            internal bool IsDeviceEnabled(DeviceDto device)
+            internal bool IsManaged(DeviceDto device)
             {
-                // The Managed flag alone decides whether a device is enabled.
+                // The Managed flag alone decides whether a device is polled.
                 return device.Managed;
             }
 
-            internal string BuildDeviceKey(DeviceDto device)
+            internal string DescribeDevice(DeviceDto device)
             {
                 // String concatenation turns a null Model or Ip into an empty string, so this
                 // never throws on missing fields.
@@ -59,25 +59,25 @@ namespace DeviceSync
                 return address.AddressFamily == AddressFamily.InterNetwork;
             }
 
-            internal bool IsNotHidden(DeviceDto device)
+            internal bool IsUnknownToServer(DeviceDto device)
             {
                 // This returns true only for devices the server does not already know.
                 return !device.ServerKnown;
             }
 
-            internal bool HasSerialText(DeviceDto device)
+            internal bool HasPendingManagedChange(DeviceDto device)
             {
                 // A device qualifies only when ManagedChangedAt holds text. Null and empty both
                 // count as absent.
                 return !string.IsNullOrEmpty(device.ManagedChangedAt);
             }
 
-            internal KeyValuePair<DeviceDto, string> PairDeviceWithSerial(DeviceDto device)
+            internal KeyValuePair<DeviceDto, string> PairWithChangedAt(DeviceDto device)
             {
                 return new KeyValuePair<DeviceDto, string>(device, device.ManagedChangedAt);
             }
 
-            internal ManagedChange ToSyncDeviceEntry(KeyValuePair<DeviceDto, string> entry)
+            internal ManagedChange ToManagedChange(KeyValuePair<DeviceDto, string> entry)
             {
                 // The change timestamp comes from the pair's value, not from the device, so the
                 // pair built above supplies it.
@@ -235,7 +235,7 @@ namespace DeviceSync
             }
         }
 
-        private sealed class DeviceNameMatcher
+        private sealed class DeviceIpMatcher
         {
             public string targetAddress;
 

@@ -103,7 +103,7 @@ namespace DeviceSync
             GetHttpClient(config.ProxyServer, config.ProxyUser, config.ProxyPass);
             if (!string.IsNullOrWhiteSpace(config.ProxyServer))
                 WriteLogLine(StringTable.GetText242() + config.ProxyServer);
-            List<DeviceDto> devices = config.Devices.Where(DeviceFilters.Instance.IsDeviceEnabled).ToList();
+            List<DeviceDto> devices = config.Devices.Where(DeviceFilters.Instance.IsManaged).ToList();
             if (devices.Count == 0)
                 WriteLogLine(StringTable.GetText243());
             context.oidQueriesByKey = null;
@@ -144,11 +144,11 @@ namespace DeviceSync
                     WriteLogLine(StringTable.GetText250() + File.GetLastWriteTime(OidCachePath).ToString(StringTable.GetText251()) + StringTable.GetText31() + context.oidQueriesByKey.Count + StringTable.GetText252());
                 else
                     WriteLogLine(StringTable.GetText253());
-                // Devices the cached query list does not cover are logged by key; they are still
-                // polled below with whatever the cache provides.
+                // Devices the cached query list does not cover are logged by model and address; they
+                // are still polled below with whatever the cache provides.
                 List<DeviceDto> uncovered = devices.Where(context.NeedsEnrichment).ToList();
                 if (context.oidQueriesByKey != null && uncovered.Count > 0)
-                    WriteLogLine(StringTable.GetText254() + string.Join(StringTable.GetText48(), uncovered.Select(DeviceFilters.Instance.BuildDeviceKey)));
+                    WriteLogLine(StringTable.GetText254() + string.Join(StringTable.GetText48(), uncovered.Select(DeviceFilters.Instance.DescribeDevice)));
             }
             WriteLogLine(StringTable.GetText255() + devices.Count + StringTable.GetText256());
             // Results from the previous run are dropped so the upload carries only values read in
@@ -207,7 +207,7 @@ namespace DeviceSync
                 catch { }
             }
             payload.DiscoveryRanges = ranges;
-            List<DeviceDto> matchedDevices = config.Devices.Where(DeviceFilters.Instance.IsNotHidden).ToList();
+            List<DeviceDto> matchedDevices = config.Devices.Where(DeviceFilters.Instance.IsUnknownToServer).ToList();
             if (matchedDevices.Count > 0)
             {
                 payload.NewDevices = matchedDevices;
@@ -237,7 +237,7 @@ namespace DeviceSync
                 device.ServerKnown = true;
             foreach (DeviceDto device in matchedDevices)
                 device.ServerKnown = true;
-            ClearMatchingNames(mismatches);
+            ClearSentManagedChanges(mismatches);
             SaveConfig(config);
             // Server statuses are applied only when the response holds a JSON array. Entries
             // without an address or with no matching polled device are skipped. Each field is
@@ -248,7 +248,7 @@ namespace DeviceSync
                 int updated = 0;
                 foreach (JsonElement item in statuses.Value.EnumerateArray())
                 {
-                    var matcher = new DeviceNameMatcher();
+                    var matcher = new DeviceIpMatcher();
                     matcher.targetAddress = item.TryGetProperty(StringTable.GetText27(), out JsonElement ip) ? ip.GetString() : null;
                     if (matcher.targetAddress == null) continue;
                     DeviceDto device = devices.FirstOrDefault(matcher.MatchesAddress);

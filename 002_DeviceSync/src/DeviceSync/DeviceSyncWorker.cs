@@ -161,7 +161,7 @@ public partial class DeviceSyncWorker : BackgroundService
         return tail.Length > maxChars ? tail[^maxChars..] : tail;
     }
 
-    private void ApplyDeviceStatuses(ServiceConfig config, JsonElement root)
+    private void ApplyManagedFlags(ServiceConfig config, JsonElement root)
     {
         if (!root.TryGetProperty(StringTable.GetText25(), out var devices) || devices.ValueKind != JsonValueKind.Array)
             return;
@@ -187,9 +187,9 @@ public partial class DeviceSyncWorker : BackgroundService
                 ? serialProp.GetString()
                 : null;
 
-            // Matching by serial is tried first, and only for values that pass IsUsableHostname;
+            // Matching by serial is tried first, and only for values that pass IsUsableSerial;
             // the address is the fallback.
-            var dev = IsUsableHostname(matcher.targetSerial)
+            var dev = IsUsableSerial(matcher.targetSerial)
                 ? config.Devices.FirstOrDefault(matcher.MatchesSerial)
                 : null;
             if (dev == null && !string.IsNullOrEmpty(matcher.targetAddress))
@@ -213,16 +213,16 @@ public partial class DeviceSyncWorker : BackgroundService
     }
 
     /// <summary>
-    /// Only devices with serial text are included; the returned pairs are what ClearMatchingNames
-    /// later compares against.
+    /// Only devices with a pending managed change are included; the returned pairs are what
+    /// ClearSentManagedChanges later compares against.
     /// </summary>
     internal static List<KeyValuePair<DeviceDto, string>> BuildSyncBatch(ServiceConfig config, SyncPayload payload)
     {
         var sent = config.Devices
-            .Where(DeviceFilters.Instance.HasSerialText)
-            .Select(DeviceFilters.Instance.PairDeviceWithSerial)
+            .Where(DeviceFilters.Instance.HasPendingManagedChange)
+            .Select(DeviceFilters.Instance.PairWithChangedAt)
             .ToList();
-        payload.ManagedChanges = sent.Select(DeviceFilters.Instance.ToSyncDeviceEntry).ToList();
+        payload.ManagedChanges = sent.Select(DeviceFilters.Instance.ToManagedChange).ToList();
         return sent;
     }
 
@@ -230,7 +230,7 @@ public partial class DeviceSyncWorker : BackgroundService
     /// Clears the pending marker only where it still equals the value that was sent, so a change
     /// made after the batch was built remains pending.
     /// </summary>
-    internal static void ClearMatchingNames(List<KeyValuePair<DeviceDto, string>> sent)
+    internal static void ClearSentManagedChanges(List<KeyValuePair<DeviceDto, string>> sent)
     {
         foreach (var entry in sent)
         {
@@ -239,7 +239,7 @@ public partial class DeviceSyncWorker : BackgroundService
         }
     }
 
-    private static bool IsUsableHostname(string? value)
+    private static bool IsUsableSerial(string? value)
     {
         return !string.IsNullOrWhiteSpace(value)
             && !value.StartsWith(StringTable.GetText34(), StringComparison.OrdinalIgnoreCase)

@@ -18,7 +18,7 @@ namespace DeviceSync
     {
         private async Task ProcessConfigAsync2(ServiceConfig config, System.Text.Json.JsonElement root)
         {
-            ApplyDeviceStatuses(config, root);
+            ApplyManagedFlags(config, root);
 
             // Periodic IP range rescan — adds new devices, POSTs newly-found to cloud
             if (root.TryGetProperty(Localization.StringTable.GetText338(), out var discEl) && discEl.GetBoolean()
