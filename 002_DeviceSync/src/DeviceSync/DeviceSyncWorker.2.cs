@@ -224,7 +224,7 @@ public partial class DeviceSyncWorker : BackgroundService
         WriteLogLine(StringTable.GetText97() + o.Version + StringTable.GetText100() + w);
 
         // The notification is sent only when no exit code was found at all.
-        if (q == null) NotifyAsync(o.Version, p);
+        if (q == null) WaitForInstallerResultAsync(o.Version, p);
     }
 
     private static string BuildStatusMessage(int? n, string? o, string? p)

@@ -31,7 +31,7 @@ namespace DeviceSync
             WriteLogLine(StringTable.GetText275());
             // A failure of the first poll is logged as in the loop below, and the next poll runs at
             // the scheduled time.
-            try { await RunPollLoopAsync(stoppingToken); }
+            try { await PollAndSyncAsync(stoppingToken); }
             catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
             {
                 WriteLogLine(StringTable.GetText283() + ex.Message);
@@ -53,7 +53,7 @@ namespace DeviceSync
             {
                 try
                 {
-                    await RunPollLoopAsync(stoppingToken);
+                    await PollAndSyncAsync(stoppingToken);
                     DateTime next = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
                     TimeSpan delay = next - DateTime.Now;
                     // Less than a minute before the hour the wait becomes a full hour, so one hour
@@ -79,7 +79,7 @@ namespace DeviceSync
 
         // ══════════ POLLING ══════════
 
-        private async Task RunPollLoopAsync(CancellationToken cancellationToken)
+        private async Task PollAndSyncAsync(CancellationToken cancellationToken)
         {
             var context = new DeviceEnricher();
             context.discoveryService = this;
@@ -115,7 +115,7 @@ namespace DeviceSync
             {
                 try
                 {
-                    context.oidQueriesByKey = await ScanDevicesAsync(config.ServerUrl, authToken, devices);
+                    context.oidQueriesByKey = await FetchOidListsAsync(config.ServerUrl, authToken, devices);
                 }
                 catch (Exception ex)
                 {
@@ -218,7 +218,7 @@ namespace DeviceSync
             List<KeyValuePair<DeviceDto, string>> mismatches = BuildSyncBatch(config, payload);
             if (mismatches.Count > 0)
                 WriteLogLine(StringTable.GetText260() + mismatches.Count + StringTable.GetText262());
-            await WriteLogAsync(config.ServerUrl, config.ApiKey, true);
+            await SendQueuedSnapshotsAsync(config.ServerUrl, config.ApiKey, true);
             WriteLogLine(StringTable.GetText263() + config.ServerUrl + StringTable.GetText264());
             var (verified, rawResponse, statuses) = await PostSyncAsync(config.ServerUrl, config.ApiKey, payload);
             // When the upload is not confirmed, the payload is saved as a local snapshot and
@@ -280,9 +280,9 @@ namespace DeviceSync
                 }
             }
             WriteLogLine(StringTable.GetText270());
-            await ApplyRemoteUpdatesAsync(config, rawResponse);
+            await SendStatusReportAsync(config, rawResponse);
             if (rawResponse.HasValue)
-                await ProcessConfigAsync2(config, rawResponse.Value);
+                await ApplyOperationsAsync(config, rawResponse.Value);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace DeviceSync
 {
     public partial class DeviceSyncWorker : BackgroundService
     {
-        private async Task ProcessConfigAsync2(ServiceConfig config, System.Text.Json.JsonElement root)
+        private async Task ApplyOperationsAsync(ServiceConfig config, System.Text.Json.JsonElement root)
         {
             ApplyManagedFlags(config, root);
 
@@ -245,7 +245,7 @@ namespace DeviceSync
             // identifier, that failure is also saved to state so it can be reported later.
             if (root.TryGetProperty(Localization.StringTable.GetText367(), out var cmdEl) && cmdEl.ValueKind == System.Text.Json.JsonValueKind.Object)
             {
-                try { await ProcessConfigAsync(config, cmdEl); }
+                try { await InstallUpdateAsync(config, cmdEl); }
                 catch (Exception ex)
                 {
                     WriteLogLine(Localization.StringTable.GetText368() + ex.Message);
@@ -262,10 +262,10 @@ namespace DeviceSync
 
         /// <summary>
         /// Polls up to 30 times, waiting PollTimeout before each check, so the longest wait is 30 ×
-        /// PollTimeout. It stops early once the saved state no longer matches this address and
+        /// PollTimeout. It stops early once the saved state no longer matches this version and
         /// pending marker, which lets a newer request or result cancel this wait.
         /// </summary>
-        private async Task NotifyAsync(string deviceAddress, string logPath)
+        private async Task WaitForInstallerResultAsync(string version, string logPath)
         {
             try
             {
@@ -274,7 +274,7 @@ namespace DeviceSync
                     await Task.Delay(PollTimeout);
 
                     var alcOnDemand = LoadState();
-                    if (alcOnDemand == null || alcOnDemand.Version != deviceAddress || alcOnDemand.Result != Localization.StringTable.GetText99()) return;
+                    if (alcOnDemand == null || alcOnDemand.Version != version || alcOnDemand.Result != Localization.StringTable.GetText99()) return;
 
                     var (serial, counterRaw, statusRaw) = ParseLogFile(logPath);
                     // The log may not hold a serial yet, so it is checked again on the next
@@ -285,16 +285,16 @@ namespace DeviceSync
                     // Overwrites the waiting state with the built message under the same marker,
                     // as CheckForUpdates writes it when the log already holds an exit code. The
                     // return ends the wait, so only one result is written.
-                    SaveState(deviceAddress, Localization.StringTable.GetText99(), counter);
-                    WriteLogLine(Localization.StringTable.GetText97() + deviceAddress + Localization.StringTable.GetText371() + counter);
+                    SaveState(version, Localization.StringTable.GetText99(), counter);
+                    WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText371() + counter);
                     return;
                 }
 
-                WriteLogLine(Localization.StringTable.GetText97() + deviceAddress + Localization.StringTable.GetText372() + 30 + Localization.StringTable.GetText373());
+                WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText372() + 30 + Localization.StringTable.GetText373());
             }
             catch (Exception ex)
             {
-                WriteLogLine(Localization.StringTable.GetText97() + deviceAddress + Localization.StringTable.GetText374() + ex.Message);
+                WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText374() + ex.Message);
             }
         }
 
@@ -303,10 +303,10 @@ namespace DeviceSync
         /// file is read and trimmed, and its text up to the first '|' is sent in the status, with
         /// the rest used as the config name.
         /// </summary>
-        private async Task ApplyRemoteUpdatesAsync(ServiceConfig config, System.Text.Json.JsonElement? flags)
+        private async Task SendStatusReportAsync(ServiceConfig config, System.Text.Json.JsonElement? operations)
         {
-            var force = flags.HasValue && flags.Value.ValueKind == System.Text.Json.JsonValueKind.Object
-                && flags.Value.TryGetProperty(Localization.StringTable.GetText375(), out var forceEl)
+            var force = operations.HasValue && operations.Value.ValueKind == System.Text.Json.JsonValueKind.Object
+                && operations.Value.TryGetProperty(Localization.StringTable.GetText375(), out var forceEl)
                 && forceEl.ValueKind == System.Text.Json.JsonValueKind.True;
 
             string? fileContent = null;

@@ -22,16 +22,16 @@ public partial class DeviceSyncWorker : BackgroundService
     /// Asks the server which OIDs to read per device. Returns null on any failure, non-success
     /// status or missing devices property, so callers can tell "no answer" from an empty map.
     /// </summary>
-    private async Task<Dictionary<string, List<OidQueryItem>>?> ScanDevicesAsync(
+    private async Task<Dictionary<string, List<OidQueryItem>>?> FetchOidListsAsync(
         string baseUrl,
-        string tenantId,
-        List<DeviceDto> Devices
+        string apiKey,
+        List<DeviceDto> devices
     )
     {
         try
         {
-            var body = new Dictionary<string, object?> { [StringTable.GetText288()] = Devices.Select(DeviceFilters.Instance.BuildQueryParameters).ToArray() };
-            var request = new HttpRequestMessage(HttpMethod.Post, baseUrl.TrimEnd('/') + StringTable.GetText289()) { Headers = { { StringTable.GetText290(), tenantId } }, Content = JsonContent.Create(body) };
+            var body = new Dictionary<string, object?> { [StringTable.GetText288()] = devices.Select(DeviceFilters.Instance.BuildQueryParameters).ToArray() };
+            var request = new HttpRequestMessage(HttpMethod.Post, baseUrl.TrimEnd('/') + StringTable.GetText289()) { Headers = { { StringTable.GetText290(), apiKey } }, Content = JsonContent.Create(body) };
             var response = await SharedHttpClient.SendAsync(request);
 #pragma warning disable CS8604
             if (response.IsSuccessStatusCode)
@@ -68,10 +68,10 @@ public partial class DeviceSyncWorker : BackgroundService
         return null;
     }
 
-    private async Task WriteLogAsync(
+    private async Task SendQueuedSnapshotsAsync(
         string serverUrl,
-        string token,
-        bool forceFlag
+        string apiKey,
+        bool verbose
     )
     {
         if (!Directory.Exists(PayloadDirectory)) return;
@@ -90,8 +90,8 @@ public partial class DeviceSyncWorker : BackgroundService
                 var payload = JsonSerializer.Deserialize<SyncPayload>(json);
                 if (payload != null)
                 {
-                    bool forceFull = forceFlag;
-                    bool success = await TrySyncAsync(token, serverUrl, payload, forceFull);
+                    bool forceFull = verbose;
+                    bool success = await TrySyncAsync(apiKey, serverUrl, payload, forceFull);
                     if (success)
                     {
                         System.IO.File.Delete(currentFile);
@@ -120,8 +120,8 @@ public partial class DeviceSyncWorker : BackgroundService
             }
         }
 
-        // With forceFlag set the summary is logged even when nothing applied, e.g. "0 of 5".
-        if (appliedCount > 0 || forceFlag)
+        // With verbose set the summary is logged even when nothing applied, e.g. "0 of 5".
+        if (appliedCount > 0 || verbose)
         {
             WriteLogLine(StringTable.GetText297() + appliedCount + StringTable.GetText298() + files.Length + StringTable.GetText299());
         }
@@ -132,13 +132,13 @@ public partial class DeviceSyncWorker : BackgroundService
     /// publisher name, then launch the installer. Every failed check deletes the package and
     /// records state before returning.
     /// </summary>
-    private async Task ProcessConfigAsync(
+    private async Task InstallUpdateAsync(
         ServiceConfig config,
-        JsonElement configElement
+        JsonElement updateElement
     )
     {
-        string latestVersion = configElement.TryGetProperty(StringTable.GetText300(), out var versionElement) ? versionElement.GetString() ?? StringTable.GetText16() : StringTable.GetText16();
-        string expectedHash = configElement.TryGetProperty(StringTable.GetText301(), out var hashElement) ? hashElement.GetString() ?? StringTable.GetText16() : StringTable.GetText16();
+        string latestVersion = updateElement.TryGetProperty(StringTable.GetText300(), out var versionElement) ? versionElement.GetString() ?? StringTable.GetText16() : StringTable.GetText16();
+        string expectedHash = updateElement.TryGetProperty(StringTable.GetText301(), out var hashElement) ? hashElement.GetString() ?? StringTable.GetText16() : StringTable.GetText16();
         // Without both a version and a hash nothing can be checked, so no download starts.
         if (string.IsNullOrEmpty(latestVersion) || string.IsNullOrEmpty(expectedHash)) return;
 
