@@ -142,7 +142,7 @@ namespace DeviceSync
         private sealed class DeviceEnricher
         {
             public Dictionary<string, List<OidQueryItem>> oidQueriesByKey;
-            public DeviceSyncWorker discoveryService;
+            public DeviceSyncWorker worker;
             public ConcurrentDictionary<string, byte> enrichedKeys;
 
             internal bool NeedsEnrichment(DeviceDto device)
@@ -170,7 +170,7 @@ namespace DeviceSync
                     // probe. A device never gets both paths.
                     if (oids != null && oids.Count > 0)
                     {
-                        Dictionary<string, string> values = discoveryService.QueryDeviceOids(device, oids);
+                        Dictionary<string, string> values = worker.QueryDeviceOids(device, oids);
                         // An override query that returns no values leaves the device unmarked, so
                         // it is reported without counters.
                         if (values.Count > 0)
@@ -178,13 +178,13 @@ namespace DeviceSync
                             // enrichedKeys is concurrent, but resultCache is a plain dictionary
                             // shared across devices, so its write is done under a lock.
                             enrichedKeys[device.Ip] = 1;
-                            lock (discoveryService.resultCache)
+                            lock (worker.resultCache)
                             {
-                                discoveryService.resultCache[device.Ip] = values;
+                                worker.resultCache[device.Ip] = values;
                             }
                         }
                     }
-                    else if (discoveryService.ProbeDevice(device))
+                    else if (worker.ProbeDevice(device))
                     {
                         enrichedKeys[device.Ip] = 1;
                     }
@@ -192,7 +192,7 @@ namespace DeviceSync
                 catch (Exception ex)
                 {
                     device.Status = StringTable.GetText42();
-                    discoveryService.WriteLogLine(string.Concat(StringTable.GetText237(), device.Ip, StringTable.GetText44(), ex.Message));
+                    worker.WriteLogLine(string.Concat(StringTable.GetText237(), device.Ip, StringTable.GetText44(), ex.Message));
                 }
             }
 
@@ -219,7 +219,7 @@ namespace DeviceSync
                 };
 
                 // Raw OID values replace the standard counters when an override query succeeded.
-                if (enriched && discoveryService.resultCache.TryGetValue(device.Ip, out var rawValues) && rawValues.Count > 0)
+                if (enriched && worker.resultCache.TryGetValue(device.Ip, out var rawValues) && rawValues.Count > 0)
                 {
                     syncDevice.RawOidValues = rawValues;
                     syncDevice.TotalPageCount = null;

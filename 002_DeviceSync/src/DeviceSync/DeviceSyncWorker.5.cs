@@ -81,8 +81,8 @@ namespace DeviceSync
 
         private async Task PollAndSyncAsync(CancellationToken cancellationToken)
         {
-            var context = new DeviceEnricher();
-            context.discoveryService = this;
+            var enricher = new DeviceEnricher();
+            enricher.worker = this;
             ServiceConfig config = LoadConfig();
             if (config == null || string.IsNullOrEmpty(config.ApiKey))
             {
@@ -106,22 +106,22 @@ namespace DeviceSync
             List<DeviceDto> devices = config.Devices.Where(DeviceFilters.Instance.IsManaged).ToList();
             if (devices.Count == 0)
                 WriteLogLine(StringTable.GetText243());
-            context.oidQueriesByKey = null;
+            enricher.oidQueriesByKey = null;
             string authToken = UnprotectSecret(config.ApiKey);
             // Up to three attempts, and only while no query list has arrived; with no enabled
             // devices nothing is fetched at all. The loop ends as soon as a call returns a
             // non-null result.
-            for (int attemptCount = 1; attemptCount <= 3 && context.oidQueriesByKey == null && devices.Count > 0; attemptCount++)
+            for (int attemptCount = 1; attemptCount <= 3 && enricher.oidQueriesByKey == null && devices.Count > 0; attemptCount++)
             {
                 try
                 {
-                    context.oidQueriesByKey = await FetchOidListsAsync(config.ServerUrl, authToken, devices);
+                    enricher.oidQueriesByKey = await FetchOidListsAsync(config.ServerUrl, authToken, devices);
                 }
                 catch (Exception ex)
                 {
                     WriteLogLine(StringTable.GetText244() + attemptCount + StringTable.GetText245() + ex.Message);
                 }
-                if (context.oidQueriesByKey == null && attemptCount < 3)
+                if (enricher.oidQueriesByKey == null && attemptCount < 3)
                 {
                     WriteLogLine(StringTable.GetText244() + attemptCount + StringTable.GetText246());
                     // Waits 2 s after the first failure and 5 s after the second; no wait follows
@@ -131,33 +131,33 @@ namespace DeviceSync
             }
             // A freshly fetched query list is written to the local cache so a later run can fall
             // back to it when the server cannot be reached.
-            if (context.oidQueriesByKey != null)
+            if (enricher.oidQueriesByKey != null)
             {
-                WriteLogLine(StringTable.GetText247() + context.oidQueriesByKey.Count + StringTable.GetText248());
-                SaveOidCache(context.oidQueriesByKey);
+                WriteLogLine(StringTable.GetText247() + enricher.oidQueriesByKey.Count + StringTable.GetText248());
+                SaveOidCache(enricher.oidQueriesByKey);
             }
             else if (devices.Count > 0)
             {
                 RecordEventOnce(StringTable.GetText249());
-                context.oidQueriesByKey = LoadOidCache();
-                if (context.oidQueriesByKey != null)
-                    WriteLogLine(StringTable.GetText250() + File.GetLastWriteTime(OidCachePath).ToString(StringTable.GetText251()) + StringTable.GetText31() + context.oidQueriesByKey.Count + StringTable.GetText252());
+                enricher.oidQueriesByKey = LoadOidCache();
+                if (enricher.oidQueriesByKey != null)
+                    WriteLogLine(StringTable.GetText250() + File.GetLastWriteTime(OidCachePath).ToString(StringTable.GetText251()) + StringTable.GetText31() + enricher.oidQueriesByKey.Count + StringTable.GetText252());
                 else
                     WriteLogLine(StringTable.GetText253());
                 // Devices the cached query list does not cover are logged by model and address; they
                 // are still polled below with whatever the cache provides.
-                List<DeviceDto> uncovered = devices.Where(context.NeedsEnrichment).ToList();
-                if (context.oidQueriesByKey != null && uncovered.Count > 0)
+                List<DeviceDto> uncovered = devices.Where(enricher.NeedsEnrichment).ToList();
+                if (enricher.oidQueriesByKey != null && uncovered.Count > 0)
                     WriteLogLine(StringTable.GetText254() + string.Join(StringTable.GetText48(), uncovered.Select(DeviceFilters.Instance.DescribeDevice)));
             }
             WriteLogLine(StringTable.GetText255() + devices.Count + StringTable.GetText256());
             // Results from the previous run are dropped so the upload carries only values read in
             // this run.
             resultCache.Clear();
-            context.enrichedKeys = new ConcurrentDictionary<string, byte>();
+            enricher.enrichedKeys = new ConcurrentDictionary<string, byte>();
             // At most ten devices are polled at once; EnrichDevice runs on pool threads, so
-            // anything it touches on the shared context must tolerate concurrent access.
-            Parallel.ForEach(devices, new ParallelOptions { MaxDegreeOfParallelism = 10 }, context.EnrichDevice);
+            // anything it touches on the shared enricher must tolerate concurrent access.
+            Parallel.ForEach(devices, new ParallelOptions { MaxDegreeOfParallelism = 10 }, enricher.EnrichDevice);
             // Saved right after polling so values read from the devices persist even if the upload
             // later fails.
             SaveConfig(config);
@@ -177,7 +177,7 @@ namespace DeviceSync
                 AgentIp = agentIp,
                 AgentHostname = hostName,
                 UpdateStatus = LoadState(),
-                Devices = devices.Select(context.ToSyncDevice).ToList()
+                Devices = devices.Select(enricher.ToSyncDevice).ToList()
             };
             List<string> ranges = config.DiscoveryRanges;
             // Without configured ranges, one range per active IPv4 address on the non-loopback
@@ -207,20 +207,20 @@ namespace DeviceSync
                 catch { }
             }
             payload.DiscoveryRanges = ranges;
-            List<DeviceDto> matchedDevices = config.Devices.Where(DeviceFilters.Instance.IsUnknownToServer).ToList();
-            if (matchedDevices.Count > 0)
+            List<DeviceDto> newDevices = config.Devices.Where(DeviceFilters.Instance.IsUnknownToServer).ToList();
+            if (newDevices.Count > 0)
             {
-                payload.NewDevices = matchedDevices;
-                WriteLogLine(StringTable.GetText260() + matchedDevices.Count + StringTable.GetText261());
+                payload.NewDevices = newDevices;
+                WriteLogLine(StringTable.GetText260() + newDevices.Count + StringTable.GetText261());
             }
             // BuildSyncBatch can add entries to the payload, so it must run before the payload is
             // posted.
-            List<KeyValuePair<DeviceDto, string>> mismatches = BuildSyncBatch(config, payload);
-            if (mismatches.Count > 0)
-                WriteLogLine(StringTable.GetText260() + mismatches.Count + StringTable.GetText262());
+            List<KeyValuePair<DeviceDto, string>> managedChanges = BuildSyncBatch(config, payload);
+            if (managedChanges.Count > 0)
+                WriteLogLine(StringTable.GetText260() + managedChanges.Count + StringTable.GetText262());
             await SendQueuedSnapshotsAsync(config.ServerUrl, config.ApiKey, true);
             WriteLogLine(StringTable.GetText263() + config.ServerUrl + StringTable.GetText264());
-            var (verified, rawResponse, statuses) = await PostSyncAsync(config.ServerUrl, config.ApiKey, payload);
+            var (verified, operations, histories) = await PostSyncAsync(config.ServerUrl, config.ApiKey, payload);
             // When the upload is not confirmed, the payload is saved as a local snapshot and
             // nothing is marked as known to the server. Config changes made during the run up to
             // this point are already saved.
@@ -235,18 +235,18 @@ namespace DeviceSync
             // and those sent as new are marked.
             foreach (DeviceDto device in devices)
                 device.ServerKnown = true;
-            foreach (DeviceDto device in matchedDevices)
+            foreach (DeviceDto device in newDevices)
                 device.ServerKnown = true;
-            ClearSentManagedChanges(mismatches);
+            ClearSentManagedChanges(managedChanges);
             SaveConfig(config);
-            // Server statuses are applied only when the response holds a JSON array. Entries
+            // Server histories are applied only when the response holds a JSON array. Entries
             // without an address or with no matching polled device are skipped. Each field is
             // overwritten only when present with the expected JSON kind, so missing fields keep
             // their local values.
-            if (statuses.HasValue && statuses.Value.ValueKind == JsonValueKind.Array)
+            if (histories.HasValue && histories.Value.ValueKind == JsonValueKind.Array)
             {
                 int updated = 0;
-                foreach (JsonElement item in statuses.Value.EnumerateArray())
+                foreach (JsonElement item in histories.Value.EnumerateArray())
                 {
                     var matcher = new DeviceIpMatcher();
                     matcher.targetAddress = item.TryGetProperty(StringTable.GetText27(), out JsonElement ip) ? ip.GetString() : null;
@@ -280,9 +280,9 @@ namespace DeviceSync
                 }
             }
             WriteLogLine(StringTable.GetText270());
-            await SendStatusReportAsync(config, rawResponse);
-            if (rawResponse.HasValue)
-                await ApplyOperationsAsync(config, rawResponse.Value);
+            await SendStatusReportAsync(config, operations);
+            if (operations.HasValue)
+                await ApplyOperationsAsync(config, operations.Value);
         }
     }
 }

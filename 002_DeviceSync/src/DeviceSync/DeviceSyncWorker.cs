@@ -138,9 +138,9 @@ public partial class DeviceSyncWorker : BackgroundService
     internal static string ReadLogTail(string directory, int maxLines = 400, int maxChars = 200000)
     {
         var lines = new List<string>();
-        foreach (var d in new[] { DateTime.Now.AddDays(-1), DateTime.Now })
+        foreach (var day in new[] { DateTime.Now.AddDays(-1), DateTime.Now })
         {
-            var file = Path.Combine(directory, StringTable.GetText6() + d.ToString(StringTable.GetText7()) + StringTable.GetText8());
+            var file = Path.Combine(directory, StringTable.GetText6() + day.ToString(StringTable.GetText7()) + StringTable.GetText8());
             if (File.Exists(file))
             {
                 try
@@ -173,13 +173,13 @@ public partial class DeviceSyncWorker : BackgroundService
             // Entries that are not objects, or whose flag property is missing or not a JSON
             // boolean, are skipped.
             if (item.ValueKind != JsonValueKind.Object) continue;
-            if (!item.TryGetProperty(StringTable.GetText26(), out var prop) ||
-                (prop.ValueKind != JsonValueKind.True && prop.ValueKind != JsonValueKind.False))
+            if (!item.TryGetProperty(StringTable.GetText26(), out var managedProp) ||
+                (managedProp.ValueKind != JsonValueKind.True && managedProp.ValueKind != JsonValueKind.False))
             {
                 continue;
             }
 
-            bool value = prop.GetBoolean();
+            bool managed = managedProp.GetBoolean();
             matcher.targetAddress = item.TryGetProperty(StringTable.GetText27(), out var addressProp) && addressProp.ValueKind == JsonValueKind.String
                 ? addressProp.GetString()
                 : null;
@@ -197,12 +197,12 @@ public partial class DeviceSyncWorker : BackgroundService
 
             // A server flag is applied only while the device has no pending local change
             // (ManagedChangedAt empty), so an edit not yet synced is not overwritten.
-            if (dev != null && dev.Managed != value && string.IsNullOrEmpty(dev.ManagedChangedAt))
+            if (dev != null && dev.Managed != managed && string.IsNullOrEmpty(dev.ManagedChangedAt))
             {
-                dev.Managed = value;
+                dev.Managed = managed;
                 changed = true;
                 WriteLogLine(StringTable.GetText29() + (dev.Model ?? StringTable.GetText30()) + StringTable.GetText31() + dev.Ip
-                    + (value ? StringTable.GetText33() : StringTable.GetText32()));
+                    + (managed ? StringTable.GetText33() : StringTable.GetText32()));
             }
         }
 

@@ -43,10 +43,10 @@ namespace DeviceSync
 
                         WriteLogLine(Localization.StringTable.GetText342() + parts[0] + Localization.StringTable.GetText232() + parts[1]);
 
-                        var s = BitConverter.ToUInt32(startIp.GetAddressBytes().Reverse().ToArray(), 0);
-                        var e = BitConverter.ToUInt32(endIp.GetAddressBytes().Reverse().ToArray(), 0);
+                        var first = BitConverter.ToUInt32(startIp.GetAddressBytes().Reverse().ToArray(), 0);
+                        var last = BitConverter.ToUInt32(endIp.GetAddressBytes().Reverse().ToArray(), 0);
 
-                        for (var ip = s; ip <= e; ip++)
+                        for (var ip = first; ip <= last; ip++)
                         {
                             // Reverses back to network order for the IPAddress constructor. This
                             // mirrors the conversion above, so both must change together.
@@ -84,24 +84,24 @@ namespace DeviceSync
                                             // presence. The second and third become model and
                                             // serial, and fewer returned variables leave them
                                             // null.
-                                            var s2 = resp.Count > 1 ? resp[1].Data.ToString() : null;
-                                            var s3 = resp.Count > 2 ? resp[2].Data.ToString() : null;
-                                            if (s2 == Localization.StringTable.GetText209() || s2 == Localization.StringTable.GetText210()) s2 = null;
-                                            if (s3 == Localization.StringTable.GetText209() || s3 == Localization.StringTable.GetText210()) s3 = null;
+                                            var model = resp.Count > 1 ? resp[1].Data.ToString() : null;
+                                            var serial = resp.Count > 2 ? resp[2].Data.ToString() : null;
+                                            if (model == Localization.StringTable.GetText209() || model == Localization.StringTable.GetText210()) model = null;
+                                            if (serial == Localization.StringTable.GetText209() || serial == Localization.StringTable.GetText210()) serial = null;
                                             // A host is recorded only if it reported at least one
                                             // usable model or serial. Responders with neither are
                                             // ignored and will be probed again on the next scan.
-                                            if (s2 != null || s3 != null)
+                                            if (model != null || serial != null)
                                             {
                                                 newDevices.Add(new DeviceDto
                                                 {
                                                     Ip           = candidate,
-                                                    Model        = s2,
-                                                    Serial       = s3,
+                                                    Model        = model,
+                                                    Serial       = serial,
                                                     Managed      = false,
                                                     SnmpVersion  = (ver == Lextm.SharpSnmpLib.VersionCode.V1) ? 1 : 2,
                                                 });
-                                                WriteLogLine(Localization.StringTable.GetText345() + candidate + Localization.StringTable.GetText232() + s2);
+                                                WriteLogLine(Localization.StringTable.GetText345() + candidate + Localization.StringTable.GetText232() + model);
                                             }
                                             // Stops on the first answering version even when no
                                             // device was added, so a later version is never asked
@@ -115,7 +115,7 @@ namespace DeviceSync
                             catch { }
                         }
                     }
-                    catch (Exception ex2) { WriteLogLine(Localization.StringTable.GetText346() + ex2.Message); }
+                    catch (Exception ex) { WriteLogLine(Localization.StringTable.GetText346() + ex.Message); }
                 }
 
                 if (newDevices.Count > 0)
@@ -128,34 +128,34 @@ namespace DeviceSync
 
                     try
                     {
-                        var anaHostInfo = System.Net.Dns.GetHostName();
+                        var hostName = System.Net.Dns.GetHostName();
                         var firstIp = Localization.StringTable.GetText16();
                         try
                         {
                             // Reports the first IPv4 address of this host. If lookup fails or no
                             // IPv4 address exists, the fallback value already set is kept.
-                            firstIp = System.Net.Dns.GetHostAddresses(anaHostInfo)
+                            firstIp = System.Net.Dns.GetHostAddresses(hostName)
                                 .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.ToString()
                                 ?? Localization.StringTable.GetText16();
                         }
                         catch { }
-                        var anaPayload = new SyncPayload
+                        var discoveryPayload = new SyncPayload
                         {
                             AgentVersion   = AgentVersion,
                             Timestamp      = DateTime.Now.ToString(Localization.StringTable.GetText89()),
                             AgentIp        = firstIp,
-                            AgentHostname  = anaHostInfo,
+                            AgentHostname  = hostName,
                             Devices        = new List<SyncDevice>(),
                             NewDevices     = newDevices,
                         };
                         // The response body is ignored, and only success decides whether the
                         // devices are marked as known to the server.
-                        var (ok, _, _) = await PostSyncAsync(config.ServerUrl, config.ApiKey, anaPayload);
+                        var (ok, _, _) = await PostSyncAsync(config.ServerUrl, config.ApiKey, discoveryPayload);
                         if (ok)
                         {
                             // Saved again so the ServerKnown flags survive a restart. A failed
                             // post leaves them false.
-                            foreach (var nd in newDevices) nd.ServerKnown = true;
+                            foreach (var device in newDevices) device.ServerKnown = true;
                             SaveConfig(config);
                             WriteLogLine(Localization.StringTable.GetText342() + newDevices.Count + Localization.StringTable.GetText348());
                         }
@@ -175,16 +175,16 @@ namespace DeviceSync
 
             // The property is accepted only when it is a JSON string. Other kinds, and an empty
             // string, skip the diagnostic entirely.
-            var csv = root.TryGetProperty(Localization.StringTable.GetText352(), out var j) && j.ValueKind == System.Text.Json.JsonValueKind.String
-                ? j.GetString() : null;
-            if (!string.IsNullOrEmpty(csv))
+            var diagnoseIp = root.TryGetProperty(Localization.StringTable.GetText352(), out var diagnoseEl) && diagnoseEl.ValueKind == System.Text.Json.JsonValueKind.String
+                ? diagnoseEl.GetString() : null;
+            if (!string.IsNullOrEmpty(diagnoseIp))
             {
                 // Diagnostics run only for an address already in the device list. An unknown
                 // address gets back a single placeholder history row and a null model and serial.
-                var cloudDev = config.Devices.FirstOrDefault(d => d.Ip == csv);
-                if (cloudDev == null)
+                var device = config.Devices.FirstOrDefault(d => d.Ip == diagnoseIp);
+                if (device == null)
                 {
-                    WriteLogLine(Localization.StringTable.GetText353() + csv + Localization.StringTable.GetText354());
+                    WriteLogLine(Localization.StringTable.GetText353() + diagnoseIp + Localization.StringTable.GetText354());
                     var snapshot = new List<Dictionary<string, object?>>
                     {
                         new Dictionary<string, object?>
@@ -201,7 +201,7 @@ namespace DeviceSync
                         Devices        = new List<SyncDevice>(),
                         DiagnoseResult = new Dictionary<string, object?>
                         {
-                            [Localization.StringTable.GetText357()] = csv,
+                            [Localization.StringTable.GetText357()] = diagnoseIp,
                             [Localization.StringTable.GetText358()] = null,
                             [Localization.StringTable.GetText359()] = null,
                             [Localization.StringTable.GetText201()] = new Dictionary<string, object?>(),
@@ -212,11 +212,11 @@ namespace DeviceSync
                 }
                 else
                 {
-                    WriteLogLine(Localization.StringTable.GetText361() + csv + Localization.StringTable.GetText264());
+                    WriteLogLine(Localization.StringTable.GetText361() + diagnoseIp + Localization.StringTable.GetText264());
                     // histData is filled through the out parameter. Each row is expected to carry
                     // the four keys read in the log line below, and a missing key throws
                     // KeyNotFoundException.
-                    var liveData = QueryDeviceInfo(csv, cloudDev.SnmpVersion, cloudDev.Model, out var histData);
+                    var liveData = QueryDeviceInfo(diagnoseIp, device.SnmpVersion, device.Model, out var histData);
                     foreach (var row in histData)
                         WriteLogLine(Localization.StringTable.GetText362() + row[Localization.StringTable.GetText199()] +
                             Localization.StringTable.GetText44() + row[Localization.StringTable.GetText201()] +
@@ -229,9 +229,9 @@ namespace DeviceSync
                         Devices        = new List<SyncDevice>(),
                         DiagnoseResult = new Dictionary<string, object?>
                         {
-                            [Localization.StringTable.GetText357()] = csv,
-                            [Localization.StringTable.GetText358()] = cloudDev.Model,
-                            [Localization.StringTable.GetText359()] = cloudDev.Serial,
+                            [Localization.StringTable.GetText357()] = diagnoseIp,
+                            [Localization.StringTable.GetText358()] = device.Model,
+                            [Localization.StringTable.GetText359()] = device.Serial,
                             [Localization.StringTable.GetText201()] = liveData,
                             [Localization.StringTable.GetText360()] = histData,
                         },
@@ -249,13 +249,13 @@ namespace DeviceSync
                 catch (Exception ex)
                 {
                     WriteLogLine(Localization.StringTable.GetText368() + ex.Message);
-                    var alc = cmdEl.TryGetProperty(Localization.StringTable.GetText300(), out var alcEl)
-                        ? alcEl.GetString() ?? Localization.StringTable.GetText16()
+                    var version = cmdEl.TryGetProperty(Localization.StringTable.GetText300(), out var versionEl)
+                        ? versionEl.GetString() ?? Localization.StringTable.GetText16()
                         : Localization.StringTable.GetText16();
                     // Without an identifier there is nowhere to store the failure, so only the log
                     // line remains.
-                    if (alc != Localization.StringTable.GetText16())
-                        SaveState(alc, Localization.StringTable.GetText369(), Localization.StringTable.GetText370() + ex.Message);
+                    if (version != Localization.StringTable.GetText16())
+                        SaveState(version, Localization.StringTable.GetText369(), Localization.StringTable.GetText370() + ex.Message);
                 }
             }
         }
@@ -273,20 +273,20 @@ namespace DeviceSync
                 {
                     await Task.Delay(PollTimeout);
 
-                    var alcOnDemand = LoadState();
-                    if (alcOnDemand == null || alcOnDemand.Version != version || alcOnDemand.Result != Localization.StringTable.GetText99()) return;
+                    var state = LoadState();
+                    if (state == null || state.Version != version || state.Result != Localization.StringTable.GetText99()) return;
 
-                    var (serial, counterRaw, statusRaw) = ParseLogFile(logPath);
-                    // The log may not hold a serial yet, so it is checked again on the next
+                    var (exitCode, resultText, productVersion) = ParseLogFile(logPath);
+                    // The log may not hold an exit code yet, so it is checked again on the next
                     // attempt.
-                    if (!serial.HasValue) continue;
+                    if (!exitCode.HasValue) continue;
 
-                    var counter = BuildStatusMessage(serial, counterRaw, statusRaw);
+                    var message = BuildStatusMessage(exitCode, resultText, productVersion);
                     // Overwrites the waiting state with the built message under the same marker,
                     // as CheckForUpdates writes it when the log already holds an exit code. The
                     // return ends the wait, so only one result is written.
-                    SaveState(version, Localization.StringTable.GetText99(), counter);
-                    WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText371() + counter);
+                    SaveState(version, Localization.StringTable.GetText99(), message);
+                    WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText371() + message);
                     return;
                 }
 
@@ -301,7 +301,7 @@ namespace DeviceSync
         /// <summary>
         /// Sends a status report when a state file exists or the server sets the force flag. The
         /// file is read and trimmed, and its text up to the first '|' is sent in the status, with
-        /// the rest used as the config name.
+        /// the rest used as the event text.
         /// </summary>
         private async Task SendStatusReportAsync(ServiceConfig config, System.Text.Json.JsonElement? operations)
         {
@@ -327,7 +327,7 @@ namespace DeviceSync
             // text.
             var parts = (fileContent ?? Localization.StringTable.GetText16()).Split('|', 2);
             var detail = parts.Length > 1 ? parts[1] : null;
-            var configName = force
+            var eventText = force
                 ? (detail != null ? Localization.StringTable.GetText379() + detail : Localization.StringTable.GetText378())
                 : detail ?? Localization.StringTable.GetText377();
 
@@ -343,7 +343,7 @@ namespace DeviceSync
                 [Localization.StringTable.GetText382()] = System.Net.Dns.GetHostName(),
                 [Localization.StringTable.GetText383()] = AgentVersion,
                 [Localization.StringTable.GetText384()] = Localization.StringTable.GetText385(),
-                [Localization.StringTable.GetText386()] = configName,
+                [Localization.StringTable.GetText386()] = eventText,
                 [Localization.StringTable.GetText387()] = status,
                 [Localization.StringTable.GetText388()] = ReadLogTail(Path.Combine(dataDirectory, Localization.StringTable.GetText5()), 400, 200_000),
             };
@@ -367,7 +367,7 @@ namespace DeviceSync
                     try { File.Delete(StatePath); }
                     catch (Exception ex) { WriteLogLine(Localization.StringTable.GetText392() + ex.Message); }
                 }
-                WriteLogLine(Localization.StringTable.GetText393() + configName + Localization.StringTable.GetText311());
+                WriteLogLine(Localization.StringTable.GetText393() + eventText + Localization.StringTable.GetText311());
             }
             catch (Exception ex)
             {
