@@ -90,8 +90,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 var payload = JsonSerializer.Deserialize<SyncPayload>(json);
                 if (payload != null)
                 {
-                    bool forceFull = verbose;
-                    bool success = await TrySyncAsync(apiKey, serverUrl, payload, forceFull);
+                    bool success = await TrySyncAsync(apiKey, serverUrl, payload, verbose);
                     if (success)
                     {
                         System.IO.File.Delete(currentFile);

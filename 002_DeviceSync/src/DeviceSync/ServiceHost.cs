@@ -16,8 +16,7 @@ namespace DeviceSync
             builder.Services.AddWindowsService(options => options.ServiceName = StringTable.GetText400());
             builder.Services.AddHostedService<DeviceSyncWorker>();
             // Run blocks until the host stops and cancels the worker.
-            IHost host = builder.Build();
-            host.Run();
+            builder.Build().Run();
         }
     }
 }
