@@ -223,7 +223,7 @@ public partial class DeviceSyncWorker : BackgroundService
         // The cache key holds the server and user but not the password. A changed password under
         // the same proxy and user keeps the old credentials until one of the other two changes.
         var key = proxyServer + StringTable.GetText18() + proxyUser;
-        if (SharedHttpClient != null && ClientKey == key)
+        if (SharedHttpClient != null && SharedHttpClientKey == key)
             return SharedHttpClient;
 
         // The previous client is disposed before it is replaced. A caller still holding the old
@@ -239,7 +239,7 @@ public partial class DeviceSyncWorker : BackgroundService
             handler.UseProxy = true;
         }
         SharedHttpClient = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
-        ClientKey = key;
+        SharedHttpClientKey = key;
         return SharedHttpClient;
     }
 

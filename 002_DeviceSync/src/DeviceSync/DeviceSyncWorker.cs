@@ -30,7 +30,7 @@ public partial class DeviceSyncWorker : BackgroundService
     }
     private static TimeSpan SyncInterval = TimeSpan.FromMinutes(5);
     private HttpClient? SharedHttpClient;
-    private string? ClientKey;
+    private string? SharedHttpClientKey;
     private Dictionary<string, Dictionary<string, string>> resultCache = new();
     private readonly object fileLock = new();
 
