@@ -7,10 +7,6 @@ namespace DeviceSync {
 /// plain UTF-8, so text that was decoded through Latin-1 does not turn back into the same bytes.
 /// </summary>
 internal sealed class LenientUtf8Encoding : Encoding {
-/// <summary>
-/// 6100e 等固件返回的 OctetString 常带终止 NUL 且 GBK 序列不符合 UTF-8 → DecoderFallbackException，
-/// 原逻辑在属性上抛出且无 try，被 Probe 吞掉后误判「非打印机」。
-/// </summary>
 internal static string DecodeTrimmed(byte[] bytes, int index, int count) {
 string text;
 try {
