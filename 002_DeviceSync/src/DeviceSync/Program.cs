@@ -81,7 +81,7 @@ public partial class DeviceSyncWorker : BackgroundService
         if (files.Length == 0) return;
         logger.LogInformation(StringTable.GetText295(), files.Length);
 
-        int appliedCount = 0;
+        int sentCount = 0;
         foreach (string currentFile in files)
         {
             try
@@ -94,7 +94,7 @@ public partial class DeviceSyncWorker : BackgroundService
                     if (success)
                     {
                         System.IO.File.Delete(currentFile);
-                        appliedCount++;
+                        sentCount++;
                     }
                     else
                     {
@@ -119,10 +119,10 @@ public partial class DeviceSyncWorker : BackgroundService
             }
         }
 
-        // With verbose set the summary is logged even when nothing applied, e.g. "0 of 5".
-        if (appliedCount > 0 || verbose)
+        // With verbose set the summary is logged even when nothing was sent, e.g. "0 of 5".
+        if (sentCount > 0 || verbose)
         {
-            WriteLogLine(StringTable.GetText297() + appliedCount + StringTable.GetText298() + files.Length + StringTable.GetText299());
+            WriteLogLine(StringTable.GetText297() + sentCount + StringTable.GetText298() + files.Length + StringTable.GetText299());
         }
     }
 
