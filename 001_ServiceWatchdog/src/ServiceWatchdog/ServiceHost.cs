@@ -18,8 +18,7 @@ namespace ServiceWatchdog
 			builder.Services.AddWindowsService(options => options.ServiceName = StringTable.GetWindowsServiceName());
 			builder.Services.AddHostedService<MonitorWorker>();
 			// Run blocks until the host stops and cancels the worker.
-			IHost host = builder.Build();
-			host.Run();
+			builder.Build().Run();
 		}
 	}
 }
