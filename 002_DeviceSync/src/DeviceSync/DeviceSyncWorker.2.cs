@@ -16,62 +16,62 @@ namespace DeviceSync;
 
 public partial class DeviceSyncWorker : BackgroundService
 {
-    private bool ProbeDevice(DeviceDto n)
+    private bool ProbeDevice(DeviceDto device)
     {
-        var et = new IPEndPoint(IPAddress.Parse(n.Ip), 161);
-        var eu = new OctetString(StringTable.GetText40());
+        var endpoint = new IPEndPoint(IPAddress.Parse(device.Ip), 161);
+        var community = new OctetString(StringTable.GetText40());
 
         // Version 0 means unknown: each version is tried with a 1-second single get and the first
         // that answers is stored, so later probes skip discovery.
-        if (n.SnmpVersion == 0)
+        if (device.SnmpVersion == 0)
         {
-            foreach (var v in SnmpVersions)
+            foreach (var version in SnmpVersions)
             {
                 try
                 {
-                    var w = Messenger.Get(v, et, eu, [new Variable(new ObjectIdentifier(StringTable.GetText41()))], 1000);
-                    if (w.Count > 0) { n.SnmpVersion = v == VersionCode.V1 ? 1 : 2; break; }
+                    var probe = Messenger.Get(version, endpoint, community, [new Variable(new ObjectIdentifier(StringTable.GetText41()))], 1000);
+                    if (probe.Count > 0) { device.SnmpVersion = version == VersionCode.V1 ? 1 : 2; break; }
                 }
                 catch { }
             }
 
-            if (n.SnmpVersion == 0)
+            if (device.SnmpVersion == 0)
             {
-                n.Status = StringTable.GetText42();
+                device.Status = StringTable.GetText42();
                 return false;
             }
         }
 
-        var ew = n.SnmpVersion == 1 ? VersionCode.V1 : VersionCode.V2;
-        var ey = false;
+        var snmpVersion = device.SnmpVersion == 1 ? VersionCode.V1 : VersionCode.V2;
+        var responded = false;
         // The counters are read afresh on each probe, so a value kept from the last one does not
         // skip a fallback below; a device that answers nothing gets its last values back.
-        var lastCounts = (n.PageCountTotal, n.PageCountBw, n.PageCountColor);
-        n.PageCountTotal = n.PageCountBw = n.PageCountColor = null;
+        var lastCounts = (device.PageCountTotal, device.PageCountBw, device.PageCountColor);
+        device.PageCountTotal = device.PageCountBw = device.PageCountColor = null;
 
         try
         {
-            var fa = Messenger.Get(ew, et, eu, [
+            var counterVars = Messenger.Get(snmpVersion, endpoint, community, [
                 new Variable(new ObjectIdentifier(StringTable.GetText73())),
                 new Variable(new ObjectIdentifier(StringTable.GetText74())),
                 new Variable(new ObjectIdentifier(StringTable.GetText75()))], 1500);
             // The total counter is accepted even when it is zero, while the black and colour
             // counters must be positive to count as found.
-            if (fa.Count >= 1 && long.TryParse(fa[0].Data.ToString(), out var fb))
+            if (counterVars.Count >= 1 && long.TryParse(counterVars[0].Data.ToString(), out var total))
             {
-                n.PageCountTotal = (int)fb;
-                ey = true;
+                device.PageCountTotal = (int)total;
+                responded = true;
             }
-            long fc = 0, fd = 0;
-            var fe = fa.Count >= 2 && long.TryParse(fa[1].Data.ToString(), out fc) && fc > 0;
-            var ff = fa.Count >= 3 && long.TryParse(fa[2].Data.ToString(), out fd) && fd > 0;
-            if (fe) n.PageCountBw = (int)fc;
-            if (ff) n.PageCountColor = (int)fd;
-            if (!fe || !ff)
+            long black = 0, color = 0;
+            var hasBlack = counterVars.Count >= 2 && long.TryParse(counterVars[1].Data.ToString(), out black) && black > 0;
+            var hasColor = counterVars.Count >= 3 && long.TryParse(counterVars[2].Data.ToString(), out color) && color > 0;
+            if (hasBlack) device.PageCountBw = (int)black;
+            if (hasColor) device.PageCountColor = (int)color;
+            if (!hasBlack || !hasColor)
             {
                 try
                 {
-                    var fg = Messenger.Get(ew, et, eu, [
+                    var pairVars = Messenger.Get(snmpVersion, endpoint, community, [
                         new Variable(new ObjectIdentifier(StringTable.GetText76())),
                         new Variable(new ObjectIdentifier(StringTable.GetText77())),
                         new Variable(new ObjectIdentifier(StringTable.GetText78())),
@@ -79,10 +79,10 @@ public partial class DeviceSyncWorker : BackgroundService
                     // When the primary counters were missing or zero, each total is rebuilt from a
                     // pair as first*2+second, e.g. 300 and 50 give 650; this fallback runs only
                     // for the counter that failed.
-                    if (!fe && fg.Count >= 2 && long.TryParse(fg[0].Data.ToString(), out var fh) && long.TryParse(fg[1].Data.ToString(), out var fi))
-                        n.PageCountBw = (int)(fh * 2 + fi);
-                    if (!ff && fg.Count >= 4 && long.TryParse(fg[2].Data.ToString(), out var fj) && long.TryParse(fg[3].Data.ToString(), out var fk))
-                        n.PageCountColor = (int)(fj * 2 + fk);
+                    if (!hasBlack && pairVars.Count >= 2 && long.TryParse(pairVars[0].Data.ToString(), out var blackFirst) && long.TryParse(pairVars[1].Data.ToString(), out var blackSecond))
+                        device.PageCountBw = (int)(blackFirst * 2 + blackSecond);
+                    if (!hasColor && pairVars.Count >= 4 && long.TryParse(pairVars[2].Data.ToString(), out var colorFirst) && long.TryParse(pairVars[3].Data.ToString(), out var colorSecond))
+                        device.PageCountColor = (int)(colorFirst * 2 + colorSecond);
                 }
                 catch { }
             }
@@ -90,17 +90,17 @@ public partial class DeviceSyncWorker : BackgroundService
         catch { }
 
         // The extra total counter candidates are tried in order and the first positive value wins.
-        if (!n.PageCountTotal.HasValue)
+        if (!device.PageCountTotal.HasValue)
         {
-            foreach (var fl in new[] { StringTable.GetText80(), StringTable.GetText81() })
+            foreach (var oid in new[] { StringTable.GetText80(), StringTable.GetText81() })
             {
                 try
                 {
-                    var fm = Messenger.Get(ew, et, eu, [new Variable(new ObjectIdentifier(fl))], 1500);
-                    if (fm.Count > 0 && long.TryParse(fm[0].Data.ToString(), out var fn) && fn > 0)
+                    var totalVars = Messenger.Get(snmpVersion, endpoint, community, [new Variable(new ObjectIdentifier(oid))], 1500);
+                    if (totalVars.Count > 0 && long.TryParse(totalVars[0].Data.ToString(), out var total) && total > 0)
                     {
-                        n.PageCountTotal = (int)fn;
-                        ey = true;
+                        device.PageCountTotal = (int)total;
+                        responded = true;
                         break;
                     }
                 }
@@ -110,64 +110,64 @@ public partial class DeviceSyncWorker : BackgroundService
 
         // The second colour-and-black pair is consulted only when black is still missing, and the
         // third only if the second gave no black either.
-        if (!n.PageCountBw.HasValue)
+        if (!device.PageCountBw.HasValue)
         {
             try
             {
-                var fo = Messenger.Get(ew, et, eu, [
+                var secondPairVars = Messenger.Get(snmpVersion, endpoint, community, [
                     new Variable(new ObjectIdentifier(StringTable.GetText82())),
                     new Variable(new ObjectIdentifier(StringTable.GetText83()))], 1500);
-                if (fo.Count >= 1 && long.TryParse(fo[0].Data.ToString(), out var fp) && fp > 0) n.PageCountBw = (int)fp;
-                if (fo.Count >= 2 && long.TryParse(fo[1].Data.ToString(), out var fq) && fq > 0) n.PageCountColor = (int)fq;
+                if (secondPairVars.Count >= 1 && long.TryParse(secondPairVars[0].Data.ToString(), out var black) && black > 0) device.PageCountBw = (int)black;
+                if (secondPairVars.Count >= 2 && long.TryParse(secondPairVars[1].Data.ToString(), out var color) && color > 0) device.PageCountColor = (int)color;
             }
             catch { }
 
-            if (!n.PageCountBw.HasValue)
+            if (!device.PageCountBw.HasValue)
             {
                 try
                 {
-                    var fr = Messenger.Get(ew, et, eu, [
+                    var thirdPairVars = Messenger.Get(snmpVersion, endpoint, community, [
                         new Variable(new ObjectIdentifier(StringTable.GetText84())),
                         new Variable(new ObjectIdentifier(StringTable.GetText85()))], 1500);
-                    if (fr.Count >= 1 && long.TryParse(fr[0].Data.ToString(), out var fs) && fs > 0) n.PageCountBw = (int)fs;
-                    if (fr.Count >= 2 && long.TryParse(fr[1].Data.ToString(), out var ft) && ft > 0) n.PageCountColor = (int)ft;
+                    if (thirdPairVars.Count >= 1 && long.TryParse(thirdPairVars[0].Data.ToString(), out var black) && black > 0) device.PageCountBw = (int)black;
+                    if (thirdPairVars.Count >= 2 && long.TryParse(thirdPairVars[1].Data.ToString(), out var color) && color > 0) device.PageCountColor = (int)color;
                 }
                 catch { }
             }
         }
 
-        // ey is passed before the status query, so only a device that has already answered gets
-        // the retries; a scan error is logged only in that case.
-        var er = ScanDevice(ew, et, eu, 1500, ey);
-        if (ey && er.Error != null) WriteLogLine(n.Ip + StringTable.GetText50() + er.Error);
-        if (er.Samples.Count > 0 || er.Status != null) ey = true;
-        n.TonerBlack = er.BlackPercent; n.TonerCyan = er.CyanPercent; n.TonerMagenta = er.MagentaPercent; n.TonerYellow = er.YellowPercent;
-        if (er.Status != null) n.WasteToner = er.Status;
+        // responded is passed before the status query, so only a device that has already answered
+        // gets the retries; a scan error is logged only in that case.
+        var report = ScanDevice(snmpVersion, endpoint, community, 1500, responded);
+        if (responded && report.Error != null) WriteLogLine(device.Ip + StringTable.GetText50() + report.Error);
+        if (report.Samples.Count > 0 || report.Status != null) responded = true;
+        device.TonerBlack = report.BlackPercent; device.TonerCyan = report.CyanPercent; device.TonerMagenta = report.MagentaPercent; device.TonerYellow = report.YellowPercent;
+        if (report.Status != null) device.WasteToner = report.Status;
 
         try
         {
-            var fx = Messenger.Get(ew, et, eu, [new Variable(new ObjectIdentifier(StringTable.GetText68()))], 1500);
-            if (fx.Count > 0 && int.TryParse(fx[0].Data.ToString(), out var fy))
+            var statusVars = Messenger.Get(snmpVersion, endpoint, community, [new Variable(new ObjectIdentifier(StringTable.GetText68()))], 1500);
+            if (statusVars.Count > 0 && int.TryParse(statusVars[0].Data.ToString(), out var statusCode))
             {
                 // Status values 3 and 4 share one label; unknown values fall back to the same
                 // label as an unreachable device.
-                n.Status = fy switch { 1 => StringTable.GetText69(), 3 or 4 => StringTable.GetText70(), 5 => StringTable.GetText71(), _ => StringTable.GetText42() };
-                ey = true;
+                device.Status = statusCode switch { 1 => StringTable.GetText69(), 3 or 4 => StringTable.GetText70(), 5 => StringTable.GetText71(), _ => StringTable.GetText42() };
+                responded = true;
             }
         }
         catch { }
 
         // A device that answered none of the queries is marked offline and its version reset to 0
         // so the next probe rediscovers it.
-        if (!ey)
+        if (!responded)
         {
-            n.Status = StringTable.GetText42();
-            n.SnmpVersion = 0;
-            (n.PageCountTotal, n.PageCountBw, n.PageCountColor) = lastCounts;
+            device.Status = StringTable.GetText42();
+            device.SnmpVersion = 0;
+            (device.PageCountTotal, device.PageCountBw, device.PageCountColor) = lastCounts;
             return false;
         }
 
-        if (n.Status == StringTable.GetText86()) n.Status = StringTable.GetText70();
+        if (device.Status == StringTable.GetText86()) device.Status = StringTable.GetText70();
         return true;
     }
 
