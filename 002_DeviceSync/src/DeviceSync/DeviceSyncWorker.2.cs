@@ -173,19 +173,19 @@ public partial class DeviceSyncWorker : BackgroundService
 
     private string GetStateFilePath() => Path.Combine(dataDirectory, StringTable.GetText87(), StringTable.GetText88());
 
-    private void SaveState(string n, string o, string p)
+    private void SaveState(string version, string result, string message)
     {
         try
         {
             Directory.CreateDirectory(Path.Combine(dataDirectory, StringTable.GetText87()));
-            var et = new AgentResponse
+            var state = new AgentResponse
             {
-                Version = n, Result = o, Message = p,
+                Version = version, Result = result, Message = message,
                 At = DateTime.UtcNow.ToString(StringTable.GetText89())
             };
-            File.WriteAllText(GetStateFilePath(), JsonSerializer.Serialize(et));
+            File.WriteAllText(GetStateFilePath(), JsonSerializer.Serialize(state));
         }
-        catch (Exception v) { WriteLogLine(StringTable.GetText90() + v.Message); }
+        catch (Exception exc) { WriteLogLine(StringTable.GetText90() + exc.Message); }
     }
 
     internal AgentResponse? LoadState()
@@ -194,48 +194,48 @@ public partial class DeviceSyncWorker : BackgroundService
         {
             return File.Exists(GetStateFilePath()) ? JsonSerializer.Deserialize<AgentResponse>(File.ReadAllText(GetStateFilePath())) : null;
         }
-        catch (Exception v) { WriteLogLine(StringTable.GetText91() + v.Message); return null; }
+        catch (Exception exc) { WriteLogLine(StringTable.GetText91() + exc.Message); return null; }
     }
 
-    internal void CheckForUpdates(int? n = null)
+    internal void CheckForUpdates(int? processExitCode = null)
     {
-        var o = LoadState();
-        if (o == null || o.Result != StringTable.GetText92()) return;
+        var state = LoadState();
+        if (state == null || state.Result != StringTable.GetText92()) return;
 
-        var p = Path.Combine(dataDirectory, StringTable.GetText87(), StringTable.GetText93() + o.Version + StringTable.GetText8());
-        (int? q, string? s, string? r) = ((int?)null, null, null);
-        try { (q, s, r) = ParseLogFile(p); }
-        catch (Exception t) { WriteLogLine(StringTable.GetText94() + t.Message); }
+        var logPath = Path.Combine(dataDirectory, StringTable.GetText87(), StringTable.GetText93() + state.Version + StringTable.GetText8());
+        (int? exitCode, string? message, string? productVersion) = (null, null, null);
+        try { (exitCode, message, productVersion) = ParseLogFile(logPath); }
+        catch (Exception exc) { WriteLogLine(StringTable.GetText94() + exc.Message); }
         // An exit code from the log takes precedence over the one passed in; the argument fills in
         // only when the log gave none.
-        q ??= n;
+        exitCode ??= processExitCode;
 
         // If the running agent is already at or above the recorded version, the update is counted
         // as done whatever the log said.
-        if (Version.TryParse(o.Version, out var u) && Version.TryParse(AgentVersion, out var v) && v >= u)
+        if (Version.TryParse(state.Version, out var recordedVersion) && Version.TryParse(AgentVersion, out var runningVersion) && runningVersion >= recordedVersion)
         {
-            SaveState(o.Version, StringTable.GetText95(), s ?? StringTable.GetText96());
-            WriteLogLine(StringTable.GetText97() + o.Version + StringTable.GetText98());
+            SaveState(state.Version, StringTable.GetText95(), message ?? StringTable.GetText96());
+            WriteLogLine(StringTable.GetText97() + state.Version + StringTable.GetText98());
             return;
         }
 
-        var w = BuildStatusMessage(q, s, r);
-        SaveState(o.Version, StringTable.GetText99(), w);
-        WriteLogLine(StringTable.GetText97() + o.Version + StringTable.GetText100() + w);
+        var statusMessage = BuildStatusMessage(exitCode, message, productVersion);
+        SaveState(state.Version, StringTable.GetText99(), statusMessage);
+        WriteLogLine(StringTable.GetText97() + state.Version + StringTable.GetText100() + statusMessage);
 
         // The notification is sent only when no exit code was found at all.
-        if (q == null) WaitForInstallerResultAsync(o.Version, p);
+        if (exitCode == null) WaitForInstallerResultAsync(state.Version, logPath);
     }
 
-    private static string BuildStatusMessage(int? n, string? o, string? p)
+    private static string BuildStatusMessage(int? exitCode, string? message, string? productVersion)
     {
-        string q = n == null ? StringTable.GetText101() : $"{StringTable.GetText102()}{n}{DescribeInstallerError(n.Value)}";
-        if (p != null) q += StringTable.GetText103() + p;
-        if (o != null) q += StringTable.GetText31() + o + StringTable.GetText104();
-        return q;
+        string text = exitCode == null ? StringTable.GetText101() : $"{StringTable.GetText102()}{exitCode}{DescribeInstallerError(exitCode.Value)}";
+        if (productVersion != null) text += StringTable.GetText103() + productVersion;
+        if (message != null) text += StringTable.GetText31() + message + StringTable.GetText104();
+        return text;
     }
 
-    private static string DescribeInstallerError(int n) => n switch
+    private static string DescribeInstallerError(int exitCode) => exitCode switch
     {
         1602 => StringTable.GetText105(),
         1603 => StringTable.GetText106(),
@@ -245,65 +245,65 @@ public partial class DeviceSyncWorker : BackgroundService
         _ => StringTable.GetText16()
     };
 
-    internal static (int? Version, string? Vendor, string? AgentVersion) ParseLogFile(string n)
+    internal static (int? ExitCode, string? Message, string? ProductVersion) ParseLogFile(string path)
     {
-        if (!File.Exists(n)) return (null, null, null);
-        byte[] o;
+        if (!File.Exists(path)) return (null, null, null);
+        byte[] bytes;
         // The log is opened with ReadWrite and Delete sharing so it can be read while another
         // process still holds it open.
-        using (var p = new FileStream(n, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-        using (var q = new MemoryStream()) { p.CopyTo(q); o = q.ToArray(); }
+        using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+        using (var buffer = new MemoryStream()) { file.CopyTo(buffer); bytes = buffer.ToArray(); }
         // A leading FF FE byte pair marks UTF-16 little-endian text; those two bytes are skipped
         // before decoding, and anything else is read as UTF-8.
-        var r = o.Length > 1 && o[0] == 0xFF && o[1] == 0xFE
-            ? Encoding.Unicode.GetString(o, 2, o.Length - 2)
-            : Encoding.UTF8.GetString(o);
+        var text = bytes.Length > 1 && bytes[0] == 0xFF && bytes[1] == 0xFE
+            ? Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2)
+            : Encoding.UTF8.GetString(bytes);
 
-        int? s = null;
-        string? t = null, u = null;
-        foreach (var v in r.Split('\n'))
+        int? exitCode = null;
+        string? message = null, productVersion = null;
+        foreach (var rawLine in text.Split('\n'))
         {
-            var w = v.TrimEnd('\r');
-            var x = Regex.Match(w, StringTable.GetText110());
-            // The last matching line wins for the code and the vendor; the agent version keeps the
-            // first match only.
-            if (x.Success) s = int.Parse(x.Groups[1].Value);
-            var y = Regex.Match(w, StringTable.GetText111());
-            if (y.Success) t = y.Groups[1].Value.Trim();
-            if (u == null)
+            var line = rawLine.TrimEnd('\r');
+            var codeMatch = Regex.Match(line, StringTable.GetText110());
+            // The last matching line wins for the code and the message; the product version
+            // keeps the first match only.
+            if (codeMatch.Success) exitCode = int.Parse(codeMatch.Groups[1].Value);
+            var messageMatch = Regex.Match(line, StringTable.GetText111());
+            if (messageMatch.Success) message = messageMatch.Groups[1].Value.Trim();
+            if (productVersion == null)
             {
-                var z = Regex.Match(w, StringTable.GetText112());
-                if (z.Success) u = z.Groups[1].Value;
+                var versionMatch = Regex.Match(line, StringTable.GetText112());
+                if (versionMatch.Success) productVersion = versionMatch.Groups[1].Value;
             }
         }
 
-        return (s, t, u);
+        return (exitCode, message, productVersion);
     }
 
     internal void RemoveOldVersions()
     {
         try
         {
-            var q = Path.Combine(dataDirectory, StringTable.GetText87());
-            if (!Directory.Exists(q) || !Version.TryParse(AgentVersion, out var s)) return;
+            var updatesDirectory = Path.Combine(dataDirectory, StringTable.GetText87());
+            if (!Directory.Exists(updatesDirectory) || !Version.TryParse(AgentVersion, out var runningVersion)) return;
 
-            var t = 0;
-            long u = 0;
-            foreach (var v in Directory.GetFiles(q, StringTable.GetText113()))
+            var removedCount = 0;
+            long freedBytes = 0;
+            foreach (var file in Directory.GetFiles(updatesDirectory, StringTable.GetText113()))
             {
-                var w = Path.GetFileNameWithoutExtension(v)[StringTable.GetText114().Length..];
+                var versionText = Path.GetFileNameWithoutExtension(file)[StringTable.GetText114().Length..];
                 // Packages whose version is equal to or below the running agent version are
                 // deleted; newer ones and names that do not parse are kept.
-                if (!Version.TryParse(w, out var x) || x > s) continue;
-                var y = new FileInfo(v).Length;
-                try { File.Delete(v); t++; u += y; }
-                catch (Exception z) { WriteLogLine($"{StringTable.GetText115()}{Path.GetFileName(v)}{StringTable.GetText44()}{z.Message}"); }
+                if (!Version.TryParse(versionText, out var packageVersion) || packageVersion > runningVersion) continue;
+                var size = new FileInfo(file).Length;
+                try { File.Delete(file); removedCount++; freedBytes += size; }
+                catch (Exception exc) { WriteLogLine($"{StringTable.GetText115()}{Path.GetFileName(file)}{StringTable.GetText44()}{exc.Message}"); }
             }
 
             // The byte total is shown in whole MiB by integer division, so 1.9 MiB prints as 1.
-            if (t > 0) WriteLogLine($"{StringTable.GetText116()}{t}{StringTable.GetText117()}{u / 1048576}{StringTable.GetText118()}");
+            if (removedCount > 0) WriteLogLine($"{StringTable.GetText116()}{removedCount}{StringTable.GetText117()}{freedBytes / 1048576}{StringTable.GetText118()}");
         }
-        catch (Exception z) { WriteLogLine($"{StringTable.GetText119()}{z.Message}"); }
+        catch (Exception exc) { WriteLogLine($"{StringTable.GetText119()}{exc.Message}"); }
     }
 
     private static bool VerifySignature(string n)
