@@ -306,41 +306,41 @@ public partial class DeviceSyncWorker : BackgroundService
         catch (Exception exc) { WriteLogLine($"{StringTable.GetText119()}{exc.Message}"); }
     }
 
-    private static bool VerifySignature(string n)
+    private static bool VerifySignature(string filePath)
     {
-        var o = new Guid(StringTable.GetText120());
-        nint p = Marshal.StringToHGlobalUni(n);
-        nint q = IntPtr.Zero;
+        var actionId = new Guid(StringTable.GetText120());
+        nint filePathPtr = Marshal.StringToHGlobalUni(filePath);
+        nint fileInfoPtr = IntPtr.Zero;
         try
         {
-            var r = new NativeRecordSmall
+            var fileInfo = new WinTrustFileInfo
             {
-                Size = (uint)Marshal.SizeOf<NativeRecordSmall>(),
-                Handle = p
+                StructSize = (uint)Marshal.SizeOf<WinTrustFileInfo>(),
+                FilePath = filePathPtr
             };
-            q = Marshal.AllocHGlobal(Marshal.SizeOf<NativeRecordSmall>());
-            Marshal.StructureToPtr(r, q, false);
-            var s = new NativeRecordLarge
+            fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+            Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+            var trustData = new WinTrustData
             {
-                Size = (uint)Marshal.SizeOf<NativeRecordLarge>(),
-                Mask = 2u,
-                Capacity = 0u,
-                Length = 1u,
-                Pointer = q,
-                Stride = 16u
+                StructSize = (uint)Marshal.SizeOf<WinTrustData>(),
+                UIChoice = 2u,
+                RevocationChecks = 0u,
+                UnionChoice = 1u,
+                FileInfo = fileInfoPtr,
+                ProvFlags = 16u
             };
             // A return of zero is the only result accepted as a valid signature; any other code or
             // any exception gives false.
-            return WinVerifyTrust(IntPtr.Zero, ref o, ref s) == 0;
+            return WinVerifyTrust(IntPtr.Zero, ref actionId, ref trustData) == 0;
         }
         catch { return false; }
         finally
         {
             // Both unmanaged buffers are freed in finally, so they are released on success, on a
-            // failed call and on an exception; q is checked because allocation may not have
-            // happened yet.
-            if (q != IntPtr.Zero) Marshal.FreeHGlobal(q);
-            Marshal.FreeHGlobal(p);
+            // failed call and on an exception; fileInfoPtr is checked because allocation may not
+            // have happened yet.
+            if (fileInfoPtr != IntPtr.Zero) Marshal.FreeHGlobal(fileInfoPtr);
+            Marshal.FreeHGlobal(filePathPtr);
         }
     }
 

@@ -22,7 +22,7 @@ public partial class DeviceSyncWorker : BackgroundService
     private static extern int WinVerifyTrust(
         IntPtr hwnd,
         ref Guid pgActionID,
-        ref NativeRecordLarge pWVTData
+        ref WinTrustData pWVTData
     );
 
     #endregion

@@ -6,31 +6,31 @@ namespace DeviceSync;
 /// WINTRUST_DATA, as VerifySignature fills it for WinVerifyTrust.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-internal struct NativeRecordLarge
+internal struct WinTrustData
 {
-    public uint Size;            // cbStruct
+    public uint StructSize;      // cbStruct
     public nint PolicyCallbackData;
     public nint SipClientData;
-    public uint Mask;            // dwUIChoice
-    public uint Capacity;        // fdwRevocationChecks
-    public uint Length;          // dwUnionChoice
-    public nint Pointer;         // pFile: the NativeRecordSmall
+    public uint UIChoice;        // dwUIChoice
+    public uint RevocationChecks; // fdwRevocationChecks
+    public uint UnionChoice;     // dwUnionChoice
+    public nint FileInfo;        // pFile: the WinTrustFileInfo
     public uint StateAction;
     public nint StateData;
     public nint UrlReference;
-    public uint Stride;          // dwProvFlags
+    public uint ProvFlags;       // dwProvFlags
     public uint UiContext;
     public nint SignatureSettings;
 }
 
 /// <summary>
-/// WINTRUST_FILE_INFO: the file that NativeRecordLarge points at.
+/// WINTRUST_FILE_INFO: the file that WinTrustData points at.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-internal struct NativeRecordSmall
+internal struct WinTrustFileInfo
 {
-    public uint Size;            // cbStruct
-    public nint Handle;          // pcwszFilePath
-    public nint File;            // hFile
+    public uint StructSize;      // cbStruct
+    public nint FilePath;        // pcwszFilePath
+    public nint FileHandle;      // hFile
     public nint KnownSubject;    // pgKnownSubject
 }
