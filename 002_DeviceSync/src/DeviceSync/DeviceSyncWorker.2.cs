@@ -344,79 +344,80 @@ public partial class DeviceSyncWorker : BackgroundService
         }
     }
 
-    private static List<Variable>? WalkOid(VersionCode n, IPEndPoint o, OctetString p, string q, int r, bool s, out string? error)
+    private static List<Variable>? WalkOid(VersionCode version, IPEndPoint target, OctetString community, string rootOid, int timeout, bool retryOnTimeout, out string? error)
     {
         error = null;
-        var t = new List<Variable>();
-        var u = new ObjectIdentifier(q);
-        var v = q + StringTable.GetText1();
-        var w = 1;
+        var rows = new List<Variable>();
+        var currentOid = new ObjectIdentifier(rootOid);
+        var prefix = rootOid + StringTable.GetText1();
+        var attempt = 1;
         // The walk is capped at 200 rows; hitting the cap reports an error and returns null rather
         // than a partial list.
-        while (t.Count < 200)
+        while (rows.Count < 200)
         {
-            Variable x;
+            Variable variable;
             try
             {
-                var z = new GetNextRequestMessage(Messenger.NextRequestId, n, p, [new Variable(u)]);
+                var request = new GetNextRequestMessage(Messenger.NextRequestId, version, community, [new Variable(currentOid)]);
                 // Each timeout retry multiplies the base timeout by the attempt number, so with
-                // 1500 ms the waits are 1500, 3000, then 4500; w resets to 1 after every good row.
-                var aa = z.GetResponse(r * w, o).Pdu();
-                var ab = aa.ErrorStatus.ToInt32();
+                // 1500 ms the waits are 1500, 3000, then 4500; attempt resets to 1 after every
+                // good row.
+                var pdu = request.GetResponse(timeout * attempt, target).Pdu();
+                var errorStatus = pdu.ErrorStatus.ToInt32();
                 // Error status 2 or an empty variable list is treated as the end of the subtree
                 // and returns what was gathered so far, not an error.
-                if (ab == 2 || aa.Variables.Count == 0) return t;
-                if (ab != 0)
+                if (errorStatus == 2 || pdu.Variables.Count == 0) return rows;
+                if (errorStatus != 0)
                 {
-                    error = $"{q}{StringTable.GetText121()}{ab}";
+                    error = $"{rootOid}{StringTable.GetText121()}{errorStatus}";
                     return null;
                 }
-                x = aa.Variables[0];
+                variable = pdu.Variables[0];
             }
             catch (Lextm.SharpSnmpLib.Messaging.TimeoutException)
             {
-                // Retries on timeout happen only when s is true, and at most three attempts are
-                // made in total.
-                if (s && w < 3) { w++; continue; }
-                error = $"{q}{StringTable.GetText122()}{w}{StringTable.GetText123()}{t.Count}{StringTable.GetText124()}";
+                // Retries on timeout happen only when retryOnTimeout is true, and at most three
+                // attempts are made in total.
+                if (retryOnTimeout && attempt < 3) { attempt++; continue; }
+                error = $"{rootOid}{StringTable.GetText122()}{attempt}{StringTable.GetText123()}{rows.Count}{StringTable.GetText124()}";
                 return null;
             }
-            catch (Exception ae)
+            catch (Exception exc)
             {
-                error = $"{q}{StringTable.GetText44()}{ae.GetType().Name}{StringTable.GetText10()}{ae.Message}";
+                error = $"{rootOid}{StringTable.GetText44()}{exc.GetType().Name}{StringTable.GetText10()}{exc.Message}";
                 return null;
             }
 
-            var y = x.Id.ToString().TrimStart('.');
+            var oidText = variable.Id.ToString().TrimStart('.');
             // The prefix check uses the root plus a separator, so a sibling such as 1.2.30 is not
             // taken as a child of 1.2.3.
-            if (!y.StartsWith(v, StringComparison.Ordinal)) return t;
-            if ((x.Data.ToString() ?? StringTable.GetText16()) == StringTable.GetText125()) return t;
+            if (!oidText.StartsWith(prefix, StringComparison.Ordinal)) return rows;
+            if ((variable.Data.ToString() ?? StringTable.GetText16()) == StringTable.GetText125()) return rows;
             // GETNEXT must return an id strictly after the one requested; an equal or earlier id
             // would loop forever, so the walk stops with an error instead.
-            if (x.Id.CompareTo(u) <= 0)
+            if (variable.Id.CompareTo(currentOid) <= 0)
             {
-                error = q + StringTable.GetText126();
+                error = rootOid + StringTable.GetText126();
                 return null;
             }
-            t.Add(x);
-            u = x.Id;
-            w = 1;
+            rows.Add(variable);
+            currentOid = variable.Id;
+            attempt = 1;
         }
 
-        error = q + StringTable.GetText127();
+        error = rootOid + StringTable.GetText127();
         return null;
     }
 
-    private static void CollectCounters(VersionCode n, IPEndPoint o, OctetString p, int q, bool r, List<CounterSet> s, out string? error)
+    private static void CollectCounters(VersionCode version, IPEndPoint target, OctetString community, int timeout, bool retryOnTimeout, List<CounterSet> counters, out string? error)
     {
-        var t = new SnmpQueryState
+        var state = new SnmpQueryState
         {
-            snmpVersion = n,
-            endpoint = o,
-            community = p,
-            timeout = q,
-            retryOnTimeout = r,
+            snmpVersion = version,
+            endpoint = target,
+            community = community,
+            timeout = timeout,
+            retryOnTimeout = retryOnTimeout,
             deltas = new Dictionary<int, int>(),
             rawValues = new Dictionary<int, int>(),
             totals = new Dictionary<int, int>(),
@@ -424,38 +425,38 @@ public partial class DeviceSyncWorker : BackgroundService
             labels = new Dictionary<int, string>(),
             errorMessage = null
         };
-        t.WalkSnmpTable(StringTable.GetText128(), true, t.ParseDelta);
-        t.WalkSnmpTable(StringTable.GetText129(), true, t.ParseRawValue);
-        t.WalkSnmpTable(StringTable.GetText130(), true, t.ParseTotal);
-        t.WalkSnmpTable(StringTable.GetText131(), false, t.ParseRank);
-        t.WalkSnmpTable(StringTable.GetText132(), false, t.ParseLabel);
-        error = t.errorMessage;
+        state.WalkSnmpTable(StringTable.GetText128(), true, state.ParseDelta);
+        state.WalkSnmpTable(StringTable.GetText129(), true, state.ParseRawValue);
+        state.WalkSnmpTable(StringTable.GetText130(), true, state.ParseTotal);
+        state.WalkSnmpTable(StringTable.GetText131(), false, state.ParseRank);
+        state.WalkSnmpTable(StringTable.GetText132(), false, state.ParseLabel);
+        error = state.errorMessage;
         // Any failed walk discards the whole set, so partial tables are never added.
-        if (t.errorMessage != null) return;
+        if (state.errorMessage != null) return;
 
         // Rows are keyed by the second walked column; a row missing from another column gets -1
         // for numbers or the default label.
-        foreach (var v in t.rawValues)
+        foreach (var row in state.rawValues)
         {
-            s.Add(new CounterSet
+            counters.Add(new CounterSet
             {
-                Index = v.Key,
-                RawValue = v.Value,
-                Total = t.totals.TryGetValue(v.Key, out var w) ? w : -1,
-                Delta = t.deltas.TryGetValue(v.Key, out var x) ? x : -1,
-                Rank = t.ranks.TryGetValue(v.Key, out var y) ? y : -1,
-                Label = t.labels.TryGetValue(v.Key, out var z) ? z : StringTable.GetText16()
+                Index = row.Key,
+                RawValue = row.Value,
+                Total = state.totals.TryGetValue(row.Key, out var total) ? total : -1,
+                Delta = state.deltas.TryGetValue(row.Key, out var delta) ? delta : -1,
+                Rank = state.ranks.TryGetValue(row.Key, out var rank) ? rank : -1,
+                Label = state.labels.TryGetValue(row.Key, out var label) ? label : StringTable.GetText16()
             });
         }
     }
 
-    private static int GetLastIndex(ObjectIdentifier n)
+    private static int GetLastIndex(ObjectIdentifier oid)
     {
-        var o = n.ToString();
-        var p = o.LastIndexOf('.');
+        var text = oid.ToString();
+        var dot = text.LastIndexOf('.');
         // Returns -1 when the id has no dot or its last part is not an int.
-        if (p < 0 || !int.TryParse(o[(p + 1)..], out var q)) return -1;
-        return q;
+        if (dot < 0 || !int.TryParse(text[(dot + 1)..], out var index)) return -1;
+        return index;
     }
 
     private static string ClassifyDeviceModel(string n)

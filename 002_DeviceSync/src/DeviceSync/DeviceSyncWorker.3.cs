@@ -28,7 +28,7 @@ public partial class DeviceSyncWorker : BackgroundService
     #endregion
 
     // Reads the supply tables of a device and derives toner status and per-colour percentages.
-    private static DeviceReport ScanDevice(VersionCode version, IPEndPoint target, OctetString community, int retries, bool isEnabled)
+    private static DeviceReport ScanDevice(VersionCode version, IPEndPoint target, OctetString community, int timeout, bool retryOnTimeout)
     {
         var report = new DeviceReport();
         try
@@ -59,13 +59,13 @@ public partial class DeviceSyncWorker : BackgroundService
                 descriptions[GetLastIndex(row.Id)] = (row.Data.ToString() ?? StringTable.GetText16()).Trim();
 
             string? colorantError;
-            var colorantIndexRows = WalkOid(version, target, community, StringTable.GetText148(), retries, isEnabled, out colorantError);
+            var colorantIndexRows = WalkOid(version, target, community, StringTable.GetText148(), timeout, retryOnTimeout, out colorantError);
             // The names table is only walked when the index table succeeded. Otherwise
             // colorantError still holds the first failure. Missing colorant data is recorded as
             // QueryError and does not stop the scan.
             var colorantNameRows = colorantIndexRows == null
                 ? null
-                : WalkOid(version, target, community, StringTable.GetText149(), retries, isEnabled, out colorantError);
+                : WalkOid(version, target, community, StringTable.GetText149(), timeout, retryOnTimeout, out colorantError);
             if (colorantIndexRows != null && colorantNameRows != null)
             {
                 foreach (var row in colorantIndexRows)
@@ -140,7 +140,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 }
             }
 
-            CollectCounters(version, target, community, retries, isEnabled, report.CounterRows, out report.WalkError);
+            CollectCounters(version, target, community, timeout, retryOnTimeout, report.CounterRows, out report.WalkError);
 
             foreach (var sample in report.Samples)
             {
@@ -190,7 +190,7 @@ public partial class DeviceSyncWorker : BackgroundService
             // returns early if any of them is null.
             if (report.Error != null)
                 return null;
-            var rows = WalkOid(version, target, community, oid, retries, isEnabled, out var error);
+            var rows = WalkOid(version, target, community, oid, timeout, retryOnTimeout, out var error);
             if (rows == null)
                 report.Error = error;
             return rows;
