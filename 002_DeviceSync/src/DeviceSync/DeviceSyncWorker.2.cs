@@ -459,36 +459,36 @@ public partial class DeviceSyncWorker : BackgroundService
         return index;
     }
 
-    private static string ClassifyDeviceModel(string n)
+    private static string FindColorWord(string text)
     {
         // Returns null for empty input or no match despite the non-nullable return type, so
         // callers must check for null.
-        if (string.IsNullOrEmpty(n)) return null!;
-        if (n.Contains(StringTable.GetText133()) || n.Contains(StringTable.GetText134())) return StringTable.GetText133();
-        if (n.Contains(StringTable.GetText135())) return StringTable.GetText135();
-        if (n.Contains(StringTable.GetText136())) return StringTable.GetText136();
-        if (n.Contains(StringTable.GetText137()) || n.Contains(StringTable.GetText138())) return StringTable.GetText137();
+        if (string.IsNullOrEmpty(text)) return null!;
+        if (text.Contains(StringTable.GetText133()) || text.Contains(StringTable.GetText134())) return StringTable.GetText133();
+        if (text.Contains(StringTable.GetText135())) return StringTable.GetText135();
+        if (text.Contains(StringTable.GetText136())) return StringTable.GetText136();
+        if (text.Contains(StringTable.GetText137()) || text.Contains(StringTable.GetText138())) return StringTable.GetText137();
         return null!;
     }
 
-    private static string ClassifyDeviceFamily(string n)
+    private static string FindSupplyColor(string description)
     {
-        if (string.IsNullOrEmpty(n)) return null!;
-        var o = ClassifyDeviceModel(n);
-        // A direct model match wins before the other rules are tried.
-        if (o != null) return o;
-        if (n.Contains(StringTable.GetText139())) return StringTable.GetText133();
-        var p = Regex.Match(n, StringTable.GetText140());
-        if (p.Success)
+        if (string.IsNullOrEmpty(description)) return null!;
+        var colorWord = FindColorWord(description);
+        // A colour word in the description wins before the other rules are tried.
+        if (colorWord != null) return colorWord;
+        if (description.Contains(StringTable.GetText139())) return StringTable.GetText133();
+        var match = Regex.Match(description, StringTable.GetText140());
+        if (match.Success)
         {
-            var r = p.Groups[1].Value;
-            string? q;
-            if (r == StringTable.GetText141()) q = StringTable.GetText135();
-            else if (r == StringTable.GetText142()) q = StringTable.GetText136();
-            else if (r == StringTable.GetText143()) q = StringTable.GetText137();
-            else if (r == StringTable.GetText144()) q = StringTable.GetText133();
-            else q = null;
-            return q!;
+            var letter = match.Groups[1].Value;
+            string? color;
+            if (letter == StringTable.GetText141()) color = StringTable.GetText135();
+            else if (letter == StringTable.GetText142()) color = StringTable.GetText136();
+            else if (letter == StringTable.GetText143()) color = StringTable.GetText137();
+            else if (letter == StringTable.GetText144()) color = StringTable.GetText133();
+            else color = null;
+            return color!;
         }
         return null!;
     }

@@ -158,7 +158,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 if (!percent.HasValue)
                     continue;
 
-                var color = ClassifyDeviceModel(sample.Category) ?? ClassifyDeviceFamily(sample.Description);
+                var color = FindColorWord(sample.Category) ?? FindSupplyColor(sample.Description);
                 // A lone unclassified supply is treated as black, which covers monochrome devices
                 // whose description names no colour. When several samples map to the same colour,
                 // the last one wins.
