@@ -140,9 +140,9 @@ public partial class DeviceSyncWorker : BackgroundService
         // gets the retries; a scan error is logged only in that case.
         var report = ScanDevice(snmpVersion, endpoint, community, 1500, responded);
         if (responded && report.Error != null) WriteLogLine(device.Ip + StringTable.GetText50() + report.Error);
-        if (report.Samples.Count > 0 || report.Status != null) responded = true;
+        if (report.Samples.Count > 0 || report.WasteTonerStatus != null) responded = true;
         device.TonerBlack = report.BlackPercent; device.TonerCyan = report.CyanPercent; device.TonerMagenta = report.MagentaPercent; device.TonerYellow = report.YellowPercent;
-        if (report.Status != null) device.WasteToner = report.Status;
+        if (report.WasteTonerStatus != null) device.WasteToner = report.WasteTonerStatus;
 
         try
         {

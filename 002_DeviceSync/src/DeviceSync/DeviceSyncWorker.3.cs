@@ -62,7 +62,7 @@ public partial class DeviceSyncWorker : BackgroundService
             var colorantIndexRows = WalkOid(version, target, community, StringTable.GetText148(), timeout, retryOnTimeout, out colorantError);
             // The names table is only walked when the index table succeeded. Otherwise
             // colorantError still holds the first failure. Missing colorant data is recorded as
-            // QueryError and does not stop the scan.
+            // ColorantError and does not stop the scan.
             var colorantNameRows = colorantIndexRows == null
                 ? null
                 : WalkOid(version, target, community, StringTable.GetText149(), timeout, retryOnTimeout, out colorantError);
@@ -78,7 +78,7 @@ public partial class DeviceSyncWorker : BackgroundService
             }
             else
             {
-                report.QueryError = colorantError;
+                report.ColorantError = colorantError;
             }
 
             var ignoredDescriptions = new[]
@@ -102,29 +102,29 @@ public partial class DeviceSyncWorker : BackgroundService
                 {
                     // Negative levels are SNMP sentinels, not amounts. -3 is reported with the
                     // same status as a healthy level, -1 and -2 share another status, and other
-                    // negative values leave Status unchanged. Example: level 15 with capacity 100
-                    // gives 15%, which falls in the 20%-or-less band.
+                    // negative values leave WasteTonerStatus unchanged. Example: level 15 with
+                    // capacity 100 gives 15%, which falls in the 20%-or-less band.
                     if (level == -3)
-                        report.Status = StringTable.GetText153();
+                        report.WasteTonerStatus = StringTable.GetText153();
                     else if (level == -1 || level == -2)
-                        report.Status = StringTable.GetText154();
+                        report.WasteTonerStatus = StringTable.GetText154();
                     else if (capacity > 0 && level >= 0)
                     {
                         var percent = (int)Math.Round(level * 100d / capacity);
-                        report.Status = percent <= 5 ? StringTable.GetText156() : percent <= 20 ? StringTable.GetText155() : StringTable.GetText153();
+                        report.WasteTonerStatus = percent <= 5 ? StringTable.GetText156() : percent <= 20 ? StringTable.GetText155() : StringTable.GetText153();
                     }
                     else if (level == 0)
-                        report.Status = StringTable.GetText156();
+                        report.WasteTonerStatus = StringTable.GetText156();
 
                     // Any matching row replaces the previous one, so with several matches the last
-                    // one in dictionary order wins Primary and Status.
-                    report.Primary = new OidSample
+                    // one in dictionary order wins WasteToner and WasteTonerStatus.
+                    report.WasteToner = new OidSample
                     {
                         OidIndex = index,
                         Value = level,
                         Capacity = capacity,
                         Description = description,
-                        Category = colorant,
+                        Colorant = colorant,
                     };
                 }
                 else if (!ignoredDescriptions.Any(description.Contains))
@@ -135,12 +135,12 @@ public partial class DeviceSyncWorker : BackgroundService
                         Value = level,
                         Capacity = capacity,
                         Description = description,
-                        Category = colorant,
+                        Colorant = colorant,
                     });
                 }
             }
 
-            CollectCounters(version, target, community, timeout, retryOnTimeout, report.CounterRows, out report.WalkError);
+            CollectCounters(version, target, community, timeout, retryOnTimeout, report.CounterRows, out report.CounterError);
 
             foreach (var sample in report.Samples)
             {
@@ -158,7 +158,7 @@ public partial class DeviceSyncWorker : BackgroundService
                 if (!percent.HasValue)
                     continue;
 
-                var color = FindColorWord(sample.Category) ?? FindSupplyColor(sample.Description);
+                var color = FindColorWord(sample.Colorant) ?? FindSupplyColor(sample.Description);
                 // A lone unclassified supply is treated as black, which covers monochrome devices
                 // whose description names no colour. When several samples map to the same colour,
                 // the last one wins.
@@ -690,7 +690,7 @@ public partial class DeviceSyncWorker : BackgroundService
         public int OidIndex;
         public long Value;
         public long Capacity;
-        public string? Category;
+        public string? Colorant;
         public string Description = StringTable.GetText16();
     }
 
@@ -710,11 +710,11 @@ public partial class DeviceSyncWorker : BackgroundService
         public int? CyanPercent;
         public int? MagentaPercent;
         public int? YellowPercent;
-        public string? Status;
-        public OidSample? Primary;
+        public string? WasteTonerStatus;
+        public OidSample? WasteToner;
         public string? Error;
-        public string? WalkError;
-        public string? QueryError;
+        public string? CounterError;
+        public string? ColorantError;
         public List<OidSample> Samples = new List<OidSample>();
         public List<CounterSet> CounterRows = new List<CounterSet>();
     }

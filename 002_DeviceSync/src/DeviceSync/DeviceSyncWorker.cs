@@ -407,10 +407,10 @@ public partial class DeviceSyncWorker : BackgroundService
                 polled.Values[StringTable.GetText49()] = report.Error;
                 WriteLogLine(device.Ip + StringTable.GetText50() + report.Error);
             }
-            if (report.WalkError != null)
-                WriteLogLine(device.Ip + StringTable.GetText51() + report.WalkError);
-            if (report.QueryError != null)
-                WriteLogLine(device.Ip + StringTable.GetText52() + report.QueryError);
+            if (report.CounterError != null)
+                WriteLogLine(device.Ip + StringTable.GetText51() + report.CounterError);
+            if (report.ColorantError != null)
+                WriteLogLine(device.Ip + StringTable.GetText52() + report.ColorantError);
         }
 
         if (report.BlackPercent.HasValue)
@@ -421,8 +421,8 @@ public partial class DeviceSyncWorker : BackgroundService
             polled.Values[StringTable.GetText55()] = report.MagentaPercent.Value.ToString();
         if (report.YellowPercent.HasValue)
             polled.Values[StringTable.GetText56()] = report.YellowPercent.Value.ToString();
-        if (report.Status != null)
-            polled.Values[StringTable.GetText57()] = report.Status;
+        if (report.WasteTonerStatus != null)
+            polled.Values[StringTable.GetText57()] = report.WasteTonerStatus;
 
         foreach (var sample in report.Samples)
         {
@@ -432,15 +432,15 @@ public partial class DeviceSyncWorker : BackgroundService
             // Descriptions are cut to 48 characters and counter labels to 64 characters.
             if (!string.IsNullOrEmpty(sample.Description))
                 polled.Values[prefix + StringTable.GetText61()] = sample.Description.Length > 48 ? sample.Description.Substring(0, 48) : sample.Description;
-            if (!string.IsNullOrEmpty(sample.Category))
-                polled.Values[prefix + StringTable.GetText62()] = sample.Category;
+            if (!string.IsNullOrEmpty(sample.Colorant))
+                polled.Values[prefix + StringTable.GetText62()] = sample.Colorant;
         }
 
         // The primary sample is written after the sample loop, so its value, capacity and
         // description replace any sample entry that has the same OID index.
-        if (report.Primary != null)
+        if (report.WasteToner != null)
         {
-            var primary = report.Primary;
+            var primary = report.WasteToner;
             var prefix = StringTable.GetText58() + primary.OidIndex;
             polled.Values[prefix + StringTable.GetText59()] = primary.Value.ToString();
             polled.Values[prefix + StringTable.GetText60()] = primary.Capacity.ToString();
