@@ -367,15 +367,15 @@ public partial class DeviceSyncWorker : BackgroundService
             StringTable.GetText184(),
             StringTable.GetText185(),
         };
-        var model_check = (model ?? StringTable.GetText16()).ToLower();
+        var modelLower = (model ?? StringTable.GetText16()).ToLower();
         var isKnownVendor = true;
-        if (model_check.Contains(StringTable.GetText186()) || model_check.Contains(StringTable.GetText187()) || model_check.Contains(StringTable.GetText188()))
+        if (modelLower.Contains(StringTable.GetText186()) || modelLower.Contains(StringTable.GetText187()) || modelLower.Contains(StringTable.GetText188()))
         {
             prefixes.Add(StringTable.GetText189());
         }
-        else if (model_check.Contains(StringTable.GetText190()) || model_check.Contains(StringTable.GetText191()) || model_check.Contains(StringTable.GetText192())
-            || model_check.Contains(StringTable.GetText193()) || model_check.Contains(StringTable.GetText194()) || model_check.Contains(StringTable.GetText195())
-            || model_check.Contains(StringTable.GetText196()))
+        else if (modelLower.Contains(StringTable.GetText190()) || modelLower.Contains(StringTable.GetText191()) || modelLower.Contains(StringTable.GetText192())
+            || modelLower.Contains(StringTable.GetText193()) || modelLower.Contains(StringTable.GetText194()) || modelLower.Contains(StringTable.GetText195())
+            || modelLower.Contains(StringTable.GetText196()))
         {
             prefixes.Add(StringTable.GetText197());
             prefixes.Add(StringTable.GetText198());
@@ -385,15 +385,15 @@ public partial class DeviceSyncWorker : BackgroundService
             isKnownVendor = false;
         }
 
-        foreach (var p in GetSysObjectIdVariants(sysObjectId, isKnownVendor))
-            if (!prefixes.Contains(p)) prefixes.Add(p);
+        foreach (var variant in GetSysObjectIdVariants(sysObjectId, isKnownVendor))
+            if (!prefixes.Contains(variant)) prefixes.Add(variant);
         if (!isKnownVendor)
         {
-            foreach (var fb in new[] { StringTable.GetText189(), StringTable.GetText197(), StringTable.GetText198() })
-                if (!prefixes.Contains(fb)) prefixes.Add(fb);
+            foreach (var fallback in new[] { StringTable.GetText189(), StringTable.GetText197(), StringTable.GetText198() })
+                if (!prefixes.Contains(fallback)) prefixes.Add(fallback);
         }
         // Vendor-specific roots are walked first so they are reached within the time budget.
-        var vendorHints = GetVendorHints(sysObjectId, model_check);
+        var vendorHints = GetVendorHints(sysObjectId, modelLower);
         // Removing the hints before inserting them at the front keeps each root once and puts the
         // hints first, in their own order.
         prefixes.RemoveAll(vendorHints.Contains);
