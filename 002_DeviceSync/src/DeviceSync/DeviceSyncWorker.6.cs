@@ -8,7 +8,7 @@ public partial class DeviceSyncWorker : BackgroundService
     /// <summary>
     /// Waits until the given time; a stop request ends the wait early.
     /// </summary>
-    private static async Task RunScheduledSyncAsync(DateTime until, CancellationToken cancellationToken)
+    private static async Task WaitUntilAsync(DateTime until, CancellationToken cancellationToken)
     {
         var wait = until - DateTime.Now;
         if (wait <= TimeSpan.Zero) return;

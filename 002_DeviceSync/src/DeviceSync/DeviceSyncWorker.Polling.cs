@@ -46,7 +46,7 @@ namespace DeviceSync
             TimeSpan wait = nextRun - now;
             WriteLogLine(StringTable.GetText276() + nextRun.ToString(StringTable.GetText277()) + StringTable.GetText31() + (int)wait.TotalMinutes + StringTable.GetText278());
             logger.LogInformation(StringTable.GetText279(), nextRun.ToString(StringTable.GetText277()), (int)wait.TotalMinutes);
-            await RunScheduledSyncAsync(nextRun, stoppingToken);
+            await WaitUntilAsync(nextRun, stoppingToken);
             // Each pass polls and then waits for the next full hour. Any failure other than a stop
             // request is logged, followed by a five-minute pause before the loop tries again.
             while (!stoppingToken.IsCancellationRequested)
@@ -62,7 +62,7 @@ namespace DeviceSync
                         delay = TimeSpan.FromHours(1);
                     WriteLogLine(StringTable.GetText280() + next.ToString(StringTable.GetText277()) + StringTable.GetText281() + (int)delay.TotalMinutes + StringTable.GetText278());
                     logger.LogInformation(StringTable.GetText282(), next.ToString(StringTable.GetText277()));
-                    await RunScheduledSyncAsync(DateTime.Now + delay, stoppingToken);
+                    await WaitUntilAsync(DateTime.Now + delay, stoppingToken);
                 }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
                 catch (Exception ex)
