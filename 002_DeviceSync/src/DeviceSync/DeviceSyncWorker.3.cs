@@ -359,7 +359,7 @@ public partial class DeviceSyncWorker : BackgroundService
         var versionCode = version == 1 ? VersionCode.V1 : VersionCode.V2;
         // versionCode is passed by ref, so every later walk uses whichever version answered here.
         // If neither version answers, it keeps the requested one and sysObjectId is null.
-        var sysObjectId = GetSysObjectId(target, community, ref versionCode, timeoutMs: 5000);
+        var sysObjectId = GetSysObjectId(target, community, ref versionCode, timeoutMs: ProbeTimeoutMs);
 
         var prefixes = new List<string>
         {
@@ -411,7 +411,7 @@ public partial class DeviceSyncWorker : BackgroundService
             var elapsedMs = (long)(DateTime.UtcNow - startedAt).TotalMilliseconds;
             // Prefixes past the time or size limit are still listed in walkStatus with a count of
             // 0, so the output shows which roots were never walked.
-            if (elapsedMs > 90_000 || result.Count >= 8000)
+            if (elapsedMs > SessionTimeoutMs || result.Count >= 8000)
             {
                 walkStatus.Add(new Dictionary<string, object?>
                 {
@@ -425,7 +425,7 @@ public partial class DeviceSyncWorker : BackgroundService
             // Each walk gets the remaining part of the 90 s budget, capped at 20 s. It always gets
             // at least 1 s, so the total can overrun 90 s by up to one walk. Example: 85 s elapsed
             // leaves 5,000 ms.
-            var perWalk = (int)Math.Min(20000, Math.Max(1000, 90_000 - elapsedMs));
+            var perWalk = (int)Math.Min(20000, Math.Max(1000, SessionTimeoutMs - elapsedMs));
             walkStatus.Add(WalkOidSubtree(versionCode, target, community, prefix, timeout: 5000, maxTotalMs: perWalk, maxCount: 3000, into: result));
         }
 
