@@ -541,8 +541,7 @@ public partial class DeviceSyncWorker : BackgroundService
                     new List<Variable> { new(currentOid) }
                 );
 
-                var response = request.GetResponse(timeout, target);
-                var pdu = response.Pdu();
+                var pdu = request.GetResponse(timeout, target).Pdu();
                 var errStatus = pdu.ErrorStatus.ToInt32();
                 if (errStatus == 2)
                 {
