@@ -439,12 +439,12 @@ public partial class DeviceSyncWorker : BackgroundService
         var tryOrder = version == VersionCode.V1
             ? new[] { VersionCode.V1, VersionCode.V2 }
             : new[] { VersionCode.V2, VersionCode.V1 };
-        foreach (var v in tryOrder)
+        foreach (var candidate in tryOrder)
         {
             try
             {
                 var response = Messenger.Get(
-                    v,
+                    candidate,
                     target,
                     community,
                     new List<Variable> { new(new ObjectIdentifier(StringTable.GetText208())) },
@@ -457,7 +457,7 @@ public partial class DeviceSyncWorker : BackgroundService
                     // can be tried.
                     if (id.Length > 0 && id != StringTable.GetText209() && id != StringTable.GetText210() && id != StringTable.GetText125())
                     {
-                        version = v;
+                        version = candidate;
                         return id;
                     }
                 }
