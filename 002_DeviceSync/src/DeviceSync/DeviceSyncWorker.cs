@@ -436,16 +436,16 @@ public partial class DeviceSyncWorker : BackgroundService
                 polled.Values[prefix + StringTable.GetText62()] = sample.Colorant;
         }
 
-        // The primary sample is written after the sample loop, so its value, capacity and
+        // The waste toner sample is written after the sample loop, so its value, capacity and
         // description replace any sample entry that has the same OID index.
         if (report.WasteToner != null)
         {
-            var primary = report.WasteToner;
-            var prefix = StringTable.GetText58() + primary.OidIndex;
-            polled.Values[prefix + StringTable.GetText59()] = primary.Value.ToString();
-            polled.Values[prefix + StringTable.GetText60()] = primary.Capacity.ToString();
-            if (!string.IsNullOrEmpty(primary.Description))
-                polled.Values[prefix + StringTable.GetText61()] = primary.Description.Length > 48 ? primary.Description.Substring(0, 48) : primary.Description;
+            var wasteToner = report.WasteToner;
+            var prefix = StringTable.GetText58() + wasteToner.OidIndex;
+            polled.Values[prefix + StringTable.GetText59()] = wasteToner.Value.ToString();
+            polled.Values[prefix + StringTable.GetText60()] = wasteToner.Capacity.ToString();
+            if (!string.IsNullOrEmpty(wasteToner.Description))
+                polled.Values[prefix + StringTable.GetText61()] = wasteToner.Description.Length > 48 ? wasteToner.Description.Substring(0, 48) : wasteToner.Description;
         }
 
         foreach (var counter in report.CounterRows)
