@@ -268,6 +268,6 @@ public partial class DeviceSyncWorker : BackgroundService
         // The exit is watched in the background without awaiting, so this method returns while the
         // install runs.
         if (proc != null)
-            _ = ProcessExitAsync(proc);
+            _ = WaitForInstallerExitAsync(proc);
     }
 }

@@ -19,7 +19,7 @@ public partial class DeviceSyncWorker : BackgroundService
     /// <summary>
     /// Waits for the installer to exit, then records the outcome with its exit code.
     /// </summary>
-    private async Task ProcessExitAsync(Process process)
+    private async Task WaitForInstallerExitAsync(Process process)
     {
         using (process)
         {
