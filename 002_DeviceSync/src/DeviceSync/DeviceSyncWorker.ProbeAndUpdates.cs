@@ -178,7 +178,7 @@ public partial class DeviceSyncWorker : BackgroundService
         try
         {
             Directory.CreateDirectory(Path.Combine(dataDirectory, StringTable.GetText87()));
-            var state = new AgentResponse
+            var state = new UpdateState
             {
                 Version = version, Result = result, Message = message,
                 At = DateTime.UtcNow.ToString(StringTable.GetText89())
@@ -188,11 +188,11 @@ public partial class DeviceSyncWorker : BackgroundService
         catch (Exception exc) { WriteLogLine(StringTable.GetText90() + exc.Message); }
     }
 
-    internal AgentResponse? LoadState()
+    internal UpdateState? LoadState()
     {
         try
         {
-            return File.Exists(GetStateFilePath()) ? JsonSerializer.Deserialize<AgentResponse>(File.ReadAllText(GetStateFilePath())) : null;
+            return File.Exists(GetStateFilePath()) ? JsonSerializer.Deserialize<UpdateState>(File.ReadAllText(GetStateFilePath())) : null;
         }
         catch (Exception exc) { WriteLogLine(StringTable.GetText91() + exc.Message); return null; }
     }

@@ -96,8 +96,8 @@ List<ManagedChange> managedChanges = new List<ManagedChange>();
 /// Left out of the JSON when null, so a payload only carries "updateStatus" when a result has been
 /// set.
 /// </summary>
-[JsonPropertyName("updateStatus")] [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public AgentResponse? UpdateStatus { get => updateStatus; set => updateStatus = value; }
-AgentResponse? updateStatus;
+[JsonPropertyName("updateStatus")] [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public UpdateState? UpdateStatus { get => updateStatus; set => updateStatus = value; }
+UpdateState? updateStatus;
 }
 /// <summary>
 /// config.json, shared with the client: only the fields the service uses; the client's other fields
@@ -139,7 +139,7 @@ public class DeviceDto {
 }
 
 namespace DeviceSync {
-public class AgentResponse {
+public class UpdateState {
 [JsonPropertyName("version")] public string Version {
 get => version; set => version = value;
 }
