@@ -13,9 +13,9 @@ namespace Agent.Client
 
         public string? EnteredLocation { get; private set; }
 
-        public LocationInputForm(string title, string? location)
+        public LocationInputForm(string deviceName, string? location)
         {
-            Text = StringTable.GetString544() + title;
+            Text = StringTable.GetString544() + deviceName;
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
