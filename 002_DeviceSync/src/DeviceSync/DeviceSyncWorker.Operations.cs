@@ -276,17 +276,17 @@ namespace DeviceSync
                     var state = LoadState();
                     if (state == null || state.Version != version || state.Result != Localization.StringTable.GetText99()) return;
 
-                    var (exitCode, resultText, productVersion) = ParseLogFile(logPath);
+                    var (exitCode, message, productVersion) = ParseLogFile(logPath);
                     // The log may not hold an exit code yet, so it is checked again on the next
                     // attempt.
                     if (!exitCode.HasValue) continue;
 
-                    var message = BuildStatusMessage(exitCode, resultText, productVersion);
+                    var statusMessage = BuildStatusMessage(exitCode, message, productVersion);
                     // Overwrites the waiting state with the built message under the same marker,
                     // as CheckForUpdates writes it when the log already holds an exit code. The
                     // return ends the wait, so only one result is written.
-                    SaveState(version, Localization.StringTable.GetText99(), message);
-                    WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText371() + message);
+                    SaveState(version, Localization.StringTable.GetText99(), statusMessage);
+                    WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText371() + statusMessage);
                     return;
                 }
 

@@ -108,7 +108,7 @@ namespace DeviceSync
                 WriteLogLine(StringTable.GetText243());
             enricher.oidQueriesByKey = null;
             string authToken = UnprotectSecret(config.ApiKey);
-            // Up to three attempts, and only while no query list has arrived; with no enabled
+            // Up to three attempts, and only while no query list has arrived; with no managed
             // devices nothing is fetched at all. The loop ends as soon as a call returns a
             // non-null result.
             for (int attemptCount = 1; attemptCount <= 3 && enricher.oidQueriesByKey == null && devices.Count > 0; attemptCount++)

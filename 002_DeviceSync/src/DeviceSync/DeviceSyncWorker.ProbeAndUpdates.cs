@@ -223,7 +223,7 @@ public partial class DeviceSyncWorker : BackgroundService
         SaveState(state.Version, StringTable.GetText99(), statusMessage);
         WriteLogLine(StringTable.GetText97() + state.Version + StringTable.GetText100() + statusMessage);
 
-        // The notification is sent only when no exit code was found at all.
+        // The wait for the installer's result starts (not awaited) only when no exit code was found at all.
         if (exitCode == null) WaitForInstallerResultAsync(state.Version, logPath);
     }
 

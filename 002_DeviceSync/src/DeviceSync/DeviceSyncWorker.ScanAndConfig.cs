@@ -118,7 +118,7 @@ public partial class DeviceSyncWorker : BackgroundService
 
                     // Any matching row replaces the previous one, so with several matches the last
                     // one in dictionary order wins WasteToner and WasteTonerStatus.
-                    report.WasteToner = new OidSample
+                    report.WasteTonerSample = new OidSample
                     {
                         OidIndex = index,
                         Value = level,
@@ -710,7 +710,7 @@ public partial class DeviceSyncWorker : BackgroundService
         public int? MagentaPercent;
         public int? YellowPercent;
         public string? WasteTonerStatus;
-        public OidSample? WasteToner;
+        public OidSample? WasteTonerSample;
         public string? Error;
         public string? CounterError;
         public string? ColorantError;

@@ -438,9 +438,9 @@ public partial class DeviceSyncWorker : BackgroundService
 
         // The waste toner sample is written after the sample loop, so its value, capacity and
         // description replace any sample entry that has the same OID index.
-        if (report.WasteToner != null)
+        if (report.WasteTonerSample != null)
         {
-            var wasteToner = report.WasteToner;
+            var wasteToner = report.WasteTonerSample;
             var prefix = StringTable.GetText58() + wasteToner.OidIndex;
             polled.Values[prefix + StringTable.GetText59()] = wasteToner.Value.ToString();
             polled.Values[prefix + StringTable.GetText60()] = wasteToner.Capacity.ToString();

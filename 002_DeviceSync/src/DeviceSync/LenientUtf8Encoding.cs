@@ -7,6 +7,10 @@ namespace DeviceSync {
 /// plain UTF-8, so text that was decoded through Latin-1 does not turn back into the same bytes.
 /// </summary>
 internal sealed class LenientUtf8Encoding : Encoding {
+/// <summary>
+/// Octet strings from some firmware end in NULs and hold bytes that are not valid UTF-8 (GBK text). A strict
+/// decode would throw from the property, and the probe that swallows it would take the device for a non-printer.
+/// </summary>
 internal static string DecodeTrimmed(byte[] bytes, int index, int count) {
 string text;
 try {
