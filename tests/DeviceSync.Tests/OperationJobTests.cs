@@ -159,7 +159,7 @@ public sealed class OperationJobTests
 
 		// A recorded version at or below the running one counts as installed.
 		File.WriteAllText(Path.Combine(UpdatesDir, StringTable.GetText88()), $$"""{"version": "{{DeviceSyncWorker.AgentVersion}}", "result": "installing"}""");
-		new DeviceSyncWorker(NullLogger<DeviceSyncWorker>.Instance).CheckForUpdates();
+		new DeviceSyncWorker(NullLogger<DeviceSyncWorker>.Instance).RecordInstallOutcome();
 		Assert.Equal(StringTable.GetText95(), (string?)UpdateState()!["result"]);
 	}
 }

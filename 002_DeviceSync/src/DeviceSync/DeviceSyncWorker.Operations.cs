@@ -283,7 +283,7 @@ namespace DeviceSync
 
                     var statusMessage = BuildStatusMessage(exitCode, message, productVersion);
                     // Overwrites the waiting state with the built message under the same marker,
-                    // as CheckForUpdates writes it when the log already holds an exit code. The
+                    // as RecordInstallOutcome writes it when the log already holds an exit code. The
                     // return ends the wait, so only one result is written.
                     SaveState(version, Localization.StringTable.GetText99(), statusMessage);
                     WriteLogLine(Localization.StringTable.GetText97() + version + Localization.StringTable.GetText371() + statusMessage);

@@ -26,7 +26,7 @@ namespace DeviceSync
             logger.LogInformation(StringTable.GetText273());
             WriteLogLine(StringTable.GetText274());
             Directory.CreateDirectory(PayloadDirectory);
-            CheckForUpdates(null);
+            RecordInstallOutcome(null);
             RemoveOldVersions();
             WriteLogLine(StringTable.GetText275());
             // A failure of the first poll is logged as in the loop below, and the next poll runs at

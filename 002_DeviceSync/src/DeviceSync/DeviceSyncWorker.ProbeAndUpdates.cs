@@ -197,7 +197,7 @@ public partial class DeviceSyncWorker : BackgroundService
         catch (Exception exc) { WriteLogLine(StringTable.GetText91() + exc.Message); return null; }
     }
 
-    internal void CheckForUpdates(int? processExitCode = null)
+    internal void RecordInstallOutcome(int? processExitCode = null)
     {
         var state = LoadState();
         if (state == null || state.Result != StringTable.GetText92()) return;

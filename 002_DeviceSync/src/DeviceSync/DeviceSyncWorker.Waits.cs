@@ -24,7 +24,7 @@ public partial class DeviceSyncWorker : BackgroundService
         using (process)
         {
             await process.WaitForExitAsync();
-            CheckForUpdates(process.ExitCode);
+            RecordInstallOutcome(process.ExitCode);
         }
     }
 }
