@@ -244,9 +244,9 @@ public partial class DeviceSyncWorker : BackgroundService
     }
 
     private string? UnprotectSecret(string? value)
-        => UnprotectRecursive(value, out _, logFailures: true);
+        => UnprotectLayers(value, out _, logFailures: true);
 
-    private string? UnprotectRecursive(string? value, out int passes, bool logFailures)
+    private string? UnprotectLayers(string? value, out int passes, bool logFailures)
     {
         passes = 0;
         if (string.IsNullOrEmpty(value)) return value;
@@ -281,7 +281,7 @@ public partial class DeviceSyncWorker : BackgroundService
     // Collapses a key that was encrypted more than once back into a single protected layer.
     internal void ProtectConfigSecret(ServiceConfig config)
     {
-        var plain = UnprotectRecursive(config.ApiKey, out var passes, logFailures: false);
+        var plain = UnprotectLayers(config.ApiKey, out var passes, logFailures: false);
         // Nothing is rewritten unless at least two layers were removed and the result is real
         // plaintext. A value that still starts with the marker hit the pass limit or failed to
         // decrypt, so re-protecting it would wrap ciphertext again.
@@ -292,7 +292,7 @@ public partial class DeviceSyncWorker : BackgroundService
         {
             // LocalMachine scope lets any account on this machine decrypt the value, and only on
             // this machine. A config file copied elsewhere will fail to unprotect and fall back as
-            // described in UnprotectRecursive.
+            // described in UnprotectLayers.
             var protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), null, DataProtectionScope.LocalMachine);
             config.ApiKey = StringTable.GetText172() + Convert.ToBase64String(protectedBytes);
             WriteLogLine($"{StringTable.GetText173()}{passes}{StringTable.GetText174()}");
