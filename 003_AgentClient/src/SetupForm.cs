@@ -397,16 +397,16 @@ namespace Agent.Client
 
         private Label AddLabel(string text, int x, int y)
         {
-            Label l = new Label { Text = text, Location = new Point(x, y + 3), AutoSize = true };
-            pnlScroll.Controls.Add(l);
-            return l;
+            Label label = new Label { Text = text, Location = new Point(x, y + 3), AutoSize = true };
+            pnlScroll.Controls.Add(label);
+            return label;
         }
 
         private TextBox AddTextBox(int x, int y, int width, string text)
         {
-            TextBox t = new TextBox { Location = new Point(x, y), Width = width, Text = text };
-            pnlScroll.Controls.Add(t);
-            return t;
+            TextBox textBox = new TextBox { Location = new Point(x, y), Width = width, Text = text };
+            pnlScroll.Controls.Add(textBox);
+            return textBox;
         }
 
         private async void OnRegisterClick(object sender, EventArgs e)
