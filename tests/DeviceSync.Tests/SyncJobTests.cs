@@ -96,6 +96,7 @@ public sealed class SyncJobTests
 		var change = Assert.Single(sync["managedChanges"]!.AsArray())!;
 		Assert.Equal(("SN-1", true, "2024-05-01T10:00:00Z"), ((string?)change["serial"], (bool?)change["managed"], (string?)change["changedAt"]));
 		Assert.Equal(Silent, (string?)Assert.Single(sync["newDevices"]!.AsArray())!["ip"]);
+		Assert.False(Config().AsObject().ContainsKey("discoveryRanges"));
 		var devices = Config()["devices"];
 		var printer = Find(devices, Printer);
 		Assert.Equal((99999, 3, "low"), ((int?)printer["pageCountTotal"], (int?)printer["tonerBlack"], (string?)printer["wasteToner"]));

@@ -109,7 +109,7 @@ public class ServiceConfig {
 [JsonPropertyName("proxyServer")] public string? ProxyServer { get; set; }
 [JsonPropertyName("proxyUser")] public string? ProxyUser { get; set; }
 [JsonPropertyName("proxyPass")] public string? ProxyPass { get; set; }
-[JsonPropertyName("discoveryRanges")] public List<string>? DiscoveryRanges { get; set; }
+[JsonPropertyName("discoveryRanges")] [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public List<string>? DiscoveryRanges { get; set; }
 [JsonPropertyName("devices")] public List<DeviceDto> Devices { get; set; } = new List<DeviceDto>();
 [JsonExtensionData] public Dictionary<string, System.Text.Json.JsonElement>? Extra { get; set; }
 }
